@@ -1,0 +1,110 @@
+using System;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Timers;
+using Diffusion.Common;
+
+namespace EvteNex.DiffusionCore.Connection.Sockets
+{
+    /// <summary>
+    /// Pairs a socket with a direction flag and a timer that is created only when first needed,
+    /// using the interval fixed at construction.
+    /// </summary>
+    internal class SocketState : IDisposable
+    {
+        private Timer theTimer;
+
+        /// The interval to wait (in milliseconds) for using the timer.
+        private readonly double theInterval;
+
+        public Socket Socket
+        {
+            get; private set;
+        }
+
+        public bool Send
+        {
+            get; private set;
+        }
+
+        public bool TimerActive
+        {
+            get
+            {
+                return theTimer != null;
+            }
+        }
+
+        public SocketState(Socket socket, double timeoutInterval, bool send = true)
+        {
+            Socket = socket;
+            theInterval = timeoutInterval;
+            Send = send;
+        }
+
+        /// <summary>
+        /// Reuses a timer already created by subscribing to TimerElapsed, so handlers added before
+        /// starting are kept.
+        /// </summary>
+        public void StartTimer()
+        {
+            InitialiseTimer();
+
+            theTimer.Start();
+        }
+
+        /// <summary>
+        /// Synchronized so two threads cannot both stop and dispose the same timer. Afterwards
+        /// TimerActive is false, and a later start or subscription builds a fresh timer without the
+        /// earlier handlers.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
+        public void StopTimer()
+        {
+            if (theTimer != null)
+            {
+                theTimer.Stop();
+                theTimer.Dispose();
+                theTimer = null;
+            }
+        }
+
+        public event ElapsedEventHandler TimerElapsed
+        {
+            add
+            {
+                InitialiseTimer();
+
+                theTimer.Elapsed += value;
+            }
+            // Only valid while a timer exists, that is after a subscription or StartTimer and
+            // before StopTimer.
+            remove
+            {
+                theTimer.Elapsed -= value;
+            }
+        }
+
+        private void InitialiseTimer()
+        {
+            if (theTimer == null)
+            {
+                theTimer = new Timer { Interval = theInterval };
+            }
+        }
+
+        #region IDisposable
+
+        public void Dispose()
+        {
+            if (theTimer != null)
+            {
+                theTimer.Dispose();
+            }
+        }
+
+
+        #endregion
+
+    }
+}

@@ -1,0 +1,25 @@
+using EvteNex.DiffusionCore.Protocol;
+using EvteNex.DiffusionCore.Messaging;
+
+namespace EvteNex.DiffusionCore.ExtensionMethods
+{
+    public static class StringExtensions
+    {
+        /// <summary>
+        /// Pads to at least two uppercase hex digits: 10 gives "0A", 255 gives "FF", 4096 gives
+        /// "1000".
+        /// </summary>
+        public static string IntToHexString(this int i) { return i.ToString("X2"); }
+
+        public static bool Contains(this string source, string text, System.StringComparison comp)
+        {
+            // A null source throws. Empty text returns true.
+            return source.IndexOf(text, comp) >= 0;
+        }
+
+        public static bool ContainsEmptyFieldDelimiter(this string source)
+        {
+            return source.Contains(MessageUtils.emptyFieldDelimiterString);
+        }
+    }
+}
