@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using EvteNex.DiffusionCore;
 using EvteNex.DiffusionCore.Connection;
 using EvteNex.DiffusionCore.Connection.Connectors;
-using EvteNex.DiffusionCore.Connection.Connectors.Connection;
 using EvteNex.DiffusionCore.Connection.Connectors.ExternalClient.Service;
 using EvteNex.DiffusionCore.Connection.Connectors.ExternalClient.Notify;
 using EvteNex.DiffusionCore.Connection.Connectors.ExternalClient.Paging;
@@ -19,10 +18,10 @@ using EvteNex.DiffusionCore.Messaging.Ack;
 using EvteNex.DiffusionCore.Messaging.Ping;
 using EvteNex.DiffusionCore.Messaging.Topic;
 using EvteNex.DiffusionCore.PropertyHandlers;
-using EvteNex.DiffusionCore.SubSystemUtils;
 using Wintellect.PowerCollections;
 
 using IDiffusionTopicConnector = EvteNex.DiffusionCore.Connection.IDiffusionTopicConnector;
+using ConnectionProtocol = EvteNex.DiffusionCore.Connection.Connectors.ConnectionProtocol;
 
 namespace EvteNex.DiffusionExternalClient
 {
@@ -304,7 +303,7 @@ namespace EvteNex.DiffusionExternalClient
             // Only a connected transport is closed. The call does nothing otherwise.
             if (IsConnected && ActiveTransport != null)
             {
-                ActiveTransport.Close(true, false, ServerConnectionState.Closing);
+                ActiveTransport.Close(true, false, ServerConnectionState.ExplicitlyClosed);
             }
         }
 
@@ -458,7 +457,7 @@ namespace EvteNex.DiffusionExternalClient
 
             // Only a connected transport is closed. The service itself and any queued listeners
             // are kept.
-            if (IsConnected && ActiveTransport != null) ActiveTransport.Close(true, false, ServerConnectionState.Closing);
+            if (IsConnected && ActiveTransport != null) ActiveTransport.Close(true, false, ServerConnectionState.ExplicitlyClosed);
         }
 
 

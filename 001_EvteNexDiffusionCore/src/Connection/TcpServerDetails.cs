@@ -1,5 +1,4 @@
 using System;
-using Diffusion.Common;
 
 namespace EvteNex.DiffusionCore.Connection
 {

@@ -1,5 +1,4 @@
 using System;
-using Diffusion.Common;
 using EvteNex.DiffusionCore.Connection.Connectors.ExternalClient;
 
 namespace EvteNex.DiffusionCore.Connection

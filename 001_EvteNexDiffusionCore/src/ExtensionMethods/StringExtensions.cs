@@ -1,4 +1,3 @@
-using EvteNex.DiffusionCore.Protocol;
 using EvteNex.DiffusionCore.Messaging;
 
 namespace EvteNex.DiffusionCore.ExtensionMethods
@@ -20,6 +19,21 @@ namespace EvteNex.DiffusionCore.ExtensionMethods
         public static bool ContainsEmptyFieldDelimiter(this string source)
         {
             return source.Contains(MessageUtils.emptyFieldDelimiterString);
+        }
+
+        /// <summary>
+        /// Pads on the left with repeats of padding up to totalWidth characters: "ab".PadLeft("-", 4)
+        /// gives "--ab", "ab".PadLeft("xy", 5) gives "xyxab". A longer source, or empty padding, is
+        /// returned unchanged.
+        /// </summary>
+        public static string PadLeft(this string source, string padding, int totalWidth)
+        {
+            var missing = totalWidth - source.Length;
+            if (missing <= 0 || string.IsNullOrEmpty(padding)) return source;
+
+            var pad = padding;
+            while (pad.Length < missing) pad += padding;
+            return pad.Substring(0, missing) + source;
         }
     }
 }

@@ -16,6 +16,9 @@ namespace EvteNex.DiffusionCore.Logging
         {
             try
             {
+                // Debug.WriteLine is compiled in only when this assembly is built with DEBUG defined;
+                // other builds write nothing here and still return true.
+                Debug.WriteLine(Formatter.AsString(aLogEntry));
                 return true;
             }
             catch

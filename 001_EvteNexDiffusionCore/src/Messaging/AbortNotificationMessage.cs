@@ -10,7 +10,7 @@ namespace EvteNex.DiffusionCore.Messaging
         /// <summary>
         /// Constructor of AbortNotification message
         /// </summary>
-        public AbortNotificationMessage() : base(DiffusionMessageType.AbortNotification)
+        public AbortNotificationMessage() : base(DiffusionMessageType.Abort)
         {
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using EvteNex.DiffusionCore.Buffering;
 using EvteNex.DiffusionCore.Enums;
+using EvteNex.DiffusionCore.Buffering.Service;
 
 namespace EvteNex.DiffusionCore.Messaging {
     /// <summary>
@@ -21,14 +22,14 @@ namespace EvteNex.DiffusionCore.Messaging {
         public string CorrelationId { get; set; }
 
         public CancelFragmentedMessage(ByteBuffer buffer)
-            : base(DiffusionMessageType.Control__Cancel_fragments, buffer) {
+            : base(DiffusionMessageType.CancelFragmented, buffer) {
             // The correlation id is the only fixed header, so it is read from index 0 of the
             // headers the base parsed from the buffer.
             CorrelationId = FixedHeaders[0];
         }
 
         public CancelFragmentedMessage(string correlationId)
-            : base(DiffusionMessageType.Control__Cancel_fragments) {
+            : base(DiffusionMessageType.CancelFragmented) {
             CorrelationId = correlationId;
             // The property and the fixed header list must agree, so the id is also stored as the
             // single fixed header that gets written out.

@@ -20,7 +20,7 @@ namespace EvteNex.DiffusionCore.Messaging
 		/// the base.
 		/// </summary>
 		public CloseRequestMessage()
-			: base(DiffusionMessageType.Control__Close_request) {}
+			: base(DiffusionMessageType.Close) {}
 
 		/// <summary>
 		/// The only type check that answers true for this message.

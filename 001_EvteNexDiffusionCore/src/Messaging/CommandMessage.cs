@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using EvteNex.DiffusionCore.Buffering;
 using EvteNex.DiffusionCore.Enums;
 using EvteNex.DiffusionCore.Messaging.Topic;
+using EvteNex.DiffusionCore.Buffering.Service;
 
 namespace EvteNex.DiffusionCore.Messaging
 {

@@ -167,5 +167,13 @@ namespace EvteNex.DiffusionCore.Messaging
         {
             return false;
         }
+
+        /// <summary>
+        /// A control message holds only its headers, so its capacity is its header length.
+        /// </summary>
+        public override int Capacity()
+        {
+            return HeaderLength;
+        }
     }
 }

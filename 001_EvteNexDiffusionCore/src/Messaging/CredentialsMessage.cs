@@ -2,6 +2,7 @@ using System;
 using EvteNex.DiffusionCore.Buffering;
 using EvteNex.DiffusionCore.Enums;
 using EvteNex.DiffusionCore.Exceptions;
+using EvteNex.DiffusionCore.Buffering.Service;
 
 namespace EvteNex.DiffusionCore.Messaging
 {
@@ -13,11 +14,11 @@ namespace EvteNex.DiffusionCore.Messaging
 
         public Credentials Credentials { get; set; }
 
-        public CredentialsMessage(ByteBuffer buffer) : base(DiffusionMessageType.ConnectionCredentials, buffer)
+        public CredentialsMessage(ByteBuffer buffer) : base(DiffusionMessageType.Credentials, buffer)
         {
         }
 
-        public CredentialsMessage(Credentials credentials) : base(DiffusionMessageType.ConnectionCredentials)
+        public CredentialsMessage(Credentials credentials) : base(DiffusionMessageType.Credentials)
         {
             Credentials = credentials;
             // Headers are set only when both the name and the password are non-empty, so anonymous

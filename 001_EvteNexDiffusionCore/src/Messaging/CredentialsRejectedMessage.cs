@@ -2,6 +2,7 @@ using System;
 using EvteNex.DiffusionCore.Buffering;
 using EvteNex.DiffusionCore.Enums;
 using EvteNex.DiffusionCore.Exceptions;
+using EvteNex.DiffusionCore.Buffering.Service;
 
 namespace EvteNex.DiffusionCore.Messaging
 {
@@ -12,11 +13,11 @@ namespace EvteNex.DiffusionCore.Messaging
     {
         public Credentials Credentials { get; set; }
 
-        public CredentialsRejectedMessage(ByteBuffer buffer) : base(DiffusionMessageType.ConnectionCredentialsRejected, buffer)
+        public CredentialsRejectedMessage(ByteBuffer buffer) : base(DiffusionMessageType.CredentialsRejected, buffer)
         {
         }
 
-        public CredentialsRejectedMessage(Credentials credentials) : base(DiffusionMessageType.ConnectionCredentialsRejected)
+        public CredentialsRejectedMessage(Credentials credentials) : base(DiffusionMessageType.CredentialsRejected)
         {
             Credentials = credentials;
             // Unlike CredentialsMessage, headers are always set, so a null or empty name or

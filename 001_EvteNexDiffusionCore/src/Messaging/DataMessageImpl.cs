@@ -1,3 +1,4 @@
+using EvteNex.DiffusionCore.Buffering.Service;
 namespace EvteNex.DiffusionCore.Messaging
 {
     using System;
@@ -856,6 +857,11 @@ namespace EvteNex.DiffusionCore.Messaging
                 }
                 return MessageUtils.GetMessageEncoding(this.theByteBuffer);
             }
+        }
+
+        public bool IsEncoded
+        {
+            get { return this.TheEncoding != 0; }
         }
 
         /// <summary>

@@ -5,6 +5,7 @@ using EvteNex.DiffusionCore.Exceptions;
 using EvteNex.DiffusionCore.Logging;
 using EvteNex.DiffusionCore.Messaging.Fragmentation;
 using EvteNex.DiffusionCore.Messaging.Topic;
+using EvteNex.DiffusionCore.Buffering.Service;
 
 namespace EvteNex.DiffusionCore.Messaging
 {

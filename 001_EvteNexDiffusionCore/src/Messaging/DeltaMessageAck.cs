@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using EvteNex.DiffusionCore.Buffering;
 using EvteNex.DiffusionCore.Enums;
-using EvteNex.DiffusionCore.Guards;
 using EvteNex.DiffusionCore.Messaging.Topic;
+using EvteNex.DiffusionCore.Buffering.Service;
 
 namespace EvteNex.DiffusionCore.Messaging
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using EvteNex.DiffusionCore.Buffering;
 using EvteNex.DiffusionCore.Enums;
 using EvteNex.DiffusionCore.Messaging.Topic;
+using EvteNex.DiffusionCore.Buffering.Service;
 
 namespace EvteNex.DiffusionCore.Messaging
 {
@@ -12,10 +13,10 @@ namespace EvteNex.DiffusionCore.Messaging
 	public class FetchMessage : ControlMessage
 	{
 		public TopicSet Topics { get; set; }
-		public FetchMessage(ByteBuffer buffer) : base(DiffusionMessageType.FetchRequest, buffer)
+		public FetchMessage(ByteBuffer buffer) : base(DiffusionMessageType.Fetch, buffer)
 		{
 		}
-		public FetchMessage(TopicSet topics, List<string> headers) : base(DiffusionMessageType.FetchRequest)
+		public FetchMessage(TopicSet topics, List<string> headers) : base(DiffusionMessageType.Fetch)
 		{
 			Topics = topics;
 			// The topic set is written as the fixed header so ApplyFixedHeaders can rebuild it

@@ -12,6 +12,6 @@ namespace EvteNex.DiffusionCore.Messaging
             /// </summary>
             /// <param name="client"> The client that the ping originated from.</param>
             /// <param name="response">The <see cref="ClientPingMessageImpl"/> which holds the response from the client.</param>
-            void ClientPingResponse(IClientConnection client, IClientPingMessage response);
+            void ClientPingResponse(IClientConnection client, ClientPingMessageImpl response);
     }
 }

@@ -1,4 +1,5 @@
 using EvteNex.DiffusionCore.Enums;
+using EvteNex.DiffusionCore.Buffering.Service;
 
 namespace EvteNex.DiffusionCore.Messaging
 {

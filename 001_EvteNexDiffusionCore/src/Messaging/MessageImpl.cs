@@ -11,6 +11,7 @@ using EvteNex.DiffusionCore.Interfaces;
 using EvteNex.DiffusionCore.Logging;
 
 using IOException = System.IO.IOException;
+using EvteNex.DiffusionCore.Buffering.Service;
 
 namespace EvteNex.DiffusionCore.Messaging
 {
@@ -295,7 +296,7 @@ namespace EvteNex.DiffusionCore.Messaging
 
             try
             {
-                headerList = Encoding.UTF8.GetString(hdrBuf).Split(new[] { FIELD_DELIMITER_CHAR });
+                headerList = System.Text.Encoding.UTF8.GetString(hdrBuf).Split(new[] { FIELD_DELIMITER_CHAR });
             }
             catch (Exception)
             {
@@ -319,12 +320,12 @@ namespace EvteNex.DiffusionCore.Messaging
                     byte[] bytes;
                     try
                     {
-                        bytes = Encoding.UTF8.GetBytes(hdr);
+                        bytes = System.Text.Encoding.UTF8.GetBytes(hdr);
                     }
                     catch (Exception)
                     {
                         // Falls back to the system default encoding if UTF-8 encoding throws.
-                        bytes = Encoding.Default.GetBytes(hdr);
+                        bytes = System.Text.Encoding.Default.GetBytes(hdr);
                     }
 
                     hdrLen += bytes.Length;

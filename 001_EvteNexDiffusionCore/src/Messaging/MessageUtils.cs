@@ -555,7 +555,7 @@ namespace EvteNex.DiffusionCore.Messaging
 				{
 					// A decoding failure is logged and the field is skipped, so later fields shift
 					// down an index.
-					headers.Add(Encoding.UTF8.GetString(headerBytes));
+					headers.Add(System.Text.Encoding.UTF8.GetString(headerBytes));
 				}
 				catch (Exception ex)
 				{

@@ -784,7 +784,7 @@ namespace EvteNex.DiffusionCore.Messaging
                 {
                     // A field that cannot be encoded is skipped, so the total can come out lower
                     // than the real size but never higher.
-                    size += Encoding.Default.GetBytes(field).Length + 1; //strings are null delimited anyway                    
+                    size += System.Text.Encoding.Default.GetBytes(field).Length + 1; //strings are null delimited anyway                    
                 }
                 catch (Exception)
                 { //ignore - worst case size under-estimated               
@@ -799,7 +799,7 @@ namespace EvteNex.DiffusionCore.Messaging
         /// This method uses the supplied encoding scheme.
         /// </summary>
         /// <param name="encoding">Encoding scheme to use.</param>
-        public int SizeInBytes(Encoding encoding)
+        public int SizeInBytes(System.Text.Encoding encoding)
         {
             // Unlike SizeInBytes(), no per-field terminator byte is added here. For example, "ab"
             // and "c" give 2 + 1 + 1 = 4.

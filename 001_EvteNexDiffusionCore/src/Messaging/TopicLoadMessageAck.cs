@@ -22,7 +22,7 @@ namespace EvteNex.DiffusionCore.Messaging
          * @param buffer the buffer from which to construct the message
          */
         public TopicLoadMessageAck(Buffering::ByteBuffer buffer)
-            : base(Enums::DiffusionMessageType.TopicLoadWithAck, buffer)
+            : base(Enums::DiffusionMessageType.LoadAck, buffer)
         {
         }
 

@@ -58,7 +58,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors
         /// <param name="responseCode">Code</param>
         /// <param name="detail">Response deatil</param>
         /// <returns></returns>
-        public static string GetResponseMessage(int responseCode, string detail)
+        public static string GetResponseMessage(int responseCode, string detail = null)
         {
             // Codes below 100 and codes from 112 to 126 or above 127 get the default message with
             // the numeric code.

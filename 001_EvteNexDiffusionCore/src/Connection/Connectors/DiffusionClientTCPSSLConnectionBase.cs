@@ -16,7 +16,6 @@ using EvteNex.DiffusionCore.Messaging.Ack;
 using EvteNex.DiffusionCore.Messaging.Enums;
 using EvteNex.DiffusionCore.Messaging.Ping;
 using EvteNex.DiffusionCore.Messaging.Topic;
-using EvteNex.DiffusionCore.Objects;
 
 
 namespace EvteNex.DiffusionCore.Connection.Connectors

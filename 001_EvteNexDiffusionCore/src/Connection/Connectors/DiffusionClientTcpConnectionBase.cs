@@ -11,28 +11,18 @@ using EvteNex.DiffusionCore.BufferUnpacker;
 using EvteNex.DiffusionCore.Buffering;
 using EvteNex.DiffusionCore.Connection.Interfaces;
 using EvteNex.DiffusionCore.Connection.Sockets;
-using EvteNex.DiffusionCore.EnvironmentUtility;
 using EvteNex.DiffusionCore.Exceptions;
 using EvteNex.DiffusionCore.Logging;
 using EvteNex.DiffusionCore.Messaging;
 using EvteNex.DiffusionCore.Messaging.Enums;
 using EvteNex.DiffusionCore.Messaging.Fragmentation;
 using EvteNex.DiffusionCore.Messaging.Ack;
-using EvteNex.DiffusionCore.Messaging.Finalise;
 // ReSharper disable RedundantUsingDirective
-using EvteNex.DiffusionCore.Messaging.FromClient;
 // ReSharper restore RedundantUsingDirective
 using EvteNex.DiffusionCore.Messaging.Ping;
-using EvteNex.DiffusionCore.Messaging.Recovered;
-using EvteNex.DiffusionCore.Messaging.Security;
-using EvteNex.DiffusionCore.Messaging.Session;
-using EvteNex.DiffusionCore.Messaging.Subscription;
 using EvteNex.DiffusionCore.Messaging.Topic;
 using EvteNex.DiffusionCore.ExtensionMethods;
-using EvteNex.DiffusionCore.Messaging.Utility;
 using EvteNex.DiffusionCore.PropertyHandlers;
-using EvteNex.DiffusionCore.Messaging.TCPUDP;
-using EvteNex.DiffusionCore.Messaging.ToClient;
 using Wintellect.PowerCollections;
 
 #endregion
@@ -587,6 +577,36 @@ namespace EvteNex.DiffusionCore.Connection.Connectors
 	    }
 
 	    /// <summary>
+	    /// Verifies an initial response held as a string, one character for each byte.
+	    /// </summary>
+	    public virtual bool VerifyInitialResponse(string response)
+	    {
+	        var errorString = string.Empty;
+	        return response != null && VerifyInitialResponse(new ByteBuffer(response.Select(c => (byte)c).ToArray()), ref errorString);
+	    }
+
+	    public virtual void ProcessInitialResponse(string response)
+	    {
+	        ProcessInitialResponse(new ByteBuffer(response.Select(c => (byte)c).ToArray()));
+	    }
+
+	    /// <summary>
+	    /// Reports that the connection was closed.
+	    /// </summary>
+	    public virtual void ConnectionClosed()
+	    {
+	        ServerDisconnected(new ServerClosedEventArgs(ServerDetails, new DiffusionConnectorState(ServerConnectionState.Closed)));
+	    }
+
+	    /// <summary>
+	    /// Reports that the connection was lost.
+	    /// </summary>
+	    public virtual void ConnectionLost()
+	    {
+	        ServerDisconnected(new ServerClosedEventArgs(ServerDetails, new DiffusionConnectorState(ServerConnectionState.Lost)));
+	    }
+
+	    /// <summary>
 	    /// Processes a buffer that has been sent by the remote host.
 	    /// </summary>
 	    /// <param name="message">The data to process.</param>
@@ -940,7 +960,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors
                     Disconnect(false, ServerConnectionState.Closed);
 	                ServerConnectionAttemptFailed(new ServerClosedEventArgs(ServerDetails,
                                                                             new DiffusionConnectorState(ServerConnectionState.Failed,
-					                                                            details: "The connection to the Diffusion server has failed.  Reason: " + exception.GetBaseException().Message + ".")));
+					                                                            errorDetails: "The connection to the Diffusion server has failed.  Reason: " + exception.GetBaseException().Message + ".")));
                 }
             }
             else
@@ -994,7 +1014,9 @@ namespace EvteNex.DiffusionCore.Connection.Connectors
 		    if (ActionListeners == null || ActionListeners.Count <= 0) return;
 
 		    var actionListenersAsList = ActionListeners.ToList();
-		    foreach (var tli in actionListenersAsList.Where(tli => tli.Pattern.IsMatch(message.TopicName)))
+		    // A listener hears the topics its pattern matches, within its topic set when it has one.
+		    foreach (var tli in actionListenersAsList.Where(tli => (tli.Pattern == null || tli.Pattern.IsMatch(message.TopicName))
+		        && (tli.Topics == null || tli.Topics.IsEmpty || IsTopicSelected(message.TopicName, tli.Topics.Select(TopicSelector.Parse)))))
 		    {
 			    tli.Function(message);
 		    }

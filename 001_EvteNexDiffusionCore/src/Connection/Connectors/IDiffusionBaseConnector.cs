@@ -5,7 +5,6 @@ using EvteNex.DiffusionCore.Buffering;
 using EvteNex.DiffusionCore.Connection.Interfaces;
 using EvteNex.DiffusionCore.Messaging;
 using EvteNex.DiffusionCore.Messaging.Topic;
-using EvteNex.DiffusionCore.Messaging.Paged;
 
 namespace EvteNex.DiffusionCore.Connection.Connectors
 {

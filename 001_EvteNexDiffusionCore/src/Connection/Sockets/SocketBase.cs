@@ -8,7 +8,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using EvteNex.DiffusionCore.Buffering;
 using EvteNex.DiffusionCore.Connection.Interfaces;
-using EvteNex.DiffusionCore.DiffusionProtocol;
 using EvteNex.DiffusionCore.Exceptions;
 using EvteNex.DiffusionCore.ExtensionMethods;
 using EvteNex.DiffusionCore.Interfaces;

@@ -2,7 +2,6 @@ using System;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Timers;
-using Diffusion.Common;
 
 namespace EvteNex.DiffusionCore.Connection.Sockets
 {

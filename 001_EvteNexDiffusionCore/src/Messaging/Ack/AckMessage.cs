@@ -1,3 +1,4 @@
+using EvteNex.DiffusionCore.Buffering.Service;
 namespace EvteNex.DiffusionCore.Messaging.Ack
 {
     using System;

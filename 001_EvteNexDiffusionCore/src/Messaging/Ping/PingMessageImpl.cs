@@ -5,6 +5,7 @@ using EvteNex.DiffusionCore.Buffering;
 using EvteNex.DiffusionCore.Enums;
 using EvteNex.DiffusionCore.Exceptions;
 using System.Xml.Serialization;
+using EvteNex.DiffusionCore.Buffering.Service;
 
 namespace EvteNex.DiffusionCore.Messaging.Ping
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 
-using EvteNex.DiffusionCore.Helper;
 
 namespace EvteNex.DiffusionCore.Messaging.Statistics
 {

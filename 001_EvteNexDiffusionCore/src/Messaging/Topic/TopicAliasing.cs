@@ -39,7 +39,7 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
                             theTopicAliasNumber++;
                             // The alias is the prefix followed by the Base32 encoding of the UTF-8
                             // digits of a counter. The counter is not reset by Clear.
-                            string alias = aliasPrefix + Base32.ToBase32String(Encoding.UTF8.GetBytes(theTopicAliasNumber.ToString(CultureInfo.InvariantCulture)));
+                            string alias = aliasPrefix + Base32.ToBase32String(System.Text.Encoding.UTF8.GetBytes(theTopicAliasNumber.ToString(CultureInfo.InvariantCulture)));
                             theNameToAliasMap.Add(topicName, alias);
                             theAliasToNameMap.Add(alias, topicName);
                         }

@@ -81,7 +81,7 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
         {
             // The last update time starts at construction, so data that has never been updated
             // still reports a time.
-            theLastUpdateTime = Utils.GetCurrentTimeMillis();
+            theLastUpdateTime = Convert.ToInt64(Utils.GetCurrentTimeMillis());
             // DefaultLockTimeout is set here but LockTimeout is left at zero, so Lock polls
             // TryEnter with a zero wait until someone sets LockTimeout.
             DefaultLockTimeout = 5000;
@@ -203,7 +203,7 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
                     }
                     else if (EndUpdateSupport())
                     {
-                        theLastUpdateTime = Utils.GetCurrentTimeMillis();
+                        theLastUpdateTime = Convert.ToInt64(Utils.GetCurrentTimeMillis());
                         // A committed change makes the cached load stale, so the next
                         // GetLoadMessage rebuilds it.
                         TopicLoadMessage = null;

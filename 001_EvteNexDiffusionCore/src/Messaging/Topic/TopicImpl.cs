@@ -23,6 +23,11 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
         
         public abstract bool HasSubscribers();
 
+        public int CurrentNumberOfSubscribers
+        {
+            get { return Clients.Count; }
+        }
+
         public abstract List<IClient> Clients { get; }
 
         public string Name
@@ -161,14 +166,14 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
         }
 
         /// <summary>
-        /// Gets the level of the topic in the hierarchy which is zero.
+        /// Gets the level of the topic in the hierarchy, one below its parent.
         /// </summary>
-        /// <returns>the level of the topic in the hierarchy which is zero.</returns>
-        public int Level
+        /// <returns>the level of the topic in the hierarchy.</returns>
+        public override int Level
         {
             get
             {
-                return 0;
+                return Parent.Level + 1;
             }
         }
 

@@ -6,6 +6,7 @@ using EvteNex.DiffusionCore.Enums;
 using EvteNex.DiffusionCore.Exceptions;
 using EvteNex.DiffusionCore.Logging;
 using EvteNex.DiffusionCore.Messaging.Fragmentation;
+using EvteNex.DiffusionCore.Buffering.Service;
 
 namespace EvteNex.DiffusionCore.Messaging.Topic
 {
@@ -13,7 +14,7 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
     public class TopicLoadMessage : TopicMessageImpl
     {
         public TopicLoadMessage(string topic, int capacity, TopicAliasMap topicAliasMap)
-            : base(DiffusionMessageType.TopicLoad, topic, capacity, topicAliasMap)
+            : base(DiffusionMessageType.Load, topic, capacity, topicAliasMap)
         {
         }
 
@@ -43,7 +44,7 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
         }
 
         public TopicLoadMessage(string topic, DataMessageImpl message)
-            : base(DiffusionMessageType.TopicLoad, topic, message)
+            : base(DiffusionMessageType.Load, topic, message)
         {
         }
 

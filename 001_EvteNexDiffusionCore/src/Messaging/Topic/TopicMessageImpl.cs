@@ -7,7 +7,7 @@ using EvteNex.DiffusionCore.Exceptions;
 using EvteNex.DiffusionCore.Logging;
 using EvteNex.DiffusionCore.Messaging.Ack;
 using EvteNex.DiffusionCore.Messaging.Fragmentation;
-using EvteNex.DiffusionCore.Utils;
+using EvteNex.DiffusionCore.Buffering.Service;
 
 namespace EvteNex.DiffusionCore.Messaging.Topic
 {
@@ -106,6 +106,14 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
 
         protected TopicMessageImpl(DiffusionMessageType type, ByteBuffer buffer, IMessageHeaderTransformer topicAliasMap)
             : base(type, buffer, topicAliasMap)
+        {
+        }
+
+        /// <summary>
+        /// Reads a message whose topic header is taken as it stands, with no alias lookup.
+        /// </summary>
+        protected TopicMessageImpl(DiffusionMessageType type, ByteBuffer buffer)
+            : this(type, buffer, null)
         {
         }
 

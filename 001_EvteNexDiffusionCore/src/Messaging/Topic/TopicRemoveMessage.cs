@@ -11,19 +11,19 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
     /// </summary>
     public class TopicRemoveMessage : TopicControlMessage
     {
-        public TopicRemoveMessage(String topics) : base(DiffusionMessageType.TOPIC_REMOVE, topics)
+        public TopicRemoveMessage(String topics) : base(DiffusionMessageType.TopicRemove, topics)
         {
         }
 
-        public TopicRemoveMessage(IEnumerable<String> topics): base(DiffusionMessageType.TOPIC_REMOVE, topics)
+        public TopicRemoveMessage(IEnumerable<String> topics): base(DiffusionMessageType.TopicRemove, topics)
         {
         }
 
-        public TopicRemoveMessage(ByteBuffer buffer) : base(DiffusionMessageType.TOPIC_REMOVE, buffer)
+        public TopicRemoveMessage(ByteBuffer buffer) : base(DiffusionMessageType.TopicRemove, buffer)
         {
         }
 
-        public TopicRemoveMessage(TopicSet topics): base(DiffusionMessageType.TOPIC_REMOVE, topics)
+        public TopicRemoveMessage(TopicSet topics): base(DiffusionMessageType.TopicRemove, topics)
         {
         }
     }

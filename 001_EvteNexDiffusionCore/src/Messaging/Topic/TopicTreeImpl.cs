@@ -53,13 +53,12 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
             return topicImpl;
         }
 
-        public ITopicTree Root
+        public override ITopicTree Root
         {
-            // This property returns null, while GetRoot returns this tree.
-            get { return null;}
+            get { return GetRoot(); }
         }
 
-        public int Level
+        public override int Level
         {
             // The root sits at level 0.
             get { return 0; }

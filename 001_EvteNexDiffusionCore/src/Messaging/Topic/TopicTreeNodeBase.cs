@@ -36,6 +36,18 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
         /// <returns>Root topic tree.</returns>
         public abstract ITopicTree GetRoot();
 
+        /// <summary>Gets the root of this topic tree, as <see cref="GetRoot"/> does.</summary>
+        public virtual ITopicTree Root
+        {
+            get { return GetRoot(); }
+        }
+
+        /// <summary>Gets the depth of this node: the root is at 0 and its children at 1.</summary>
+        public virtual int Level
+        {
+            get { return IsRoot ? 0 : Parent.Level + 1; }
+        }
+
         /// <summary>Return the hashcode, not the hierarchic name hashcode.</summary>
         /// <returns>Hash code</returns>
         public abstract int Hashcode { get; }

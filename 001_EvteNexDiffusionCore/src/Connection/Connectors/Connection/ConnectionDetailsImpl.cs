@@ -4,7 +4,7 @@ using EvteNex.DiffusionCore.Messaging;
 using EvteNex.DiffusionCore.Messaging.Topic;
 
 
-namespace EvteNex.DiffusionCore.Connection.Connectors.Connection
+namespace EvteNex.DiffusionCore.Connection
 {
     /// <summary>
     ///Holds values for connection details to be set externally to the actual connection.

@@ -4,7 +4,7 @@ using System.Linq;
 using EvteNex.DiffusionCore.Connection.Interfaces;
 using EvteNex.DiffusionCore.Exceptions;
 
-namespace EvteNex.DiffusionCore.Connection.Connectors.Connection
+namespace EvteNex.DiffusionCore.Connection
 {
     /// <summary>
     /// Creates instances of various connection objects

@@ -110,7 +110,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.EventPublisher
 
             // Fragments are held by the helper until the last one arrives; until then null is
             // returned and nothing is raised for the partial data.
-            if (message.MessageType.IsFragmentedType())
+            if (FragmentedMessageHelper.IsFragmentedType(message.MessageType))
             {
                 var topicMessage = message as TopicMessageImpl;
                 var completeMessage = theFragmentedMessageHelper.AddFragment(topicMessage);

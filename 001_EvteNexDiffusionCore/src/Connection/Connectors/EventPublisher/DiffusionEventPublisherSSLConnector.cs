@@ -7,7 +7,6 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.EventPublisher
 
     using BufferUnpacker;
     using Buffering;
-	using Credentials;
 	using Enums;
     using Connectors.SSLHelpers;
     using Connection.Interfaces;
@@ -15,8 +14,6 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.EventPublisher
     using Exceptions;
     using Logging;
     using Messaging;
-    using Messaging.Logging;
-    using Messaging.Security;
     using Messaging.Topic;
 
     /// <summary>

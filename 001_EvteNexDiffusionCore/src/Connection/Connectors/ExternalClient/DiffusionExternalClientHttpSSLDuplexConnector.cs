@@ -9,6 +9,7 @@ using EvteNex.DiffusionCore.Logging;
 using EvteNex.DiffusionCore.Messaging;
 using EvteNex.DiffusionCore.Messaging.Ack;
 using EvteNex.DiffusionCore.Connection;
+using EvteNex.DiffusionCore.Connection.Sockets;
 
 namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
 {

@@ -19,7 +19,6 @@ using EvteNex.DiffusionCore.Messaging.Enums;
 using EvteNex.DiffusionCore.Messaging.Fragmentation;
 using EvteNex.DiffusionCore.Messaging.Ping;
 using EvteNex.DiffusionCore.Messaging.Topic;
-using EvteNex.DiffusionCore.Objects;
 using EvteNex.DiffusionCore.PropertyHandlers;
 
 namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
@@ -539,6 +538,15 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
             }
         }
 
+        /// <summary>
+        /// Subscribes to the topics and calls the method with each message received on them.
+        /// </summary>
+        public void Subscribe(TopicSet topics, Action<TopicMessageImpl> messageMethod)
+        {
+            AddTopicListener(new TopicListenerImpl(messageMethod, null, topics, this));
+            Subscribe(topics);
+        }
+
         public void Unsubscribe(params string[] topics)
         {
             Unsubscribe(new TopicSet(topics));
@@ -600,7 +608,25 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
         public void ServerItlAck(long timeout)
         {
             int id = ++theAckId;
-            new TopicLoadMessageAck(id.ToString());
+            var message = new TopicLoadMessageAck(id.ToString());
+            ServerAckManager.CreateAck(message, AckListener, timeout);
+            WriteMessage(message, true);
+        }
+
+        public void ServerDeltaAck(long timeout)
+        {
+            int id = ++theAckId;
+            var message = new DeltaMessageAck(id.ToString());
+            ServerAckManager.CreateAck(message, AckListener, timeout);
+            WriteMessage(message, true);
+        }
+
+        /// <summary>
+        /// Answers a server ping with the time stamp it carried.
+        /// </summary>
+        public void ClientPing(string timeStamp)
+        {
+            WriteMessage(new ClientPingMessageImpl(Convert.ToInt64(timeStamp)), true);
         }
 
         /// <summary>
@@ -650,6 +676,14 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
         /// Both Connect overloads reset IsReconnected and replace Topics before connecting, because
         /// GetInitialResponse reads Topics for the registration payload.
         /// </summary>
+        /// <summary>
+        /// Connects with the topics already held in Topics, if any.
+        /// </summary>
+        public void Connect()
+        {
+            Connect(Topics ?? new TopicSet());
+        }
+
         public void Connect(params string[] topics)
         {
             IsReconnected = false;

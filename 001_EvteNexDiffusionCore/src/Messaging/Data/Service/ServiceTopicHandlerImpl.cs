@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using EvteNex.DiffusionCore.Exceptions;
 using EvteNex.DiffusionCore.Connection;
-using EvteNex.DiffusionCore.Connection.Connectors.Wamp;
 using EvteNex.DiffusionCore.Connection.Interfaces;
 using EvteNex.DiffusionCore.Connection.Connectors.ExternalClient;
 using EvteNex.DiffusionCore.Connection.Connectors.ExternalClient.Service;

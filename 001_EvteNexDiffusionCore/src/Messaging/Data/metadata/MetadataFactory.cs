@@ -1,5 +1,4 @@
 using EvteNex.DiffusionCore.Exceptions;
-using EvteNex.DiffusionCore.Messaging.Data.metadata.field;
 using EvteNex.DiffusionCore.Messaging.Data.metadata.@record;
 
 namespace EvteNex.DiffusionCore.Messaging.Data.metadata
@@ -57,15 +56,15 @@ namespace EvteNex.DiffusionCore.Messaging.Data.metadata
             // rejected.
             if (dataType == MDataType.String)
             {
-                field = new MFieldString("Field");
+                field = new MFieldString("Field", null, null);
             }
             else if (dataType == MDataType.DecimalString)
             {
-                field = new MFieldDecimalString("Field");
+                field = new MFieldDecimalString("Field", null, null);
             }
             else if (dataType == MDataType.IntegerString)
             {
-                field = new MFieldIntegerString("Field");
+                field = new MFieldIntegerString("Field", null, null);
             }
             else
             {

@@ -1,5 +1,4 @@
 using EvteNex.DiffusionCore.Connection.Connectors.ExternalClient.Paging;
-using EvteNex.DiffusionCore.Messaging.Paged;
 
 namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient.Paging
 {

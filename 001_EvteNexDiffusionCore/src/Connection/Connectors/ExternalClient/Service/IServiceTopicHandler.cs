@@ -1,5 +1,4 @@
 using EvteNex.DiffusionCore.Messaging.Topic;
-using EvteNex.DiffusionCore.Messaging.Service;
 using EvteNex.DiffusionCore.Connection.Interfaces;
 
 namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient.Service
