@@ -24,9 +24,10 @@ namespace EvteNex.DiffusionCore.Messaging
         #region Private Properties
 
         /// <summary>
-        /// Static header length shared by all messages, taken once from MessageUtils.
+        /// Static header length shared by all messages, taken from MessageUtils for the current
+        /// message length size.
         /// </summary>
-        private static readonly int theStaticHeaderLength = MessageUtils.GetStaticHeaderLength();
+        private static int theStaticHeaderLength { get { return MessageUtils.GetStaticHeaderLength(); } }
 
         private static readonly string FIELD_DELIMITER_STRING = Convert.ToString(FIELD_DELIMITER_CHAR);
 

@@ -96,9 +96,11 @@ namespace EvteNex.DiffusionCore.Messaging
 		{
 			get
 			{
-				// The null check is repeated only outside the lock, so two threads may both build
-				// a handler; the last assignment wins.
-				if (theMessageHandler == null)
+				// The check is made only outside the lock, so two threads may both build a
+				// handler; the last assignment wins.
+				// The handler is chosen again when the configured size changes, for example after a
+				// server announces its own in the handshake.
+				if (theMessageHandler == null || theMessageHandler.MessageLengthSize != APIProperties.GetMessageLengthSize())
 				{
 					lock (typeof (MessageUtils))
 					{

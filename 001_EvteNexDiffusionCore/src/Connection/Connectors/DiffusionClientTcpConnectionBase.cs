@@ -1278,7 +1278,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors
 							// Every fragment goes through PreProcessBuffer just as an unsplit
 							// message does, so any framing a subclass adds applies to each
 							// fragment.
-							var buffer = PreProcessBuffer(((TopicMessageImpl)itm).GetBufferForWriting(null, true));
+							var buffer = PreProcessBuffer(((TopicMessageImpl)itm).GetBufferForWriting(theConnectionCapabilities, true));
                             WriteBufferToChannel(buffer);
 						}
 						return;
@@ -1288,7 +1288,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors
 						LogService.Error("Problem writing message: " + ex);
 					}
 				}
-			    WriteBufferToChannel(PreProcessBuffer(((MessageImpl)message).GetBufferForWriting(null, false)));
+			    WriteBufferToChannel(PreProcessBuffer(((MessageImpl)message).GetBufferForWriting(theConnectionCapabilities, false)));
 			}
 		}
 

@@ -107,7 +107,7 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
                     : new TopicLoadMessage(TopicName, Capacity());
             if (AckRequired)
             {
-                // Only the flag is copied. No new ACK id header is added, unlike DeltaMessage.
+                // The duplicate gets a fresh ACK id rather than the source's id.
                 duplicate.AckRequired = true;
                 duplicate.AckTimeout = AckTimeout;
             }

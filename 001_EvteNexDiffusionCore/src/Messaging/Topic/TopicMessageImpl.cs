@@ -366,10 +366,21 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
             return FixedHeaders[1];
         }
 
+        /// <summary>
+        /// Setting this gives the message its ACK id, as SetAckRequired does, so the server's ACK
+        /// can be matched to it.
+        /// </summary>
         public bool AckRequired
         {
             get { return thisRequiresAck; }
-            set { thisRequiresAck = value; }
+            set
+            {
+                if (value && !thisRequiresAck)
+                {
+                    SetAckRequired();
+                }
+                thisRequiresAck = value;
+            }
         }
 
         protected virtual void SetTopicHeader(string topic, TopicAliasMap topicAliasMap)
