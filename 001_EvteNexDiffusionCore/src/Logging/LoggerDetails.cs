@@ -67,6 +67,9 @@ namespace EvteNex.DiffusionCore.Logging
     {
         public FileLoggerDetails(string loggerName, Logger logger, string path, string filename, LoggerType type) : base(loggerName, logger, type)
         {
+            // The logger passed in is replaced by a FileLogger first, since the Path and Filename
+            // setters cast Logger to FileLogger.
+            Logger = new FileLogger(Path + Filename);
             // Unless both values are non-empty, the defaults Application.StartupPath and
             // "DiffusionAPILog.log" remain.
             if (!String.IsNullOrEmpty(path) && !String.IsNullOrEmpty(filename))
@@ -74,12 +77,9 @@ namespace EvteNex.DiffusionCore.Logging
                 Path = path;
                 Filename = filename;
             }
-            // The logger passed in is replaced by a FileLogger. The Path and Filename setters cast
-            // Logger to FileLogger.
-            Logger = new FileLogger(Path + Filename);
         }
 
-        private string theLogFilePath = Application.StartupPath;
+        private string theLogFilePath = Application.StartupPath + System.IO.Path.DirectorySeparatorChar;
         private string theLogFilename = "DiffusionAPILog.log";
 
         [Category("Path")]

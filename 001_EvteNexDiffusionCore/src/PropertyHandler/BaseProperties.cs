@@ -173,10 +173,10 @@ namespace EvteNex.DiffusionCore.PropertyHandler
                 try
                 {
                     // Every lookup lands here, including the typed and list getters in the base
-                    // class. Reload happens whenever the file's LastAccessTime differs from the
+                    // class. Reload happens whenever the file's last write time differs from the
                     // value recorded at the last load. IsDynamic is true only after a file load,
                     // so PropertiesFileInfo is set here.
-                    if (LastTimeModified != PropertiesFileInfo.LastAccessTime)
+                    if (LastTimeModified != File.GetLastWriteTime(PropertiesFileInfo.FullName))
                     {
                         // Property file has updated, re-set values to this new file.
                         IsDynamic = LoadProperties(IsDynamic);
@@ -247,7 +247,7 @@ namespace EvteNex.DiffusionCore.PropertyHandler
                         {
                             // The reload baseline is recorded only for dynamic loads. Static loads
                             // never compare it again.
-                            LastTimeModified = PropertiesFileInfo.LastAccessTime;
+                            LastTimeModified = File.GetLastWriteTime(PropertiesFileInfo.FullName);
                         }
 
                         // This requires LoadedPropertyFiles to exist, which is why the constructor
