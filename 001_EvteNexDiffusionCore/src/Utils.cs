@@ -13,8 +13,8 @@ using System.Xml.Serialization;
 
 namespace EvteNex.DiffusionCore {
     public static class Utils {
-        private const String theDateFormat = "yyyy.MM.dd HH:mm:ss:SSS";
-        private const String theTimeFormat = "HH:mm:ss:SSS";
+        private const String theDateFormat = "yyyy.MM.dd HH:mm:ss:fff";
+        private const String theTimeFormat = "HH:mm:ss:fff";
 
         public static string FormatMessage(String message) {
             var sb = new StringBuilder(DateTime.Now.ToString(theDateFormat));

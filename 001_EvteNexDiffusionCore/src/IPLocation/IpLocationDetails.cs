@@ -174,6 +174,13 @@ namespace EvteNex.DiffusionCore.IPLocation
     {
         private const string theTemplateFilename = "xml.txt";
 
+        /// <summary>
+        /// The hosts the lookups call, in order: the current address page, the GeoBytes service,
+        /// the Cdyne service and the name whose lookup shows a live DNS server. The first three
+        /// may carry a port ("host:port").
+        /// </summary>
+        public static string[] Hosts { get; set; } = { "checkip.dyndns.org", "www.geobytes.com", "ws.cdyne.com", "www.google.com" };
+
 		/// <summary>
 		/// Returns the IP of the local computer.
 		/// </summary>
@@ -183,7 +190,7 @@ namespace EvteNex.DiffusionCore.IPLocation
             WebClient client = new WebClient();
             try
             {
-                string xmlResults = client.DownloadString("http://checkip.dyndns.org/");
+                string xmlResults = client.DownloadString("http://" + Hosts[0] + "/");
                 int startIndex = xmlResults.IndexOf("Current IP Address:");
 
                 if (startIndex >= 0)
@@ -213,7 +220,7 @@ namespace EvteNex.DiffusionCore.IPLocation
             
             try
             {
-                byte[] results = client.DownloadData("http://www.geobytes.com/IpLocator.htm?GetLocation&template=" + theTemplateFilename);
+                byte[] results = client.DownloadData("http://" + Hosts[1] + "/IpLocator.htm?GetLocation&template=" + theTemplateFilename);
 
 				return ProcessXmlResult(results);
 			}
@@ -235,16 +242,16 @@ namespace EvteNex.DiffusionCore.IPLocation
 			try
 			{
 				// check if the client has an active connection, meaning a live DNS server is available
-				Dns.GetHostEntry("www.google.com");
+				Dns.GetHostEntry(Hosts[3]);
 
 				string serverUrl = "";
 				switch (serverType)
 				{
 					case IpServerType.GeoBytes:
-						serverUrl = "http://www.geobytes.com/IpLocator.htm?GetLocation&template=" + theTemplateFilename + "&IpAddress=" + ipAddress;
+						serverUrl = "http://" + Hosts[1] + "/IpLocator.htm?GetLocation&template=" + theTemplateFilename + "&IpAddress=" + ipAddress;
 						break;
                     case IpServerType.Cdyne:
-                        serverUrl = "http://ws.cdyne.com/ip2geo/ip2geo.asmx/ResolveIP?ipAddress=" + ipAddress + "&licenseKey=0";
+                        serverUrl = "http://" + Hosts[2] + "/ip2geo/ip2geo.asmx/ResolveIP?ipAddress=" + ipAddress + "&licenseKey=0";
                         break;
 				}
 

@@ -1,3 +1,5 @@
+using System.Runtime.CompilerServices;
+
 namespace EvteNex.DiffusionCore.Messaging.Statistics
 {
     /**
@@ -12,6 +14,7 @@ namespace EvteNex.DiffusionCore.Messaging.Statistics
          */
         public void LogMessage(IMessageBase message)
         {
+            LogMessage(message, 1);
         }
 
         /**
@@ -21,13 +24,25 @@ namespace EvteNex.DiffusionCore.Messaging.Statistics
         * @param message the message that has been logged
         * @param numberOfTimes the number of times the message has been received
         */
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void LogMessage(IMessageBase message, int numberOfTimes)
         {
+            long size = message.Size();
+
+            if (NumberOfMessages == 0 || size < MinimumMessageSize)
+            {
+                MinimumMessageSize = size;
+            }
+
+            if (size > MaximumMessageSize)
+            {
+                MaximumMessageSize = size;
+            }
+
+            NumberOfMessages += numberOfTimes;
+            theTotalMessageSize += size * numberOfTimes;
         }
 
-        /// <summary>
-        /// Nothing in this class updates the counters, so they stay at 0.
-        /// </summary>
         public long NumberOfMessages { get; private set; }
 
         public long MaximumMessageSize { get; private set; }
