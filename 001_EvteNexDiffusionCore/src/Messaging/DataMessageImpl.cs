@@ -124,10 +124,9 @@ namespace EvteNex.DiffusionCore.Messaging
             {
                 int headerLength = this.HeaderLength;
                 byte[] data = message.Data;
-                // The total is the static header length plus HeaderLength plus the data length.
-                // HeaderLength already includes the static header, so this total can be larger
-                // than what is actually written. Limit is reset from Position afterwards.
-                int thisLimit = MessageUtils.GetStaticHeaderLength() + headerLength + data.Length;
+                // The total is HeaderLength, which already includes the static header, plus the
+                // data length. Limit is reset from Position afterwards.
+                int thisLimit = headerLength + data.Length;
 
                 this.theByteBuffer = new ByteBuffer(thisLimit);
 
@@ -1391,10 +1390,16 @@ namespace EvteNex.DiffusionCore.Messaging
         }
 
         /// <summary>
-        /// This overload does nothing and leaves destination unchanged.
+        /// Gets a portion of this message's data; a null destination is replaced by an array of
+        /// all the bytes that remain.
         /// </summary>
         public void GetBytes(ref byte[] destination)
         {
+            if (destination == null)
+            {
+                destination = new byte[this.Remaining];
+            }
+            this.GetBytes(destination);
         }
 
         /// <summary>
@@ -1776,8 +1781,13 @@ namespace EvteNex.DiffusionCore.Messaging
             }
         }
 
+        /// <summary>
+        /// Puts an object into this message: it is serialized with the binary formatter through
+        /// the message's output stream, after the data already written.
+        /// </summary>
         public void PutObject(object obj)
         {
+            new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(this.OutputStream, obj);
         }
 
         #endregion

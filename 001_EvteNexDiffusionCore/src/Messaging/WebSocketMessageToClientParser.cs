@@ -78,7 +78,7 @@ namespace EvteNex.DiffusionCore.Messaging
                         message = new CloseRequestMessage();
                         break;
                     case DiffusionMessageType.CancelFragmented:
-                        message = new CancelFragmentedMessage(buffer);
+                        message = new CancelFragmentedMessage(MessageUtils.GetUntil(buffer, MessageBase.RECORD_DELIMITER));
                         break;
                     // An unknown type fails the whole parse rather than being skipped.
                     default:
@@ -95,7 +95,8 @@ namespace EvteNex.DiffusionCore.Messaging
         /// <summary>
         /// The body is fields split by FIELD_DELIMITER_CHAR. The topic name is the first field's
         /// text before any '!', and the status is the second field. Fewer than two fields throws
-        /// IndexOutOfRangeException. Any second field other than R, after trimming, is read as A.
+        /// IndexOutOfRangeException. A second field of R, after trimming, gives TopicRemoved, as the
+        /// binary parse does; any other is read as A.
         /// </summary>
         private static TopicStatusMessage CreateTopicStatusMessage(ByteBuffer buffer)
         {
@@ -108,7 +109,7 @@ namespace EvteNex.DiffusionCore.Messaging
                                    ? TopicStatus.R.ToString() 
                                    : TopicStatus.A.ToString();
 
-            var topicStatus = stringStatus == TopicStatus.R.ToString() ? TopicStatus.R : TopicStatus.A;
+            var topicStatus = stringStatus == TopicStatus.R.ToString() ? TopicStatus.TopicRemoved : TopicStatus.A;
 
             var message = new TopicStatusMessage(status[0], topicStatus);
             return message;

@@ -53,6 +53,14 @@ namespace EvteNex.DiffusionCore.Messaging.Data
 		public string TypeCode { get; set; }
 		public string Description { get; set; }
 
+		/// <summary>
+		/// The type code, which callers compare with the string constants above.
+		/// </summary>
+		public override string ToString()
+		{
+			return TypeCode;
+		}
+
 		private TopicDataType(DataType type, string typeCode, string description)
 		{
 			this.InternalEnum = type;

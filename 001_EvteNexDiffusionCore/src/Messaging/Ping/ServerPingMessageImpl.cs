@@ -66,7 +66,7 @@ namespace EvteNex.DiffusionCore.Messaging.Ping
             {
                 // Header 1 holds the queue size; a missing or non-numeric value is turned into a
                 // message exception.
-                QueueSize = Convert.ToInt32(GetHeader(1));
+                QueueSize = Convert.ToInt32(headers[1]);
             }
             catch (Exception ex)
             {

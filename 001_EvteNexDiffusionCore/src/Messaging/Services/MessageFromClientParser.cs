@@ -44,10 +44,8 @@ namespace EvteNex.DiffusionCore.Messaging.Services
                     case DiffusionMessageType.Delta:
                         messageImpl = new DeltaMessage(buffer, null);
                         break;
-                    // DeltaAck is parsed with the same class as a plain delta, so both produce a
-                    // DeltaMessage.
                     case DiffusionMessageType.DeltaAck:
-                        messageImpl = new DeltaMessage(buffer, null);
+                        messageImpl = new DeltaMessageAck(buffer);
                         break;
                     case DiffusionMessageType.Ack:
                         messageImpl = new AckMessage(buffer);

@@ -111,7 +111,7 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
 
         /// <summary>
         /// Returns false for a null or unknown name; otherwise removal cascades through the topic's
-        /// descendants.
+        /// descendants, which leave this registry with it.
         /// </summary>
         public bool RemoveTopic(string topicName)
         {
@@ -121,6 +121,11 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
                 return false;
             }
 
+            foreach (ITopic descendant in topic.GetAllTopics())
+            {
+                DeleteTopic(descendant.Name);
+            }
+            DeleteTopic(topicName);
             topic.Remove();
             return true;
         }
@@ -140,14 +145,24 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
             {
                 foreach (string topicName in topics)
                 {
-                    removedTopics.Add(topicName);
+                    if (RemoveTopic(topicName))
+                    {
+                        removedTopics.Add(topicName);
+                    }
                 }
             }
             return removedTopics;
         }
 
+        /// <summary>
+        /// Removes every top-level topic, and so every topic below them.
+        /// </summary>
         public void RemoveAllTopics()
         {
+            foreach (ITopic topic in theTopicTree.GetTopics())
+            {
+                RemoveTopic(topic.Name);
+            }
         }
 
         /// <summary>

@@ -204,14 +204,14 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
         }
 
         /// <summary>
-        /// Only letters pass this check; any other character, including '/', makes IsValidSelector
-        /// return false.
+        /// The reserved characters fail this check; any other valid code point, including '/' and
+        /// the regular expression metacharacters, passes.
         /// </summary>
         private static bool IsValidSelectorChar(char c)
         {
             if (IsReservedCharacter(c))
                 return false;
-            return char.IsLetter(c);
+            return Utils.IsValidCodePoint(c);
         }
 
         private static bool IsReservedCharacter(char c)

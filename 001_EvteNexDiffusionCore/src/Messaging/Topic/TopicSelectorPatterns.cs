@@ -47,9 +47,10 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
         }
 
         /// <summary>
-        /// A name matches only if it has more levels than there are patterns, the selector is
-        /// all-below, and each leading level matches its own pattern. Regex.IsMatch is unanchored,
-        /// so a partial match within a level is enough.
+        /// A name with as many levels as there are patterns matches unless the selector is
+        /// below-only (one trailing slash); a deeper name matches only an all-below selector. Each
+        /// leading level must match its own pattern. Regex.IsMatch is unanchored, so a partial
+        /// match within a level is enough.
         /// </summary>
         public override bool Matches(string topicName)
         {
@@ -62,9 +63,12 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
             }
             if (len1 == len2)
             {
-                return false;
+                if (SelectsAllBelow && !SelectsAllInclusive)
+                {
+                    return false;
+                }
             }
-            if (!SelectsAllBelow)
+            else if (!SelectsAllBelow)
             {
                 return false;
             }

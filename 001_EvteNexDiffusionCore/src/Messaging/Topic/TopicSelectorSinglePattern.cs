@@ -12,11 +12,12 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
         public Regex thePattern;
 
         /// <summary>
-        /// No regex is built here; thePattern stays null unless set from outside.
+        /// The whole specifier is one regular expression, matched against full topic names.
         /// </summary>
         public TopicSelectorSinglePattern(String specifier, bool allBelow, bool inclusive)
             : base(TopicSelectorName.SelectorFullString(specifier, allBelow, inclusive), allBelow, inclusive)
         {
+            thePattern = new Regex(specifier);
         }
 
         public override bool IsTopicNameSelector()
@@ -30,11 +31,11 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
         }
 
         /// <summary>
-        /// Always throws, so TopicSelections.Selects throws if it holds an entry of this type.
+        /// The pattern is matched against the full topic name, unanchored, as tree selection does.
         /// </summary>
         public override bool Matches(string topicName)
         {
-            throw new NotSupportedException("Matching is not supported by single pattern selectors.");
+            return thePattern.IsMatch(topicName);
         }
 
         public override SelectorType GetType()

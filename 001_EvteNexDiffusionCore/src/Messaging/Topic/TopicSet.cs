@@ -11,6 +11,7 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
     /// <summary>
     /// Ordered topic list without duplicates. Each input string is split on the delimiter.
     /// </summary>
+    [System.Serializable]
     public class TopicSet : LinkedList<string> {
         public static char delimiter = ',';
 
@@ -50,6 +51,11 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
         }
 
         public TopicSet() { }
+
+        /// <summary>
+        /// Reads a set written by serialization, as server details holding topics are when saved.
+        /// </summary>
+        protected TopicSet(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) : base(info, context) { }
 
         public TopicSet(params string[] topics)
         {

@@ -228,11 +228,11 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
                         {
                             if (inclusive)
                             {
-                                // The cast assumes every child is a TopicTreeNodeImpl; any other
-                                // ITopic throws InvalidCastException.
                                 topics.Add(aTopic);
-                                ((TopicTreeNodeImpl)aTopic).GetAllTopics(topics);
                             }
+                            // The cast assumes every child is a TopicTreeNodeImpl; any other
+                            // ITopic throws InvalidCastException.
+                            ((TopicTreeNodeImpl)aTopic).GetAllTopics(topics);
                         }
                         else
                         {
@@ -518,7 +518,7 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
                     break;
                 case TopicSelector.SelectorType.NAME:
                     // The name may be compound, resolved relative to this node.
-                    var aTopic = GetTopic(selector.Name);
+                    var aTopic = GetTopic(((TopicSelectorName)selector).TopicName);
                     if (aTopic != null)
                     {
                         if (selector.SelectsAllBelow)

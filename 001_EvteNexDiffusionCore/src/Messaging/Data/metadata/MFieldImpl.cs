@@ -21,12 +21,11 @@ namespace EvteNex.DiffusionCore.Messaging.Data.metadata
 		}
 
 		/// <summary>
-		/// Stores into a private field that DefaultValue does not read, so this alone leaves
-		/// DefaultValue unset.
+		/// Sets DefaultValue without parsing the value.
 		/// </summary>
 		protected void SetInitialDefaultValue(object value)
 		{
-			theDefaultValue = value;
+			DefaultValue = value;
 		}
 
 		public override bool IsField

@@ -40,7 +40,7 @@ namespace EvteNex.DiffusionCore.Messaging.Data.metadata
         {
             // Wraps the record in a fresh message-metadata object named "Message" and returns the
             // record added to it.
-            IMMessage metadata = NewMetadata("Message", System.Enum.Parse(typeof(TopicDataType), TopicDataType.RECORD) as TopicDataType);
+            IMMessage metadata = NewMetadata("Message", TopicDataType.Record);
             return metadata.AddRecord(name);
         }
 

@@ -45,8 +45,7 @@ namespace EvteNex.DiffusionCore.Messaging.Data.metadata
 		{
 			get
 			{
-				// Compares against the shared statics, which are null until the parameterless
-				// constructor runs; Equals(null) then gives false.
+				// Compares bounds with the shared static, so any 1..1 multiplicity matches.
 				return Equals(singleRequired);
 			}
 		}
@@ -75,11 +74,11 @@ namespace EvteNex.DiffusionCore.Messaging.Data.metadata
 			}
 		}
 
-		public static Multiplicity singleRequired;
-		public static Multiplicity singleOptional;
+		public static Multiplicity singleRequired = new Multiplicity(1);
+		public static Multiplicity singleOptional = new Multiplicity(0, 1);
 
 		/// <summary>
-		/// Only fills the shared singleRequired and singleOptional instances; this object's own
+		/// Fills the shared singleRequired and singleOptional instances again; this object's own
 		/// bounds stay 0..0.
 		/// </summary>
 		public Multiplicity()

@@ -20,7 +20,7 @@ namespace EvteNex.DiffusionCore.Messaging.Data.metadata.record {
     /// are expected to reply to messages invoked by name, with the names
     /// corresponding to the object used to construct the message.</param>
     public MRecordMessage(string name)
-      : base(name, Enum.Parse(typeof (TopicDataType), TopicDataType.RECORD) as TopicDataType) {
+      : base(name, TopicDataType.Record) {
     }
 
     protected override void CheckAddField(string name, MDataType dataType, Multiplicity multiplicity) {
