@@ -147,12 +147,13 @@ namespace EvteNex.DiffusionCore.Buffering
         }
 
         /// <summary>
-        /// Writes the bytes at the position. Every write grows the buffer as needed, so
-        /// <paramref name="autoExpand"/> is always honoured.
+        /// Writes the bytes at the position, moving the position past them only when
+        /// <paramref name="movePosition"/> is set; otherwise the bytes written are left to be read
+        /// from the position.
         /// </summary>
-        public void Put(byte[] source, bool autoExpand)
+        public void Put(byte[] source, bool movePosition)
         {
-            Put(source, 0, source.Length);
+            Put(source, 0, source.Length, movePosition);
         }
 
         public void Put(byte[] source, int offset, int length)
@@ -162,9 +163,14 @@ namespace EvteNex.DiffusionCore.Buffering
             thePosition += length;
         }
 
-        public void Put(byte[] source, int offset, int length, bool autoExpand)
+        public void Put(byte[] source, int offset, int length, bool movePosition)
         {
+            int start = thePosition;
             Put(source, offset, length);
+            if (!movePosition)
+            {
+                thePosition = start;
+            }
         }
 
         /// <summary>
