@@ -66,6 +66,11 @@ namespace EvteNex.DiffusionCore.Messaging.Services
 
         public void Start(int frequency)
         {
+            if (theMessageQueue == null)
+            {
+                theMessageQueue = new ConcurrentQueue<MessageImpl>();
+            }
+
             IsRunning = true;
             StartMessageTimer(frequency);
         }
@@ -103,7 +108,13 @@ namespace EvteNex.DiffusionCore.Messaging.Services
 
         private void StartMessageTimer(int frequency)
         {
-            // The period is the frequency value passed to Start.
+            // The period is the frequency value passed to Start. A timer from an earlier Start is
+            // stopped, so only one sends.
+            if (theMessageTimer != null)
+            {
+                theMessageTimer.Stop();
+            }
+
             theMessageTimer = new Timing.Timer {Period = frequency};
             theMessageTimer.Tick += TheMessageTimerTick;
             theMessageTimer.Start();
