@@ -184,7 +184,7 @@ namespace DiffusionServerStandIn
         {
             var bytes = new List<byte>();
             int b;
-            while ((b = theReader.ReadByte()) != 0)
+            while ((b = theReader.ReadByte()) != 0 || bytes.Count < 4)
             {
                 if (b < 0 || bytes.Count > 65536)
                 {

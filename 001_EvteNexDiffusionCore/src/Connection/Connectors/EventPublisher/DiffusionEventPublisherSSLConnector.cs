@@ -96,7 +96,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.EventPublisher
             var secureDetails = ServerDetails as TcpSslServerDetailsImpl;
             if (secureDetails != null)
             {
-                theSocketHandler = new ClientSocket(this);
+                theSocketHandler = new ClientSocket(this) { ServerDetails = secureDetails, Host = secureDetails.Host, Port = secureDetails.Port };
                 theSocketHandler.ConnectionFailed += TheSocketHandlerConnectionFailed;
                 theSocketHandler.ConnectionClosed += TheSocketHandlerConnectionClosed;
 

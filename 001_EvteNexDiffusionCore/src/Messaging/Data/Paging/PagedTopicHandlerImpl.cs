@@ -180,7 +180,7 @@ namespace EvteNex.DiffusionCore.Messaging.Data.Paging
 			}
 			else if (CommandNotificationMessage.Status.Equals(type, StringComparison.OrdinalIgnoreCase))
 			{
-				Listener.Add(status, CreateLines(message));
+				Listener.StatusChanged(status);
 			}
 			else if (CommandNotificationMessage.Add.Equals(type, StringComparison.OrdinalIgnoreCase))
 			{

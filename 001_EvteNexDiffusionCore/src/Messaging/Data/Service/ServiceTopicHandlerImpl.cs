@@ -142,8 +142,7 @@ namespace EvteNex.DiffusionCore.Messaging.Data.Service
 			{
 				headers.AddRange(data.GetHeaders());
 			}
-			// Only the request id is sent as a header; the headers list built above is not used.
-			message.SetHeaders(requestId);
+			message.SetHeaders(headers);
 
 			if (data != null)
 			{
