@@ -14,6 +14,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace DiffusionServerStandIn
 {
@@ -591,16 +592,15 @@ namespace DiffusionServerStandIn
         /// <summary>Closes after the peer has had a moment to read what was sent last.</summary>
         public void CloseSoon(int delayMs)
         {
-            ThreadPool.QueueUserWorkItem(_ => { Thread.Sleep(delayMs); Close(); });
+            Task.Delay(delayMs).ContinueWith(_ => Close());
         }
 
-        /// <summary>Stops sending, waits briefly for the peer to close, then closes.</summary>
+        /// <summary>Waits briefly for the peer to read the last reply and close, then closes.</summary>
         private void Linger()
         {
             try
             {
                 Socket socket = theClient.Client;
-                socket.Shutdown(SocketShutdown.Send);
                 socket.ReceiveTimeout = 1000;
                 var discard = new byte[4096];
                 while (socket.Receive(discard) > 0)

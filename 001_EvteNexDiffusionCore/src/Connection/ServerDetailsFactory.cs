@@ -111,7 +111,7 @@ namespace EvteNex.DiffusionCore.Connection
 
         private static void PopulateConnector(IDiffusionClientConnector connector, ServerDetailsHost details)
         {
-            connector.Topics   = details.Topics;
+            connector.Topics   = details.Topics ?? new TopicSet();
         }
     }
 }

@@ -171,6 +171,9 @@ namespace EvteNex.DiffusionCore.Connection.Connectors
             {
                 return;
             }
+            // The handler is detached before the close request, so the server closing in answer
+            // is not reported instead of this close.
+            theConnectionHandler.ServerDisconnected -= TheConnectionHandlerOnServerDisconnected;
             WriteMessage(new CloseRequestMessage(), true);
             Disconnect(notify, serverState);
        }

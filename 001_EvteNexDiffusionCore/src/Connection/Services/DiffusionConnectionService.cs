@@ -208,16 +208,6 @@ namespace EvteNex.DiffusionCore.Connection.Services
 
                 var clientHandler = (IClientConnectionHandler)ActiveTransport;
 
-                // Set credentials from the connection details - allows us to update the credentials used during 
-                // a connection sequence if required.  If the connection details has no credentials use the ones from the conection sequence
-                clientHandler.Credentials = ConnectionDetails != null 
-                    ? ConnectionDetails.Credentials 
-                    : theDetailsList.ActiveServerDetails.Credentials;
-                clientHandler.PingListener = theDetailsList.ActiveHost.PingListener;
-                clientHandler.AckListener = theDetailsList.ActiveHost.AckListener;
-                // A timeout of zero or less falls back to 1000. For example, -5 gives 1000 and 250
-                // stays 250.
-                clientHandler.AckTimeout = theDetailsList.ActiveHost.AckTimeout > 0 ? theDetailsList.ActiveHost.AckTimeout : 1000;
                 DoEventSubscriptions(clientHandler);
                 
                 // Check if last server
@@ -375,8 +365,9 @@ namespace EvteNex.DiffusionCore.Connection.Services
             foreach (var details in connectionDetails.ServerDetails.Cast<ServerDetailsImpl>().Where(details => details != null))
             {
                 // Each host shares the same listener list, so a listener added later through
-                // AddServerConnectionListener reaches every host.
-                if (details.IsValidUrl())
+                // AddServerConnectionListener reaches every host. TCP details made from a host and
+                // port have no url.
+                if (details.IsValidUrl() || details.Url == null && details is TcpServerDetailsImpl)
                 {
                     theDetailsList.Add(new ServerDetailsHost(theConnectionListeners, connectionDetails.Topics, details));
                 }
@@ -475,6 +466,14 @@ namespace EvteNex.DiffusionCore.Connection.Services
 
         public void SubscribeToExternalEvents()
         {
+            // Reconnect sets RestoreState: a transport newly taken from the list is given the
+            // listeners, handlers and settings kept here, as on a connect.
+            if (RestoreState && TopicListeners != null && theDetailsList.ActiveHost != null)
+            {
+                RestoreState = false;
+                DoEventSubscriptions((IClientConnectionHandler)ActiveTransport);
+                return;
+            }
             SubscribeToConnectorEvents();
         }
 
@@ -574,6 +573,24 @@ namespace EvteNex.DiffusionCore.Connection.Services
         /// </summary>
         private void DoEventSubscriptions(IClientConnectionHandler clientHandler)
         {
+            // Set credentials from the connection details - allows us to update the credentials used during 
+            // a connection sequence if required.  If the connection details has no credentials use the ones from the conection sequence
+            clientHandler.Credentials = ConnectionDetails != null && ConnectionDetails.Credentials != null
+                ? ConnectionDetails.Credentials 
+                : theDetailsList.ActiveServerDetails.Credentials;
+            clientHandler.PingListener = theDetailsList.ActiveHost.PingListener;
+            clientHandler.AckListener = theDetailsList.ActiveHost.AckListener;
+            // A timeout of zero or less falls back to 1000. For example, -5 gives 1000 and 250
+            // stays 250.
+            clientHandler.AckTimeout = theDetailsList.ActiveHost.AckTimeout > 0 ? theDetailsList.ActiveHost.AckTimeout : 1000;
+            // Auto-acknowledgement asked for on the client or on the connection details, and the
+            // connection timeout of the details, reach the transport.
+            theDetailsList.ActiveServerDetails.AutoAcknowledge |= theDetailsList.ActiveHost.IsAutoAcknowledging || ConnectionDetails.AutoAcknowledging;
+            if (ConnectionDetails.ConnectionTimeout > 0)
+            {
+                theDetailsList.ActiveServerDetails.ConnectionTimeout = ConnectionDetails.ConnectionTimeout;
+            }
+
             // Subscribe to action listeners added through the user API
             if (ActionListeners.Count > 0)
             {

@@ -187,11 +187,8 @@ namespace EvteNex.DiffusionCore.Messaging.Ack
                     LogService.Info(string.Format("Received Ack message id '{0}' from server.", id));
 
                     ack.RaiseMessageAcknowledged();
-
-                    // Removing the id inside the loop over its own collection can end iteration
-                    // after the first ack; the exception is swallowed.
-                    theAcks.Remove(id);
                 }
+                theAcks.Remove(id);
             }
             catch (Exception)
             {

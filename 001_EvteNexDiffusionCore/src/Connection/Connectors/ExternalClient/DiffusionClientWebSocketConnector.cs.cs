@@ -115,6 +115,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
 
                             case 111:
                                 ConnectionState = ServerConnectionState.Rejected;
+                                ServerRejectedCredentials(Credentials);
                                 ServerConnectionAttemptFailed(new ServerClosedEventArgs(ServerDetails,
                                     new DiffusionConnectorState(ServerConnectionState.Rejected,
                                         null, ConnectionResponse.GetResponseMessage(ConnectionResponse.ResponseCode))));
@@ -154,7 +155,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
         {
             if (!string.IsNullOrEmpty(AdditionalRegistrationData))
             {
-                return WriteRegistrationHeader(0, client, null, AdditionalRegistrationData);
+                return WriteRegistrationHeader(0, client, AdditionalRegistrationData);
             }
 
             return WriteRegistrationHeader(0, client, null);

@@ -418,7 +418,9 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
                 switch (theInitialResponse[2])
                 {
                     case 0x6f:
+                        theSocketHandler.AllowSocketNotifications = false;
                         ConnectionState = ServerConnectionState.Rejected;
+                        ServerRejectedCredentials(Credentials);
                         ServerConnectionAttemptFailed(new ServerClosedEventArgs(ServerDetails,
                                                                                 new DiffusionConnectorState(
                                                                                     ServerConnectionState.Rejected, null,
@@ -464,6 +466,14 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
         }
 
         /// <summary>
+        /// Raw message bytes go out in a chunk of their own, as every other message does.
+        /// </summary>
+        public override void SendBytes(byte[] bytes)
+        {
+            WriteBufferToChannel(PreProcessBuffer(new ByteBuffer(bytes)));
+        }
+
+        /// <summary>
         /// Closes the connection.
         /// </summary>
         /// <param name="notify">if set to <c>true</c> [notify].</param>
@@ -471,12 +481,13 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
         /// <param name="serverState">State of the server.</param>
         public override void Close(bool notify, bool async, ServerConnectionState serverState = ServerConnectionState.Closed)
         {
-            // Nothing is sent or closed when not connected; the serverState argument is ignored
-            // and Closed is always passed on.
+            // Nothing is sent or closed when not connected. Notifications are turned off first, so
+            // the server closing in answer is not reported instead of this close.
             if (IsConnected)
             {
+                theSocketHandler.AllowSocketNotifications = false;
                 WriteMessage(new CloseRequestMessage(), async);
-                Disconnect(notify, ServerConnectionState.Closed);
+                Disconnect(notify, serverState);
             }
         }
 

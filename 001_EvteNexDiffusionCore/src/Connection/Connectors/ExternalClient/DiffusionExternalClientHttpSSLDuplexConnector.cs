@@ -18,7 +18,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
     /// </summary>
     internal class DiffusionExternalClientHttpSSLDuplexConnector : DiffusionExternalClientHttpDuplexConnector, ISSLConnector
     {
-        private readonly SSLConnectionHandler theConnectionHandler;
+        private SSLConnectionHandler theConnectionHandler;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="DiffusionExternalClientHttpSSLDuplexConnector"/> class.
@@ -118,6 +118,16 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
             theConnectionHandler.DoHandshake(new[] {AdditionalRegistrationData});
         }
         /// <summary>
+        /// A closed SSL handler reads no more, so a fresh one is built and subscribed first.
+        /// </summary>
+        public override void Reconnect(string clientId)
+        {
+            theConnectionHandler = new SSLConnectionHandler(this, ServerDetails);
+            SubscribeToEvents();
+            base.Reconnect(clientId);
+        }
+
+        /// <summary>
         /// Closes the connection.
         /// </summary>
         /// <param name="notify">if set to <c>true</c> [notify].</param>
@@ -128,7 +138,9 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
             if (IsConnected)
             {
                 // The close request is always written asynchronously here, whatever the async
-                // argument says.
+                // argument says. The handler is detached first, so the server closing in answer is
+                // not reported instead of this close.
+                theConnectionHandler.ServerDisconnected -= TheConnectionHandlerOnServerDisconnected;
                 WriteMessage(new CloseRequestMessage(), true);
                 Disconnect(notify, serverState);
             }
@@ -218,6 +230,12 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
         {
             if (!HasValidHeader(response))
             {
+                // Code 111 (0x6f) at byte 2 rejects the credentials, as over HTTP.
+                if (response[2] == 0x6f)
+                {
+                    ServerRejectedCredentials(Credentials);
+                    ServerConnectionAttemptFailed(new ServerClosedEventArgs(ServerDetails, new DiffusionConnectorState(ServerConnectionState.Rejected)));
+                }
                 return false;
             }
             int bufferOffset = 0;

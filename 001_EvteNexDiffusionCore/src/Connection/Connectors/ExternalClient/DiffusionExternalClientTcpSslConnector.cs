@@ -13,6 +13,8 @@ using EvteNex.DiffusionCore.Exceptions;
 using EvteNex.DiffusionCore.ExtensionMethods;
 using EvteNex.DiffusionCore.Logging;
 using EvteNex.DiffusionCore.Messaging;
+using EvteNex.DiffusionCore.Messaging.Topic;
+using Wintellect.PowerCollections;
 
 namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
 {
@@ -52,6 +54,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
             ServerConnectionListeners = defaultListeners;
             PingListener = pingListener;
             ServerDetails = details;
+            ActionListeners = new Bag<TopicListenerImpl>();
         }
 
         /// <summary>
@@ -243,6 +246,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
             if (valid == 0x6f)
             {
                 LogService.Fatal(@"Diffusion has rejected connection - invalid username or password.");
+                ServerRejectedCredentials(Credentials);
                 ServerConnectionAttemptFailed(new ServerClosedEventArgs(ServerDetails, new DiffusionConnectorState(ServerConnectionState.Rejected, null, errString)));
             }
             else

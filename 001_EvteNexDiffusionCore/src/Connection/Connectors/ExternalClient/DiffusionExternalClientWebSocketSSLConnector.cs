@@ -27,7 +27,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
     {
         #region Fields
 
-        private readonly SSLConnectionHandler theConnectionHandler;
+        private SSLConnectionHandler theConnectionHandler;
 
         #endregion
 
@@ -90,10 +90,22 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
             theConnectionHandler.DoHandshake(new[] { AdditionalRegistrationData });
         }
 
+        /// <summary>
+        /// A closed SSL handler reads no more, so a fresh one is built and subscribed first.
+        /// </summary>
+        public override void Reconnect(string clientId)
+        {
+            theConnectionHandler = new SSLConnectionHandler(this, ServerDetails);
+            SubscribeToEvents();
+            base.Reconnect(clientId);
+        }
+
         public override void Close(bool notify, bool async, ServerConnectionState serverState = ServerConnectionState.Closed)
         {
             if (IsConnected)
             {
+                // Detached first, so the server closing in answer is not reported instead of this close.
+                theConnectionHandler.ServerDisconnected -= TheConnectionHandlerOnServerDisconnected;
                 WriteMessage(new CloseRequestMessage(), true);
                 Disconnect(notify, serverState);
             }
@@ -172,6 +184,13 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
                 ProcessInitialResponse(responseBuffer);
                 ClientId = ConnectionResponse.Data;
                 ServerProtocolVersion = ConnectionResponse.ResponseVersion;
+                // Only code 100 connects; a rejection is reported as the plain WebSocket connector does.
+                success = ConnectionResponse.ResponseCode == ConnectionResponse.ResponseOk;
+                if (ConnectionResponse.ResponseCode == ConnectionResponse.ResponseConnectionRejected)
+                {
+                    ServerRejectedCredentials(Credentials);
+                    ServerConnectionAttemptFailed(new ServerClosedEventArgs(ServerDetails, new DiffusionConnectorState(ServerConnectionState.Rejected)));
+                }
             }
             catch (Exception)
             {
