@@ -24,14 +24,14 @@ namespace EvteNex.DiffusionCore.Buffering
         }
 
         /// <summary>
-        /// The next index read or written.
+        /// The next index read or written, anywhere within the capacity.
         /// </summary>
         public int Position
         {
             get { return thePosition; }
             set
             {
-                if (value < 0 || value > theLimit && value > theBuffer.Length)
+                if (value < 0 || value > theBuffer.Length)
                 {
                     throw new ArgumentOutOfRangeException("value", "Position " + value + " is outside the buffer");
                 }
