@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using EvteNex.DiffusionCore.Buffering;
+using EvteNex.DiffusionCore.Messaging;
 
 namespace EvteNex.DiffusionCore
 {
@@ -29,7 +30,7 @@ namespace EvteNex.DiffusionCore
         /// </summary>
         public static void Encode(ByteBuffer input, ByteBuffer output)
         {
-            output.Put(EncodeAsBytes(Remaining(input)));
+            output.Put(EncodeAsBytes(MessageUtils.GetRemaining(input)));
         }
 
         /// <summary>
@@ -37,14 +38,7 @@ namespace EvteNex.DiffusionCore
         /// </summary>
         public static void Decode(ByteBuffer input, ByteBuffer output)
         {
-            output.Put(DecodeAsBytes(Remaining(input)));
-        }
-
-        private static byte[] Remaining(ByteBuffer input)
-        {
-            var bytes = new byte[input.Remaining];
-            input.Get(bytes);
-            return bytes;
+            output.Put(DecodeAsBytes(MessageUtils.GetRemaining(input)));
         }
     }
 }

@@ -30,13 +30,14 @@ namespace EvteNex.DiffusionCore.BufferUnpacker
         /// Takes the buffer's remaining bytes, which leaves it empty and ready to be filled again,
         /// and hands each whole message to the handler in a buffer of its own.
         /// </summary>
-        public virtual void Unpack(ByteBuffer buffer, int messageLengthSize)
+        public void Unpack(ByteBuffer buffer, int messageLengthSize)
         {
-            Append(buffer);
+            InputBuffer.Put(buffer);
+            buffer.Clear();
             InputBuffer.Flip();
             try
             {
-                UnpackMessages(InputBuffer, messageLengthSize);
+                UnpackInput(messageLengthSize);
             }
             finally
             {
@@ -45,12 +46,12 @@ namespace EvteNex.DiffusionCore.BufferUnpacker
         }
 
         /// <summary>
-        /// Moves the buffer's remaining bytes onto the end of <see cref="InputBuffer"/>.
+        /// Hands on what is whole in <see cref="InputBuffer"/>, read from its position, and leaves
+        /// the position on what remains.
         /// </summary>
-        protected void Append(ByteBuffer buffer)
+        protected virtual void UnpackInput(int messageLengthSize)
         {
-            InputBuffer.Put(buffer);
-            buffer.Clear();
+            UnpackMessages(InputBuffer, messageLengthSize);
         }
 
         /// <summary>

@@ -20,24 +20,15 @@ namespace EvteNex.DiffusionCore.BufferUnpacker
         {
         }
 
-        public override void Unpack(ByteBuffer buffer, int messageLengthSize)
+        protected override void UnpackInput(int messageLengthSize)
         {
-            Append(buffer);
-            InputBuffer.Flip();
-            try
+            int chunkLength;
+            while ((chunkLength = NextChunkLength()) >= 0)
             {
-                int chunkLength;
-                while ((chunkLength = NextChunkLength()) >= 0)
-                {
-                    var chunk = new byte[chunkLength];
-                    InputBuffer.Get(chunk);
-                    theMessageBuffer.Put(chunk);
-                    InputBuffer.Position += 2;
-                }
-            }
-            finally
-            {
-                InputBuffer.Compact();
+                var chunk = new byte[chunkLength];
+                InputBuffer.Get(chunk);
+                theMessageBuffer.Put(chunk);
+                InputBuffer.Position += 2;
             }
             theMessageBuffer.Flip();
             try

@@ -13,7 +13,6 @@ namespace EvteNex.DiffusionCore.BufferUnpacker
     {
         private const int ControlOpcodes = 0x08;
 
-
         public WebSocketMessageBufferUnpacker(IDiffusionBufferMessageHandler handler, TopicAliasMap topicAliasMap)
             : base(handler, topicAliasMap)
         {
@@ -22,24 +21,15 @@ namespace EvteNex.DiffusionCore.BufferUnpacker
         /// <summary>
         /// The message length size is not used: a frame carries the length of its payload.
         /// </summary>
-        public override void Unpack(ByteBuffer buffer, int messageLengthSize)
+        protected override void UnpackInput(int messageLengthSize)
         {
-            Append(buffer);
-            InputBuffer.Flip();
-            try
+            byte[] payload;
+            while ((payload = NextPayload(out bool isControl)) != null)
             {
-                byte[] payload;
-                while ((payload = NextPayload(out bool isControl)) != null)
+                if (!isControl)
                 {
-                    if (!isControl)
-                    {
-                        theHandler.HandleBufferMessage(new ByteBuffer(payload), theTopicAliasMap);
-                    }
+                    theHandler.HandleBufferMessage(new ByteBuffer(payload), theTopicAliasMap);
                 }
-            }
-            finally
-            {
-                InputBuffer.Compact();
             }
         }
 

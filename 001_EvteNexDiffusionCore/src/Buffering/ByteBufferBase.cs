@@ -185,20 +185,17 @@ namespace EvteNex.DiffusionCore.Buffering
 
         public void Put(short value)
         {
-            Put(Position, value);
-            Position += 2;
+            PutNumber(value, 2);
         }
 
         public void Put(int value)
         {
-            Put(Position, value);
-            Position += 4;
+            PutNumber(value, 4);
         }
 
         public void Put(long value)
         {
-            Put(Position, value);
-            Position += 8;
+            PutNumber(value, 8);
         }
 
         public void Put(int index, sbyte value)
@@ -231,9 +228,7 @@ namespace EvteNex.DiffusionCore.Buffering
 
         public short GetInt16()
         {
-            short value = GetInt16(Position);
-            Position += 2;
-            return value;
+            return (short)GetNumber(2);
         }
 
         public short GetInt16(int index)
@@ -243,9 +238,7 @@ namespace EvteNex.DiffusionCore.Buffering
 
         public int GetInt32()
         {
-            int value = GetInt32(Position);
-            Position += 4;
-            return value;
+            return (int)GetNumber(4);
         }
 
         public int GetInt32(int index)
@@ -255,9 +248,16 @@ namespace EvteNex.DiffusionCore.Buffering
 
         public long GetInt64()
         {
-            long value = GetNumber(Position, 8);
-            Position += 8;
-            return value;
+            return GetNumber(8);
+        }
+
+        /// <summary>
+        /// Writes the number at the position and moves the position past it.
+        /// </summary>
+        private void PutNumber(long value, int size)
+        {
+            PutNumber(thePosition, value, size);
+            thePosition += size;
         }
 
         private void PutNumber(int index, long value, int size)
@@ -268,6 +268,16 @@ namespace EvteNex.DiffusionCore.Buffering
                 theBuffer[index + i] = (byte)value;
                 value >>= 8;
             }
+        }
+
+        /// <summary>
+        /// Reads the number at the position and moves the position past it.
+        /// </summary>
+        private long GetNumber(int size)
+        {
+            long value = GetNumber(thePosition, size);
+            thePosition += size;
+            return value;
         }
 
         private long GetNumber(int index, int size)

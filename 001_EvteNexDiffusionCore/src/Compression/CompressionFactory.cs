@@ -1,5 +1,6 @@
 using EvteNex.DiffusionCore.Buffering;
 using EvteNex.DiffusionCore.Exceptions;
+using EvteNex.DiffusionCore.Messaging;
 using ICSharpCode.SharpZipLib.Zip.Compression;
 
 namespace EvteNex.DiffusionCore.Compression
@@ -21,8 +22,7 @@ namespace EvteNex.DiffusionCore.Compression
         /// </summary>
         public static void Deflate(ByteBuffer input, ByteBuffer output)
         {
-            var data = new byte[input.Remaining];
-            input.Get(data);
+            var data = MessageUtils.GetRemaining(input);
             var deflater = new Deflater();
             deflater.SetInput(data);
             deflater.Finish();

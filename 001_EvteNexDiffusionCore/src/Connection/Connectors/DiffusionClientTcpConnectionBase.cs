@@ -582,12 +582,17 @@ namespace EvteNex.DiffusionCore.Connection.Connectors
 	    public virtual bool VerifyInitialResponse(string response)
 	    {
 	        var errorString = string.Empty;
-	        return response != null && VerifyInitialResponse(new ByteBuffer(response.Select(c => (byte)c).ToArray()), ref errorString);
+	        return response != null && VerifyInitialResponse(ToBuffer(response), ref errorString);
 	    }
 
 	    public virtual void ProcessInitialResponse(string response)
 	    {
-	        ProcessInitialResponse(new ByteBuffer(response.Select(c => (byte)c).ToArray()));
+	        ProcessInitialResponse(ToBuffer(response));
+	    }
+
+	    private static ByteBuffer ToBuffer(string response)
+	    {
+	        return new ByteBuffer(response.Select(c => (byte)c).ToArray());
 	    }
 
 	    /// <summary>

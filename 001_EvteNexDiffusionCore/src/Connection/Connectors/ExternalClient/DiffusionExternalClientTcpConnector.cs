@@ -608,15 +608,20 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
         public void ServerItlAck(long timeout)
         {
             int id = ++theAckId;
-            var message = new TopicLoadMessageAck(id.ToString());
-            ServerAckManager.CreateAck(message, AckListener, timeout);
-            WriteMessage(message, true);
+            WriteAwaitingAck(new TopicLoadMessageAck(id.ToString()), timeout);
         }
 
         public void ServerDeltaAck(long timeout)
         {
             int id = ++theAckId;
-            var message = new DeltaMessageAck(id.ToString());
+            WriteAwaitingAck(new DeltaMessageAck(id.ToString()), timeout);
+        }
+
+        /// <summary>
+        /// Sends a message that asks the server for an ack, which the AckListener is told of.
+        /// </summary>
+        private void WriteAwaitingAck(TopicMessageImpl message, long timeout)
+        {
             ServerAckManager.CreateAck(message, AckListener, timeout);
             WriteMessage(message, true);
         }
@@ -673,10 +678,6 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
         }
 
         /// <summary>
-        /// Both Connect overloads reset IsReconnected and replace Topics before connecting, because
-        /// GetInitialResponse reads Topics for the registration payload.
-        /// </summary>
-        /// <summary>
         /// Connects with the topics already held in Topics, if any.
         /// </summary>
         public void Connect()
@@ -684,6 +685,10 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
             Connect(Topics ?? new TopicSet());
         }
 
+        /// <summary>
+        /// Both Connect overloads reset IsReconnected and replace Topics before connecting, because
+        /// GetInitialResponse reads Topics for the registration payload.
+        /// </summary>
         public void Connect(params string[] topics)
         {
             IsReconnected = false;
