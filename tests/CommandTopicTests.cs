@@ -6,6 +6,7 @@ using DiffusionServerStandIn;
 using EvteNex.DiffusionCore.Connection.Connectors.ExternalClient.Notify;
 using EvteNex.DiffusionCore.Connection.Connectors.ExternalClient.Paging;
 using EvteNex.DiffusionCore.Connection.Connectors.ExternalClient.Service;
+using EvteNex.DiffusionCore.Exceptions;
 using EvteNex.DiffusionCore.Messaging;
 using EvteNex.DiffusionCore.Messaging.Topic;
 using EvteNex.DiffusionExternalClient;
@@ -214,6 +215,7 @@ namespace EvteNex.DiffusionCore.Tests
                 var handler = client.CreateTopicNotifyTopicHandler(load, listener);
 
                 handler.SetNotificationDetails(NotificationLevel.Properties, true, true);
+                Assert.Throws<DiffusionAPIException>(() => handler.Select(SelectionMode.Add, new TopicSet("c/[")));
                 handler.Select(SelectionMode.Add, new TopicSet("N/"));
                 Assert.Equal("A N/A S N/A", listener.Next());
                 server.Publish("N/B", "two", "h1");

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Linq;
 using EvteNex.DiffusionCore.Connection;
 using EvteNex.DiffusionCore.Connection.Connectors.EventPublisher;
@@ -58,7 +57,7 @@ namespace EvteNex.DiffusionCore.Tests
 
                 var listener = new PublisherListener();
                 publisher.ServerDetails = StandIn.Details(server, scheme);
-                publisher.Listeners = new List<IEventPublisherListener> { listener };
+                publisher.Listeners.Add(listener);
                 publisher.Connect(null, true);
                 Assert.Equal("connected", listener.Next());
 

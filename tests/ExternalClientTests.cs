@@ -9,6 +9,7 @@ using System.Threading;
 using DiffusionServerStandIn;
 using EvteNex.DiffusionCore.Connection;
 using EvteNex.DiffusionCore.Connection.Interfaces;
+using EvteNex.DiffusionCore.Exceptions;
 using EvteNex.DiffusionCore.Messaging;
 using EvteNex.DiffusionCore.Messaging.Ack;
 using EvteNex.DiffusionCore.Messaging.Enums;
@@ -253,6 +254,14 @@ namespace EvteNex.DiffusionCore.Tests
                 server.Publish("B", "4");
                 Assert.Equal("B=4", Next(actions));
                 Assert.Equal(0, forA.Messages.Count);
+
+                client.Close();
+                Connected(server, client, "A", "B");
+                server.Publish("A", "5");
+                server.Publish("B", "6");
+                Assert.Equal("B=4", Next(actions));
+                Assert.Equal("B=6", Next(actions));
+                Assert.Equal(0, forA.Messages.Count);
                 client.Close();
             }
         }
@@ -403,6 +412,7 @@ namespace EvteNex.DiffusionCore.Tests
                 Assert.True(reply.IsFetchReply);
                 Assert.Equal("A=state", Text(reply));
                 Assert.Equal(new[] { "extra" }, reply.GetHeaders());
+                Assert.Throws<DiffusionAPIException>(() => client.Fetch("c/["));
                 client.Close();
             }
         }

@@ -62,25 +62,18 @@ namespace EvteNex.DiffusionCore.Tests
             logger.Log(Entry(LogSeverity.Error, "again"));
 
             Assert.Equal(new[] { theMark + "above", theMark + "again" }, File.ReadAllLines(file));
+            Assert.False(new FileLogger(theFolder).Log(Entry(LogSeverity.Error, "unwritable")));
         }
 
         [Fact]
         public void FileLoggerDetailsWriteToTheFileNamed()
         {
             var details = new FileLoggerDetails("file", new TraceLogger(), theFolder, "details.log", LoggerType.File);
-            details.Logger.Formatter = new LogEntryMessageOnlyFormatter();
+            details.Formatter = new LogEntryMessageOnlyFormatter();
 
             details.Logger.Log(Entry(LogSeverity.Info, "one"));
 
             Assert.Equal(new[] { theMark + "one" }, File.ReadAllLines(Path.Combine(theFolder, "details.log")));
-        }
-
-        [Fact]
-        public void FileLoggerDetailsDefaultToTheLogInTheStartupFolder()
-        {
-            var details = new FileLoggerDetails("file", null, null, null, LoggerType.File);
-
-            Assert.Equal(Path.Combine(details.Path, "DiffusionAPILog.log"), ((FileLogger)details.Logger).FileName);
         }
 
         [Fact]

@@ -82,6 +82,15 @@ namespace EvteNex.DiffusionCore.Tests
 
             Assert.Equal(1, loaded.GetIntegerProperty("kept"));
             Assert.Equal("two words", loaded.GetProperty("added"));
+
+            var stored = new Properties();
+            stored.SetProperty("path", @"C:\dir\temp");
+            var stream = new MemoryStream();
+            stored.Store(stream, "Saved by x");
+            var reloaded = new Properties();
+            reloaded.Load(new MemoryStream(stream.ToArray()));
+            Assert.Equal(@"C:\dir\temp", reloaded.GetProperty("path"));
+            Assert.Single(reloaded.Keys);
         }
 
         [Fact]
@@ -120,6 +129,9 @@ namespace EvteNex.DiffusionCore.Tests
             Assert.Equal(" a#b!c\t\u00e9\u20ac", loaded.GetProperty("key with = and :"));
             Assert.Equal("default", loaded.GetProperty("other"));
             Assert.Single(loaded.Keys);
+            loaded.SetProperty("other", "own");
+            var names = loaded.PropertyNames();
+            Assert.True(names.MoveNext() && names.MoveNext() && !names.MoveNext());
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System.Runtime.Serialization;
 using EvteNex.DiffusionCore.Exceptions;
 using EvteNex.DiffusionCore.Messaging;
 using EvteNex.DiffusionCore.Messaging.Data;
@@ -10,6 +11,14 @@ namespace EvteNex.DiffusionCore.Tests
 {
     public class RecordMetadataTests
     {
+        private class UpperHandler : ICustomFieldHandler
+        {
+            public object InitialDefaultValue { get; set; }
+            public object Parse(object obj) { return obj.ToString().ToUpper(); }
+            public bool AreEqual(object source, object target) { return Equals(source, target); }
+            public void GetObjectData(SerializationInfo info, StreamingContext context) {}
+        }
+
         private static IMRecord Quote()
         {
             var quote = MetadataFactory.NewRecordMetadata("Quote");
@@ -33,6 +42,7 @@ namespace EvteNex.DiffusionCore.Tests
             Assert.Equal("ACME", record.GetField("name"));
             Assert.Equal("3", record.GetField("qty"));
             Assert.Equal(new[] { "a", "b" }, record.GetFieldValues("tags"));
+            Assert.Equal("ACME", delta.AsRecords(quote)[0].GetField("name"));
             Assert.Throws<DiffusionMessageException>(() => new Record(quote, "ACME", "x"));
         }
 
@@ -42,6 +52,9 @@ namespace EvteNex.DiffusionCore.Tests
             var record = new Record(Quote());
 
             Assert.Equal(new[] { "", "0" }, record.GetFields());
+            var custom = MetadataFactory.NewRecordMetadata("Custom");
+            custom.AddCustomField("c", null, new UpperHandler { InitialDefaultValue = "NONE" });
+            Assert.Equal(new[] { "NONE" }, new Record(custom).GetFields());
         }
 
         [Fact]

@@ -145,6 +145,9 @@ namespace EvteNex.DiffusionCore.Tests
             Assert.Equal(new[] { "A", "A/B", "A/B/C", "A/D" }, Names(tree.GetAllTopics()));
             Assert.Throws<TopicInvalidException>(() => manager.AddTopic("A/D", null, null));
             Assert.Throws<TopicInvalidException>(() => manager.AddTopic("A/x.y", null, null));
+            Assert.Throws<TopicInvalidException>(() => manager.AddTopics(new TopicSet("Q/R", "x.*"), null));
+            Assert.Null(tree.GetTopic("Q"));
+            Assert.Null(tree.GetTopic("nope/C"));
 
             Assert.True(manager.RemoveTopic("A/B"));
 
@@ -173,6 +176,8 @@ namespace EvteNex.DiffusionCore.Tests
             Assert.Equal(new[] { "A/B1/C" }, Names(tree.GetTopics("A/B1/")));
             Assert.Equal(new[] { "A/B1", "A/B2" }, Names(tree.GetTopics("A/B.*")));
             Assert.Equal(new[] { "A/B1/C" }, Names(tree.GetTopics("A/B1.*/")));
+            Assert.Equal(new[] { "A/B1/C" }, Names(tree.GetTopics("B1.*/")));
+            Assert.Equal(new[] { "A/B1", "A/B1/C" }, Names(tree.GetTopics("B1.*//")));
             Assert.Equal(new[] { "A/B1", "A/B1/C", "A/B2", "X/B3" }, Names(tree.GetTopics(".*B[0-9]")));
             Assert.Equal(6, tree.GetTopics("/").Count);
             Assert.Equal(new[] { "A/B2" }, Names(tree.GetTopics(TopicSelector.Parse("A/B2"))));

@@ -132,6 +132,7 @@ namespace EvteNex.DiffusionCore.Tests
             Assert.Equal("2020.01.02 03:04:05:067", Utils.FormatDate(date));
             Assert.Equal("03:04:05:067", Utils.FormatTime(date));
             Assert.Equal("03:04:05:067", Utils.FormatTime(date.Ticks));
+            Assert.Equal(" 1 hour 0 seconds ", Utils.FormatElapsedTime(3600000));
         }
 
         [Fact]

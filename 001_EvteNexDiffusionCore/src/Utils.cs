@@ -217,7 +217,7 @@ namespace EvteNex.DiffusionCore {
             long numberOfHours = numberOfSeconds / 3600;
             if (numberOfHours > 0) {
                 if (numberOfHours == 1) {
-                    s.Append(" 1 hour");
+                    s.Append(" 1 hour ");
                 }
                 else {
                     s.Append(numberOfHours + " hours ");

@@ -554,8 +554,8 @@ namespace EvteNex.DiffusionExternalClient
         {
             LogService.Info("");
 
-            // Acts only on the transport. Entries queued in theTopicListeners while offline are
-            // left in place.
+            // Queued pairs go too, so the listener does not come back on the next connect.
+            theTopicListeners.Remove(listener);
             if (ActiveTransport != null)
             {
                 ActiveTransport.RemoveTopicListener(listener);

@@ -91,7 +91,7 @@ namespace EvteNex.DiffusionCore.Logging
         {
             StreamWriter writer = GetStreamWriter();
 
-            if (writer == null) return true;
+            if (writer == null) return false;
 
             // Disposing the writer also closes the file stream, which flushes the line.
             using (writer)

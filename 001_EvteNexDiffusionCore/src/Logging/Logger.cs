@@ -6,11 +6,16 @@ namespace EvteNex.DiffusionCore.Logging
     public abstract class Logger
     {
         private LogEntryFormatter formatter;
+        private LogSeverity severityThreshold = LogSeverity.Debug;
 
         /// <summary>
         /// <para>Gets/Sets the lowest severity this logger writes. The default, Debug, lets every entry through.</para>
         /// </summary>
-        public LogSeverity SeverityThreshold { get; set; } = LogSeverity.Debug;
+        public LogSeverity SeverityThreshold
+        {
+            get { return severityThreshold; }
+            set { severityThreshold = value; }
+        }
 
         /// <summary>
         /// <para>Gets/Sets the formatter used to turn a <see cref="LogEntry"/> into text.</para>

@@ -54,7 +54,17 @@ namespace EvteNex.DiffusionCore.Logging
         public Logger Logger { get; set; }
 
         [Browsable(false)]
-        public LogEntryFormatter Formatter { get; set; }
+        public LogEntryFormatter Formatter
+        {
+            get
+            {
+                return Logger.Formatter;
+            }
+            set
+            {
+                Logger.Formatter = value;
+            }
+        }
 
         public override string ToString()
         {

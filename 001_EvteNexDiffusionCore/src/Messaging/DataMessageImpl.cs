@@ -1276,12 +1276,12 @@ namespace EvteNex.DiffusionCore.Messaging
                 Rewind();
 
                 // Reads the contents of the message.
-                Record record = NextRecord();
+                Record record = NextRecord(metadata);
 
                 while (record != null)
                 {
                     records.Add(record);
-                    record = NextRecord();
+                    record = NextRecord(metadata);
                 }
             }
             finally

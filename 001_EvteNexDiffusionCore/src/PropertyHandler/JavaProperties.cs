@@ -519,7 +519,7 @@ namespace EvteNex.DiffusionCore.PropertyHandler
         while(enumerator.MoveNext()) 
         {
           str_j = (string) enumerator.Current;
-          h.Add(str_j, this[str_j]);
+          h[str_j] = this[str_j];
         }
       }
       else

@@ -303,18 +303,19 @@ namespace EvteNex.DiffusionCore.PropertyHandler
         /// <param name="header">The file header.</param>
 		public void Store(Stream stream, string header) 
 		{
-			// Values are written raw, without re-escaping. Order follows Hashtable enumeration,
-			// and the stream is closed on return.
+			// The header is written as a comment and backslashes are escaped, so Load reads the
+			// same values back. Order follows Hashtable enumeration, and the stream is closed on
+			// return.
 			using(StreamWriter writer = new StreamWriter(stream))
 			{
 				if(!(header == null || header.Length == 0))
 				{
-					writer.WriteLine(header);
+					writer.WriteLine("#" + header);
 				}
 
 				foreach(DictionaryEntry entry in this)
 				{
-					writer.WriteLine(entry.Key + "=" + entry.Value);
+					writer.WriteLine(entry.Key + "=" + Convert.ToString(entry.Value).Replace("\\", "\\\\"));
 				}
 			}
 		}

@@ -220,8 +220,8 @@ namespace EvteNex.DiffusionCore.PropertyHandlers
 		}
 
 		/// <summary>
-		/// The field starts at 4096 and is only ever assigned int values, so the cached value is
-		/// what gets returned.
+		/// Follows the same pattern as the maximum message size; unparseable text falls back to
+		/// 4096.
 		/// </summary>
 		private static int GetDefaultLoadMessageCapacityImpl()
 		{
@@ -232,6 +232,7 @@ namespace EvteNex.DiffusionCore.PropertyHandlers
 				{
 					int value = 0;
 					defaultLoadMessageCapacity = int.TryParse(thePropertyValue, out value) ? value : 4096;
+					return (int) defaultLoadMessageCapacity;
 				}
 			}
 			else
@@ -251,6 +252,7 @@ namespace EvteNex.DiffusionCore.PropertyHandlers
 				{
 					int value = 0;
 					defaultDeltaMessageCapacity = int.TryParse(thePropertyValue, out value) ? value : 4096;
+					return (int) defaultDeltaMessageCapacity;
 				}
 			}
 			else
@@ -432,8 +434,8 @@ namespace EvteNex.DiffusionCore.PropertyHandlers
 		public static int defaultMaximumMessageSize = 4096;
 		public static int defaultConnectionTimeout = 5000;
 
-		private static int? defaultLoadMessageCapacity = 4096;
-		private static int? defaultDeltaMessageCapacity = 4096;
+		private static int? defaultLoadMessageCapacity;
+		private static int? defaultDeltaMessageCapacity;
 
 		private static readonly Dictionary<string, IPropertyHandler> theProperties = new Dictionary<string, IPropertyHandler>();
 

@@ -135,9 +135,9 @@ namespace EvteNex.DiffusionCore.Win32 {
 
             // Read at once, before another P/Invoke can overwrite the last error.
             int error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
-            // Error 183 is accepted only for Append and Create, where an existing file is
-            // expected. Any other nonzero error, or an invalid handle, throws.
-            if ((error > 0 && (mode != System.IO.FileMode.Append && mode != System.IO.FileMode.Create || error != ERROR_ALREADY_EXISTS)) || handle.IsInvalid == true) {
+            // Error 183 is accepted only for Append, Create and OpenOrCreate, where an existing file
+            // is expected. Any other nonzero error, or an invalid handle, throws.
+            if ((error > 0 && (mode != System.IO.FileMode.Append && mode != System.IO.FileMode.Create && mode != System.IO.FileMode.OpenOrCreate || error != ERROR_ALREADY_EXISTS)) || handle.IsInvalid == true) {
                 throw new Exception(string.Format("Error opening file.  Win32 Error: {0}, system message: {1}", error, GetSystemMessage(error)));
             }
             // The FileStream takes ownership of the handle; disposing it closes the file.

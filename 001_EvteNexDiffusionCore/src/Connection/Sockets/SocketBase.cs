@@ -80,6 +80,13 @@ namespace EvteNex.DiffusionCore.Connection.Sockets
         protected IPHostEntry hostEntry;
         public IPEndPoint theipEndPoint;
 
+        // Mono ends its address watcher with the last handler, and a quick new one then crashes
+        // the process; this handler keeps one alive for the life of the process.
+        static SocketBase()
+        {
+            NetworkChange.NetworkAddressChanged += delegate { };
+        }
+
         /// <summary>
         /// Runs the abstract InitialiseSocket through DoInitialise, so a subclass override runs
         /// before that subclass's own constructor body.

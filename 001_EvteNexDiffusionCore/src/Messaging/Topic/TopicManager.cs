@@ -75,7 +75,10 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
             {
                 try
                 {
-                    topics.Validate(false);
+                    if (!topics.Validate(false))
+                    {
+                        throw new TopicInvalidException("One or more topic names are invalid");
+                    }
                 }
                 catch (Exception e)
                 {

@@ -166,7 +166,7 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
                 if (aMatches.Count > 0)
                 {
                     // With selectsAllBelow the matching topic is added only when inclusive, and
-                    // its descendants are not collected.
+                    // all its descendants are collected.
                     if (selectsAllBelow)
                     {
                         // check include parent for grandchildren
@@ -174,6 +174,7 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
                         {
                             topics.Add(aTopic);
                         }
+                        ((TopicTreeNodeImpl)aTopic).GetAllTopics(topics);
                     }
                     else
                     {
@@ -263,11 +264,8 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
                 {
                     // A compound name such as "a/b/c" is walked one level at a time.
                     String[] aTopicNames = name.Split(Convert.ToChar(nameDelimiter));
-                    // The first segment must exist; the indexer's behaviour on a missing key
-                    // decides the result, and a null there makes the loop throw
-                    // NullReferenceException.
                     aTopic = aChildren[aTopicNames[0]];
-                    if (aTopicNames.Length > 1)
+                    if (aTopic != null && aTopicNames.Length > 1)
                     {
                         // Part of a compound topic name requiring some traversing down the tree.
                         for (int i = 1; i < aTopicNames.Length; i++)

@@ -56,6 +56,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.EventPublisher
             // TcpSslServerDetailsImpl.
             ServerDetails = new TcpServerDetailsImpl();
             theConnectionCapabilities = capabilities;
+            Listeners = new List<IEventPublisherListener>();
         }
 
         /// <summary>

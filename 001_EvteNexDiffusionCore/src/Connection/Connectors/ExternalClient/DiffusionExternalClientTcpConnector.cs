@@ -593,7 +593,10 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
             {
                 headerList = new List<string>(headers);
             }
-            topics.Validate(true);
+            if (!topics.Validate(true))
+            {
+                throw new DiffusionAPIException("Invalid topics to fetch: " + topics);
+            }
             if (IsConnected)
             {
                 WriteMessage(new FetchMessage(topics, headerList), true);

@@ -12,9 +12,9 @@ namespace EvteNex.DiffusionCore.Messaging.Data.metadata
 		public MFieldCustomString(String name, MRecordImpl parent, Multiplicity multiplicity, ICustomFieldHandler handler) : base(name, MDataType.CustomString, parent, multiplicity)
 		{
 			CustomFieldHandler = handler;
-			// Needs the handler set on the line above, because the setter writes through
+			// Needs the handler set on the line above, because the getter reads through
 			// CustomFieldHandler.
-			InitialDefaultValue = handler.InitialDefaultValue;
+			SetInitialDefaultValue(InitialDefaultValue);
 		}
 
 		/// <summary>

@@ -289,8 +289,11 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient.Notify
                     return;
                 }
 
-                // Validate throws on an invalid set before anything is sent.
-                selections.Validate(true);
+                // An invalid set is refused before anything is sent.
+                if (!selections.Validate(true))
+                {
+                    throw new DiffusionAPIException("Invalid topic selection: " + selections);
+                }
                 selectionString = selections.ToString();
             }
 
