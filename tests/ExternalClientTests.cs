@@ -253,7 +253,7 @@ namespace EvteNex.DiffusionCore.Tests
                 server.Publish("A", "3");
                 server.Publish("B", "4");
                 Assert.Equal("B=4", Next(actions));
-                Assert.Equal(0, forA.Messages.Count);
+                Assert.Empty(forA.Messages);
 
                 client.Close();
                 Connected(server, client, "A", "B");
@@ -261,7 +261,7 @@ namespace EvteNex.DiffusionCore.Tests
                 server.Publish("B", "6");
                 Assert.Equal("B=4", Next(actions));
                 Assert.Equal("B=6", Next(actions));
-                Assert.Equal(0, forA.Messages.Count);
+                Assert.Empty(forA.Messages);
                 client.Close();
             }
         }

@@ -16,26 +16,6 @@ namespace EvteNex.DiffusionCore.Tests
     /// pings and reconnection.</summary>
     public class ServiceTests
     {
-        /// <summary>The caller's sender for the timed service: topic messages and fetches go out
-        /// through the client.</summary>
-        private sealed class ClientSender : ITimedMessageSender
-        {
-            private readonly ExternalClient theClient;
-            public ClientSender(ExternalClient client) { theClient = client; }
-            public void ApiDoSendMessage(ITopicMessage message) { theClient.Send(message); }
-            public void ApiSendFetchMessage(FetchMessage message) { theClient.Fetch(message.Topics); }
-        }
-
-        /// <summary>The caller's ping sender for the ping service: counts the pings asked for and
-        /// sends them through the client.</summary>
-        private sealed class ClientPinger : IDiffusionPingService
-        {
-            private readonly ExternalClient theClient;
-            public int Calls;
-            public ClientPinger(ExternalClient client) { theClient = client; }
-            public void ApiDoSendPingMessage() { Interlocked.Increment(ref Calls); theClient.Ping(); }
-        }
-
         /// <summary>Records the topics of what it is asked to send; "bad" throws as the API does.</summary>
         private sealed class RecordingSender : ITimedMessageSender
         {
@@ -83,7 +63,7 @@ namespace EvteNex.DiffusionCore.Tests
             using (var server = StandIn.Start())
             {
                 var client = Connected(server);
-                var service = new TimedMessageSendingService(new ClientSender(client));
+                var service = new TimedMessageSendingService(client);
                 var first = client.CreateDeltaMessage("A");
                 first.Put("one");
                 service.EnqueueMessage(first);
@@ -149,8 +129,9 @@ namespace EvteNex.DiffusionCore.Tests
             using (var server = StandIn.Start())
             {
                 var client = Connected(server);
-                var pinger = new ClientPinger(client);
-                var service = new DiffusionPingService(client, pinger) { Frequency = 30, Count = 1000, AutoStop = true };
+                var service = new DiffusionPingService(client, client) { Frequency = 30, Count = 1000, AutoStop = true };
+                int pings = 0;
+                service.OnPing += (s, e) => Interlocked.Increment(ref pings);
                 client.AddServerConnectionListener(service);
                 var stopped = new ManualResetEventSlim();
                 service.Stopped += (s, e) => stopped.Set();
@@ -163,9 +144,9 @@ namespace EvteNex.DiffusionCore.Tests
                 client.Close();
                 Assert.True(stopped.Wait(5000), "not stopped");
                 Assert.False(service.SendingMessages);
-                int calls = pinger.Calls;
+                int calls = pings;
                 Thread.Sleep(60);
-                Assert.Equal(calls, pinger.Calls);
+                Assert.Equal(calls, pings);
             }
         }
 
@@ -175,7 +156,7 @@ namespace EvteNex.DiffusionCore.Tests
             using (var server = StandIn.Start())
             {
                 var client = Connected(server);
-                var service = new DiffusionPingService(client, new ClientPinger(client)) { Frequency = 10, Count = 3 };
+                var service = new DiffusionPingService(client, client) { Frequency = 10, Count = 3 };
                 var stopped = new ManualResetEventSlim();
                 service.Stopped += (s, e) => stopped.Set();
                 service.Start();
@@ -192,20 +173,22 @@ namespace EvteNex.DiffusionCore.Tests
             using (var server = StandIn.Start())
             {
                 var client = Connected(server, "A");
-                var pinger = new ClientPinger(client);
-                var service = new DiffusionPingService(client, pinger) { Frequency = 10, Count = 1000, InactivityPeriod = 60000 };
+                var service = new DiffusionPingService(client, client) { Frequency = 100, Count = 1000, InactivityPeriod = 60000 };
+                int pings = 0;
+                service.OnPing += (s, e) => Interlocked.Increment(ref pings);
+                // Added after the service's own global listener, so it hears a message only once
+                // the service has paused for it.
+                var after = new ExternalClientTests.Recorder();
+                client.AddGlobalTopicListener(after);
                 service.Start();
-                Assert.True(Wait(() => pinger.Calls >= 2));
+                Assert.True(Wait(() => pings >= 2));
 
-                var received = new ManualResetEventSlim();
-                client.TopicMessageReceived += (s, e) => received.Set();
                 server.Publish("A", "news");
-                Assert.True(received.Wait(5000));
-                // A tick already under way when the message came may still finish.
-                Thread.Sleep(50);
-                int calls = pinger.Calls;
-                Thread.Sleep(100);
-                Assert.Equal(calls, pinger.Calls);
+                Assert.Equal("A=news", ExternalClientTests.Text(ExternalClientTests.Next(after.Messages)));
+                int calls = pings;
+                Thread.Sleep(500);
+                // Only a tick already under way when the message came may still ping.
+                Assert.True(pings <= calls + 1, "pinged while the server was sending");
                 service.Stop();
                 client.Close();
             }

@@ -16,6 +16,7 @@ using EvteNex.DiffusionCore.Logging;
 using EvteNex.DiffusionCore.Messaging;
 using EvteNex.DiffusionCore.Messaging.Ack;
 using EvteNex.DiffusionCore.Messaging.Ping;
+using EvteNex.DiffusionCore.Messaging.Services;
 using EvteNex.DiffusionCore.Messaging.Topic;
 using EvteNex.DiffusionCore.PropertyHandlers;
 using Wintellect.PowerCollections;
@@ -28,7 +29,7 @@ namespace EvteNex.DiffusionExternalClient
     /// <summary>
     /// This connector is to be used with Production class libraries.
     /// </summary>
-    public class ExternalClient : IDiffusionTopicConnector
+    public class ExternalClient : IDiffusionTopicConnector, ITimedMessageSender, IDiffusionPingService
     {
         /// <summary>
         /// A live view of the queued listener and topic-set pairs. It includes duplicate pairs.
@@ -746,6 +747,32 @@ namespace EvteNex.DiffusionExternalClient
             {
                 ActiveTransport.ServerPing(new ServerPingMessageImpl());
             }
+        }
+
+        /// <summary>
+        /// Sends the ping that a DiffusionPingService asks for.
+        /// </summary>
+        public void ApiDoSendPingMessage()
+        {
+            Ping();
+        }
+
+        /// <summary>
+        /// Sends a message queued on a TimedMessageSendingService.
+        /// </summary>
+        /// <param name="message">The message to send.</param>
+        public void ApiDoSendMessage(ITopicMessage message)
+        {
+            Send(message);
+        }
+
+        /// <summary>
+        /// Fetches the topics of a fetch message queued on a TimedMessageSendingService.
+        /// </summary>
+        /// <param name="message">The fetch message.</param>
+        public void ApiSendFetchMessage(FetchMessage message)
+        {
+            Fetch(message.Topics, message.GetHeaders().ToArray());
         }
 
         /// <summary>
