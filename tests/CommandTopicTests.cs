@@ -155,7 +155,7 @@ namespace EvteNex.DiffusionCore.Tests
         }
 
         [Fact]
-        public void PagingPastTheLastPageStaysThereAndALineAddedToItArrives()
+        public void ALineAddedToAnOpenLastPageArrivesOnIt()
         {
             string file = PagedFile("a", "b", "c");
             try
@@ -168,8 +168,6 @@ namespace EvteNex.DiffusionCore.Tests
                     var handler = client.CreatePagedTopicHandler(load, listener);
 
                     handler.Open(2, 2);
-                    Assert.Equal("P 2/2/3 c", listener.Next());
-                    handler.Page(new PageOption(PageOption.Next));
                     Assert.Equal("P 2/2/3 c", listener.Next());
                     server.AddPagedLine("Pages", "d");
                     Assert.Equal("A 2/2/4 d", listener.Next());

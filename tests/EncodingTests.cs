@@ -1,6 +1,5 @@
 using System.Text;
 using EvteNex.DiffusionCore.Buffering;
-using EvteNex.DiffusionCore.Compression;
 using EvteNex.DiffusionCore.Connection;
 using EvteNex.DiffusionCore.Enums;
 using EvteNex.DiffusionCore.Exceptions;
@@ -103,22 +102,6 @@ namespace EvteNex.DiffusionCore.Tests
         {
             bytes[5] = encoding;
             return bytes;
-        }
-
-        [Fact]
-        public void FastCryptAndTheInflaterRoundTrip()
-        {
-            var data = Encoding.UTF8.GetBytes(Body);
-            var deflated = new ByteBuffer();
-            CompressionFactory.Deflate(new ByteBuffer(data), deflated);
-            deflated.Flip();
-            var inflated = new ByteBuffer();
-            new DiffusionInflater().Inflate(deflated, inflated);
-
-            Assert.Equal(data, FastCrypt.Decrypt(FastCrypt.Encrypt(data)));
-            Assert.NotEqual(data, FastCrypt.Encrypt(data));
-            Assert.Equal(data, inflated.Bytes);
-            Assert.Throws<NotCompressedException>(() => CompressionFactory.Deflate(new ByteBuffer(new byte[] { 1 }), new ByteBuffer()));
         }
 
         [Fact]

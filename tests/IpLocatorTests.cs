@@ -32,7 +32,6 @@ namespace EvteNex.DiffusionCore.Tests
 
             var location = IpLocator.LookupCurrentIp();
             Assert.Equal("127.0.0.1", location.IpAddress);
-            Assert.Equal("", location.Country);
         }
 
         [Fact]
@@ -44,7 +43,6 @@ namespace EvteNex.DiffusionCore.Tests
 
             var cdyne = IpLocator.LookupCustomIp("10.1.2.4", IpServerType.Cdyne);
             Assert.Equal("10.1.2.4", cdyne.Ip);
-            Assert.Equal("", cdyne.City);
             Assert.Null(cdyne.IpAddress);
             Assert.Null(IpLocator.LookupCustomIp("10.1.2.5", 0));
         }

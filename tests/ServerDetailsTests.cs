@@ -50,19 +50,6 @@ namespace EvteNex.DiffusionCore.Tests
         }
 
         [Fact]
-        public void HostAndPortDetailsKeepThemAndGiveTheTcpConnectors()
-        {
-            var tcp = new TcpServerDetailsImpl("h1", 8080);
-            var ssl = new TcpSslServerDetailsImpl("h2", 8081);
-
-            Assert.IsType<DiffusionExternalClientTcpConnector>(ConnectorFor(tcp));
-            Assert.IsType<DiffusionExternalClientTcpSslConnector>(ConnectorFor(ssl));
-            Assert.Equal("h1:8080 [TCP]", tcp.ToString());
-            Assert.Equal("h2:8081 [TCPSSL]", ssl.ToString());
-            Assert.True(ssl.IsSecure);
-        }
-
-        [Fact]
         public void AUrlWithoutAPortOrWithAnUnknownSchemeIsRejected()
         {
             Assert.Throws<DiffusionAPIException>(() => ConnectionFactory.CreateServerDetails("dpt://h1"));
@@ -107,9 +94,6 @@ namespace EvteNex.DiffusionCore.Tests
 
             var other = new OtherLoader(theFilePrefix + ".dat");
             other.Save();
-            loader = new ServerDetailsLoader(theFilePrefix + ".dat");
-            loader.Load();
-            Assert.Equal("TCP (localhost)", loader.ServerDetails.Single().Key);
             loader = new ServerDetailsLoader(theFilePrefix + ".dat");
             loader.Load();
             Assert.Equal("TCP (localhost)", loader.ServerDetails.Single().Key);

@@ -24,7 +24,8 @@ namespace EvteNex.DiffusionCore.BufferUnpacker
         protected override void UnpackInput(int messageLengthSize)
         {
             byte[] payload;
-            while ((payload = NextPayload(out bool isControl)) != null)
+            bool isControl;
+            while ((payload = NextPayload(out isControl)) != null)
             {
                 if (!isControl)
                 {

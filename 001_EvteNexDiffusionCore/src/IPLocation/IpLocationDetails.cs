@@ -173,13 +173,18 @@ namespace EvteNex.DiffusionCore.IPLocation
     public static class IpLocator
     {
         private const string theTemplateFilename = "xml.txt";
+        private static string[] theHosts = { "checkip.dyndns.org", "www.geobytes.com", "ws.cdyne.com", "www.google.com" };
 
         /// <summary>
         /// The hosts the lookups call, in order: the current address page, the GeoBytes service,
         /// the Cdyne service and the name whose lookup shows a live DNS server. The first three
         /// may carry a port ("host:port").
         /// </summary>
-        public static string[] Hosts { get; set; } = { "checkip.dyndns.org", "www.geobytes.com", "ws.cdyne.com", "www.google.com" };
+        public static string[] Hosts
+        {
+            get { return theHosts; }
+            set { theHosts = value; }
+        }
 
 		/// <summary>
 		/// Returns the IP of the local computer.

@@ -1,4 +1,3 @@
-using EvteNex.DiffusionCore.Buffering.Service;
 namespace EvteNex.DiffusionCore.Messaging
 {
     using System;
@@ -6,6 +5,7 @@ namespace EvteNex.DiffusionCore.Messaging
     using System.Text;
 
     using EvteNex.DiffusionCore.Buffering;
+    using EvteNex.DiffusionCore.Buffering.Service;
     using EvteNex.DiffusionCore.Connection;
     using EvteNex.DiffusionCore.Enums;
     using EvteNex.DiffusionCore.Exceptions;

@@ -17,8 +17,6 @@ using EvteNex.DiffusionCore.Messaging;
 using EvteNex.DiffusionCore.Messaging.Enums;
 using EvteNex.DiffusionCore.Messaging.Fragmentation;
 using EvteNex.DiffusionCore.Messaging.Ack;
-// ReSharper disable RedundantUsingDirective
-// ReSharper restore RedundantUsingDirective
 using EvteNex.DiffusionCore.Messaging.Ping;
 using EvteNex.DiffusionCore.Messaging.Topic;
 using EvteNex.DiffusionCore.ExtensionMethods;

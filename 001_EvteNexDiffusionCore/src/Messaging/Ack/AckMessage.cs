@@ -1,10 +1,10 @@
-using EvteNex.DiffusionCore.Buffering.Service;
 namespace EvteNex.DiffusionCore.Messaging.Ack
 {
     using System;
     using System.Collections.Generic;
 
     using EvteNex.DiffusionCore.Buffering;
+    using EvteNex.DiffusionCore.Buffering.Service;
     using EvteNex.DiffusionCore.Enums;
 
 
