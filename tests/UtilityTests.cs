@@ -208,7 +208,8 @@ namespace EvteNex.DiffusionCore.Tests
             var ui = new Thread(() => { form = new Form(); IntPtr handle = form.Handle; ready.Set(); Application.Run(); }) { IsBackground = true };
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
-            Assert.True(ready.Wait(10000));
+            // The first WinForms start on a new machine builds its font cache, which can take a while.
+            Assert.True(ready.Wait(60000));
 
             Assert.Equal(ui.ManagedThreadId, form.InvokeSync(() => Thread.CurrentThread.ManagedThreadId));
             Assert.Equal(ui.ManagedThreadId + 5, form.InvokeSync((a, b) => a + b + Thread.CurrentThread.ManagedThreadId, 2, 3));
