@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
@@ -102,82 +103,72 @@ namespace EvteNex.DiffusionCore.Tests
             }
         }
 
-        private static string PagedFile(params string[] lines)
+        /// <summary>
+        /// Runs a test with a client connected to the paged topic "Pages", which holds the given
+        /// lines, and a handler for it.
+        /// </summary>
+        private static void WithPagedTopic(string[] lines, Action<StandInServer, PagedListener, IPagedTopicHandler> test)
         {
             string file = Path.GetTempFileName();
             File.WriteAllLines(file, lines);
-            return file;
+            try
+            {
+                using (var server = StandIn.Start(s => s.PagedTopics.Add(new PagedTopicSettings { Name = "Pages", File = file })))
+                {
+                    TopicMessageImpl load;
+                    var client = Connect(server, "Pages", out load);
+                    var listener = new PagedListener();
+                    test(server, listener, client.CreatePagedTopicHandler(load, listener));
+                    client.Close();
+                }
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
 
         [Fact]
         public void PagedTopicOpensPagesThroughGetsStatusAndLineUpdatesAndCloses()
         {
-            string file = PagedFile("a", "b", "c", "d", "e");
-            try
+            WithPagedTopic(new[] { "a", "b", "c", "d", "e" }, (server, listener, handler) =>
             {
-                using (var server = StandIn.Start(s => s.PagedTopics.Add(new PagedTopicSettings { Name = "Pages", File = file })))
-                {
-                    TopicMessageImpl load;
-                    var client = Connect(server, "Pages", out load);
-                    var listener = new PagedListener();
-                    var handler = client.CreatePagedTopicHandler(load, listener);
+                handler.Open(2, 1);
+                Assert.Equal("P 1/3/5 a,b", listener.Next());
+                handler.Page(new PageOption(PageOption.Next));
+                Assert.Equal("P 2/3/5 c,d", listener.Next());
+                handler.Page(new PageOption(PageOption.Last));
+                Assert.Equal("P 3/3/5 e", listener.Next());
+                handler.Page(new PageOption(PageOption.Prior));
+                Assert.Equal("P 2/3/5 c,d", listener.Next());
+                handler.Page(new PageOption(PageOption.First));
+                Assert.Equal("P 1/3/5 a,b", listener.Next());
+                handler.Page(2);
+                Assert.Equal("P 2/3/5 c,d", listener.Next());
 
-                    handler.Open(2, 1);
-                    Assert.Equal("P 1/3/5 a,b", listener.Next());
-                    handler.Page(new PageOption(PageOption.Next));
-                    Assert.Equal("P 2/3/5 c,d", listener.Next());
-                    handler.Page(new PageOption(PageOption.Last));
-                    Assert.Equal("P 3/3/5 e", listener.Next());
-                    handler.Page(new PageOption(PageOption.Prior));
-                    Assert.Equal("P 2/3/5 c,d", listener.Next());
-                    handler.Page(new PageOption(PageOption.First));
-                    Assert.Equal("P 1/3/5 a,b", listener.Next());
-                    handler.Page(2);
-                    Assert.Equal("P 2/3/5 c,d", listener.Next());
+                server.UpdatePagedLine("Pages", 3, "D");
+                Assert.Equal("U 2/3/5 @1 D", listener.Next());
+                server.AddPagedLine("Pages", "f");
+                Assert.Equal("S 2/3/6", listener.Next());
 
-                    server.UpdatePagedLine("Pages", 3, "D");
-                    Assert.Equal("U 2/3/5 @1 D", listener.Next());
-                    server.AddPagedLine("Pages", "f");
-                    Assert.Equal("S 2/3/6", listener.Next());
-
-                    handler.Close();
-                    Assert.NotNull(server.WaitForMessage(m => m.Type == 36 && m.Topic == "Pages" && m.Headers[1] == "C"));
-                    server.AddPagedLine("Pages", "g");
-                    handler.Open(2, 3);
-                    Assert.Equal("P 3/4/7 e,f", listener.Next());
-                    client.Close();
-                }
-            }
-            finally
-            {
-                File.Delete(file);
-            }
+                handler.Close();
+                Assert.NotNull(server.WaitForMessage(m => m.Type == 36 && m.Topic == "Pages" && m.Headers[1] == "C"));
+                server.AddPagedLine("Pages", "g");
+                handler.Open(2, 3);
+                Assert.Equal("P 3/4/7 e,f", listener.Next());
+            });
         }
 
         [Fact]
         public void ALineAddedToAnOpenLastPageArrivesOnIt()
         {
-            string file = PagedFile("a", "b", "c");
-            try
+            WithPagedTopic(new[] { "a", "b", "c" }, (server, listener, handler) =>
             {
-                using (var server = StandIn.Start(s => s.PagedTopics.Add(new PagedTopicSettings { Name = "Pages", File = file })))
-                {
-                    TopicMessageImpl load;
-                    var client = Connect(server, "Pages", out load);
-                    var listener = new PagedListener();
-                    var handler = client.CreatePagedTopicHandler(load, listener);
-
-                    handler.Open(2, 2);
-                    Assert.Equal("P 2/2/3 c", listener.Next());
-                    server.AddPagedLine("Pages", "d");
-                    Assert.Equal("A 2/2/4 d", listener.Next());
-                    client.Close();
-                }
-            }
-            finally
-            {
-                File.Delete(file);
-            }
+                handler.Open(2, 2);
+                Assert.Equal("P 2/2/3 c", listener.Next());
+                server.AddPagedLine("Pages", "d");
+                Assert.Equal("A 2/2/4 d", listener.Next());
+            });
         }
 
         private class NotifyListener : ITopicNotifyTopicListener
