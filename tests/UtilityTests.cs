@@ -205,11 +205,19 @@ namespace EvteNex.DiffusionCore.Tests
         {
             Form form = null;
             var ready = new ManualResetEventSlim();
-            var ui = new Thread(() => { form = new Form(); IntPtr handle = form.Handle; ready.Set(); Application.Run(); }) { IsBackground = true };
+            Exception failure = null;
+            var ui = new Thread(() =>
+            {
+                try { form = new Form(); IntPtr handle = form.Handle; }
+                catch (Exception e) { failure = e; }
+                ready.Set();
+                if (failure == null) Application.Run();
+            }) { IsBackground = true };
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
-            // The first WinForms start on a new machine builds its font cache, which can take a while.
-            Assert.True(ready.Wait(60000));
+            Assert.True(ready.Wait(10000));
+            // A form that cannot be made (no display) is reported with its cause.
+            Assert.Null(failure);
 
             Assert.Equal(ui.ManagedThreadId, form.InvokeSync(() => Thread.CurrentThread.ManagedThreadId));
             Assert.Equal(ui.ManagedThreadId + 5, form.InvokeSync((a, b) => a + b + Thread.CurrentThread.ManagedThreadId, 2, 3));
