@@ -22,7 +22,7 @@ namespace EvteNex.DiffusionCore.Connection
         public static void PutProtocolHeader(ByteBuffer buffer)
         {
             buffer.Put(protocolByte);
-            buffer.Put(protocolVersion);
+            buffer.Put((byte)protocolVersion);
         }
     }
 }
