@@ -64,5 +64,19 @@ namespace EvteNex.DiffusionCore.Tests
                 Assert.Equal("rejected u", ExternalClientTests.Next(outcome));
             }
         }
+
+        [Theory]
+        [InlineData("dpt")]
+        [InlineData("http")]
+        [InlineData("ws")]
+        public void ConnectsWhenTheServersReplyArrivesInTwoParts(string scheme)
+        {
+            using (var server = StandIn.Start(s => s.SplitReplyMs = 100))
+            {
+                var client = ExternalClientTests.Client(StandIn.Details(server, scheme));
+                ExternalClientTests.Connected(server, client, "A");
+                client.Close();
+            }
+        }
     }
 }

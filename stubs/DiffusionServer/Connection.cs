@@ -116,7 +116,14 @@ namespace DiffusionServerStandIn
                 }
                 ClientId = clientId;
                 User = handshake.User;
-                WriteRaw(AcceptReply(reconnected));
+                byte[] reply = AcceptReply(reconnected);
+                int half = theServer.Settings.SplitReplyMs > 0 ? reply.Length / 2 : reply.Length;
+                WriteRaw(reply.Take(half).ToArray());
+                if (half < reply.Length)
+                {
+                    Thread.Sleep(theServer.Settings.SplitReplyMs);
+                    WriteRaw(reply.Skip(half).ToArray());
+                }
                 theServer.Log(string.Format("OPEN {0} {1} {2} {3}", ClientId, Transport, IsPublisher ? "publisher" : "client",
                     reconnected ? "reconnected" : "connected"));
 
@@ -284,7 +291,7 @@ namespace DiffusionServerStandIn
             return headers;
         }
 
-        /// <summary>The success reply, in one write (the client reads it with one receive).</summary>
+        /// <summary>The success reply, in one write.</summary>
         private byte[] AcceptReply(bool reconnected)
         {
             byte code = reconnected ? (byte)105 : (byte)100;

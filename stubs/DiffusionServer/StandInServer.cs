@@ -35,6 +35,9 @@ namespace DiffusionServerStandIn
         public bool UseAliases = true;
         /// <summary>Pause after the handshake reply before anything else is sent (the client reads the reply in one receive).</summary>
         public int HandshakeSettleMs = 50;
+        /// <summary>Send the accepting handshake reply in two writes this many ms apart, as a reply split across
+        /// TCP segments arrives; 0 = one write.</summary>
+        public int SplitReplyMs;
 
         public List<ServiceTopicSettings> ServiceTopics = new List<ServiceTopicSettings>();
         public List<PagedTopicSettings> PagedTopics = new List<PagedTopicSettings>();

@@ -594,6 +594,15 @@ namespace EvteNex.DiffusionCore.Connection.Connectors
 	    }
 
 	    /// <summary>
+	    /// Code 100 is followed by the length width and a client id ended by a zero byte; any other
+	    /// reply is whole once its response code has arrived.
+	    /// </summary>
+	    private static bool IsInitialResponseComplete(byte[] response, int count)
+	    {
+	        return count >= 3 && (response[2] != ConnectionResponse.ResponseOk || count > 4 && Array.IndexOf(response, (byte)0, 4, count - 4) >= 0);
+	    }
+
+	    /// <summary>
 	    /// Reports that the connection was closed.
 	    /// </summary>
 	    public virtual void ConnectionClosed()
@@ -718,8 +727,8 @@ namespace EvteNex.DiffusionCore.Connection.Connectors
 				int bytesRead;
 				try
 				{
-					// One receive of up to 64 KiB is taken as the whole registration reply; a
-					// reply split across TCP segments would reach verification incomplete.
+					// Receives go on until the registration reply is whole, so a reply split
+					// across TCP segments reaches verification complete.
 					results = new byte[65536];
 					var socketNormalTimeout = clientSocket.RawSocket.ReceiveTimeout;
 					// The connection timeout applies only to this blocking receive; the normal
@@ -727,7 +736,14 @@ namespace EvteNex.DiffusionCore.Connection.Connectors
 					// arrived.
 					clientSocket.RawSocket.ReceiveTimeout = ServerDetails.ConnectionTimeout;
 					LogService.Info("About to receive registration response bytes");
-					bytesRead = clientSocket.RawSocket.Receive(results);
+					bytesRead = 0;
+					int count;
+					do
+					{
+						count = clientSocket.RawSocket.Receive(results, bytesRead, results.Length - bytesRead, SocketFlags.None);
+						bytesRead += count;
+					}
+					while (count > 0 && bytesRead < results.Length && !IsInitialResponseComplete(results, bytesRead));
 					LogService.Info(string.Format("Registration response bytes received, ({0} bytes)", bytesRead));
 					if (bytesRead > 0)
 					{

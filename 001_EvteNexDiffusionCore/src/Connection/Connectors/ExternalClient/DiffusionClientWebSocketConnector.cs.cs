@@ -285,7 +285,18 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
                 var timeout = clientSocket.RawSocket.ReceiveTimeout;
                 clientSocket.RawSocket.ReceiveTimeout = ServerDetails.ConnectionTimeout;
                 LogService.Info("About to receive registration response bytes");
-                receivedBytes = clientSocket.RawSocket.Receive(headerResponse);
+                receivedBytes = 0;
+                do
+                {
+                    int count = clientSocket.RawSocket.Receive(headerResponse, receivedBytes,
+                                                               headerResponse.Length - receivedBytes, SocketFlags.None);
+                    if (count <= 0)
+                    {
+                        break;
+                    }
+                    receivedBytes += count;
+                }
+                while (receivedBytes < headerResponse.Length && !IsHandshakeComplete(headerResponse, receivedBytes));
                 LogService.Info(string.Format("Registration response bytes received, ({0} bytes)", receivedBytes));
                 clientSocket.RawSocket.ReceiveTimeout = timeout;
 
@@ -355,11 +366,11 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
             {
                 if (Credentials.UserName != null)
                 {
-                    registerBuffer.PutUTF(string.Format("&{0}={1}", HttpConstants.usernameHeader, Credentials.UserName));
+                    registerBuffer.PutUTF(string.Format("&{0}={1}", HttpConstants.usernameHeader, Uri.EscapeDataString(Credentials.UserName)));
                 }
                 if (Credentials.Password != null)
                 {
-                    registerBuffer.PutUTF(string.Format("&{0}={1}", HttpConstants.passwordHeader, Credentials.Password));
+                    registerBuffer.PutUTF(string.Format("&{0}={1}", HttpConstants.passwordHeader, Uri.EscapeDataString(Credentials.Password)));
                 }
             }
 
@@ -426,6 +437,52 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
                     throw;
                 }
             }
+        }
+
+        private static bool IsHandshakeComplete(byte[] buffer, int count)
+        {
+            int end = -1;
+            for (int i = 0; i + 3 < count; i++)
+            {
+                if (buffer[i] == '\r' && buffer[i + 1] == '\n' && buffer[i + 2] == '\r' && buffer[i + 3] == '\n')
+                {
+                    end = i + 4;
+                    break;
+                }
+            }
+
+            if (end < 0 || count < end + 2)
+            {
+                return false;
+            }
+
+            long length = buffer[end + 1] & 0x7f;
+            int headerLength = 2;
+
+            if (length == 126)
+            {
+                headerLength = 4;
+                if (count < end + headerLength)
+                {
+                    return false;
+                }
+                length = (buffer[end + 2] << 8) | buffer[end + 3];
+            }
+            else if (length == 127)
+            {
+                headerLength = 10;
+                if (count < end + headerLength)
+                {
+                    return false;
+                }
+                length = 0;
+                for (int i = 2; i < 10; i++)
+                {
+                    length = (length << 8) | buffer[end + i];
+                }
+            }
+
+            return count >= end + headerLength + length;
         }
 
         private static byte[] GetBytes(string str)

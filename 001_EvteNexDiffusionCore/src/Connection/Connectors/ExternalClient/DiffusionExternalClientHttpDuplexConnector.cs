@@ -234,7 +234,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
                 LogService.Error("Sending registration bytes: " + ex);
             }
 
-            // The reply must arrive in one Receive of at most 65536 bytes; anything the server
+            // Receives go on until the reply of at most 65536 bytes is whole; anything the server
             // sends later is left to the receive loop started below.
             byte[] receiveBytes = new byte[65536];
 
@@ -247,7 +247,15 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
                 clientSocket.RawSocket.ReceiveTimeout = ServerDetails.ConnectionTimeout;
 
                 LogService.Info("About to receive registration response bytes");
-                receivedBytesCount = clientSocket.RawSocket.Receive(receiveBytes);
+                receivedBytesCount = 0;
+                int count;
+                do
+                {
+                    count = clientSocket.RawSocket.Receive(receiveBytes, receivedBytesCount,
+                                                           receiveBytes.Length - receivedBytesCount, SocketFlags.None);
+                    receivedBytesCount += count;
+                }
+                while (count > 0 && receivedBytesCount < receiveBytes.Length && !IsInitialResponseComplete(receiveBytes, receivedBytesCount));
                 LogService.Info(string.Format("Registration response bytes received, ({0} bytes)", receivedBytesCount));
 
                 clientSocket.RawSocket.ReceiveTimeout = originalReceiveTimeout; 
@@ -517,6 +525,27 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
                     LogService.Warning("Reading HTTP header: " + ex.Message);
                 }
             }
+        }
+
+        /// <summary>
+        /// A reply that is not HTTP is whole as it stands; an HTTP reply is whole once its headers,
+        /// the chunk-size line and that chunk with its closing CRLF have arrived.
+        /// </summary>
+        private static bool IsInitialResponseComplete(byte[] response, int count)
+        {
+            if (response[0] != 'H')
+            {
+                return true;
+            }
+            // One character for each byte, so indexes in the text are indexes in the bytes.
+            string text = Encoding.ASCII.GetString(response, 0, count);
+            int headersEnd = text.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+            int sizeEnd = headersEnd < 0 ? -1 : text.IndexOf("\r\n", headersEnd + 4, StringComparison.Ordinal);
+            int size;
+            return sizeEnd >= 0
+                   && int.TryParse(text.Substring(headersEnd + 4, sizeEnd - headersEnd - 4).Trim(),
+                                   System.Globalization.NumberStyles.HexNumber, null, out size)
+                   && count >= sizeEnd + 2 + size + 2;
         }
 
         private static byte[] GetBytes(string str)
