@@ -390,11 +390,21 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.SSLHelpers
                                      return;
                                    }
 
-                                   // A zero-byte or unreadable reply returns with no failure
-                                   // report; only the timer can then end the attempt.
+                                   // A zero-byte or unreadable reply closes the stream and is
+                                   // reported as a failed attempt.
                                    if( t.Result <= 0
                                        || !stream.CanRead )
                                    {
+                                     Close();
+
+                                     MessageHandler.ServerConnectionAttemptFailed(
+                                       new ServerClosedEventArgs(
+                                         theServerDetails,
+                                         new DiffusionConnectorState(
+                                           ServerConnectionState.Failed,
+                                           null,
+                                           "Failed to connect via SSL; no initial response received." ) ) );
+
                                      return;
                                    }
 
