@@ -106,9 +106,16 @@ namespace EvteNex.DiffusionCore.Connection.Services
             set
             {
                 this.reconnectInterval = value;
-                // Each change builds a fresh timer; a timer already running is neither stopped nor
-                // replaced in its subscriptions.
-                this.CreateTimer();
+                // The timer is built once; later changes update its interval in place, so a
+                // running timer keeps its subscriptions and can still be stopped.
+                if (this.theReconnectionTimer == null)
+                {
+                    this.CreateTimer();
+                }
+                else
+                {
+                    this.theReconnectionTimer.Interval = value;
+                }
             }
         }
 
