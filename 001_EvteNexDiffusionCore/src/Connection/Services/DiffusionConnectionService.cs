@@ -175,7 +175,7 @@ namespace EvteNex.DiffusionCore.Connection.Services
             RestoreState = false;
 
             // If load balancing is on, randomise server list
-            if (theDetailsList.ConnectorIndex+1 == 0 && ConnectionDetails.LoadBalancing)
+            if (theDetailsList.ConnectorIndex+1 == 0 && ConnectionDetails != null && ConnectionDetails.LoadBalancing)
             {
                 theDetailsList.ShuffleServerDetails();
             }
@@ -523,7 +523,7 @@ namespace EvteNex.DiffusionCore.Connection.Services
                 }
                 
                 // Server disconnect: fail-over enabled and previously connected
-                if (ConnectionDetails.AutoFailover)
+                if (ConnectionDetails != null && ConnectionDetails.AutoFailover)
                 {
                     // Reset because we're about to try connecting again
                     if (previouslyConnected)
@@ -540,7 +540,7 @@ namespace EvteNex.DiffusionCore.Connection.Services
                   
                 // Cascade processing, do fail-over to next server in sequence 
                 // Cascade (fail-over) is only performed when not previously connected
-                if (ConnectionDetails.Cascading && !previouslyConnected )
+                if (ConnectionDetails != null && ConnectionDetails.Cascading && !previouslyConnected )
                 {
                     // Reset because we're about to try connecting again
                     IsRunning = true;
@@ -585,8 +585,8 @@ namespace EvteNex.DiffusionCore.Connection.Services
             clientHandler.AckTimeout = theDetailsList.ActiveHost.AckTimeout > 0 ? theDetailsList.ActiveHost.AckTimeout : 1000;
             // Auto-acknowledgement asked for on the client or on the connection details, and the
             // connection timeout of the details, reach the transport.
-            theDetailsList.ActiveServerDetails.AutoAcknowledge |= theDetailsList.ActiveHost.IsAutoAcknowledging || ConnectionDetails.AutoAcknowledging;
-            if (ConnectionDetails.ConnectionTimeout > 0)
+            theDetailsList.ActiveServerDetails.AutoAcknowledge |= theDetailsList.ActiveHost.IsAutoAcknowledging || ConnectionDetails != null && ConnectionDetails.AutoAcknowledging;
+            if (ConnectionDetails != null && ConnectionDetails.ConnectionTimeout > 0)
             {
                 theDetailsList.ActiveServerDetails.ConnectionTimeout = ConnectionDetails.ConnectionTimeout;
             }
