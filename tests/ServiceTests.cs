@@ -195,6 +195,21 @@ namespace EvteNex.DiffusionCore.Tests
         }
 
         [Fact]
+        public void PingServiceKeepsPingingWhenItsFrequencyIsLongerThanTheInactivityPeriod()
+        {
+            using (var server = StandIn.Start())
+            {
+                var client = Connected(server);
+                var service = new DiffusionPingService(client, client) { Frequency = 1500, Count = 1000, InactivityPeriod = 200 };
+                service.Start();
+
+                Assert.True(server.WaitFor(() => Pings(server) >= 2), "only the first ping went");
+                service.Stop();
+                client.Close();
+            }
+        }
+
+        [Fact]
         public void ConnectionHelperReconnectsAfterTheServerDropsTheClientButNotAfterTheCallersClose()
         {
             using (var server = StandIn.Start())

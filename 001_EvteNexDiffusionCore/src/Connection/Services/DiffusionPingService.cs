@@ -90,6 +90,11 @@ namespace EvteNex.DiffusionCore.Connection.Services
         private int theCurrentCount;
 
         /// <summary>
+        /// Whether a server message has paused the heartbeat since it last resumed.
+        /// </summary>
+        private volatile bool theHeartbeatPaused;
+
+        /// <summary>
         /// Initializes a new instance of the <see cref="DiffusionPingService"/> class.
         /// </summary>
         /// <param name="topicConnector">
@@ -134,6 +139,7 @@ namespace EvteNex.DiffusionCore.Connection.Services
                 this.theInactivityStopwatch.Start();
 
                 this.SendingMessages = true;
+                this.theHeartbeatPaused = false;
                 // Due time 0 makes the first ping fire immediately, then every Frequency
                 // milliseconds.
                 this.theHeartbeatTimer = new Timer(this.TheMessageTimerCallback, null, 0, this.Frequency);
@@ -226,16 +232,23 @@ namespace EvteNex.DiffusionCore.Connection.Services
         {
             // Example: InactivityPeriod 5000 and 5200 ms since the last message resumes pings;
             // checked at the one-second granularity of the inactivity timer.
-            if (this.theInactivityStopwatch.ElapsedMilliseconds > this.InactivityPeriod)
+            if (this.theHeartbeatPaused && this.theInactivityStopwatch.ElapsedMilliseconds > this.InactivityPeriod)
             {
                 LogService.Info("Restarting heartbeat timer...");
 
-                // Restarting the stopwatch here prevents the heartbeat being rescheduled on every
+                // Clearing the paused flag here prevents the heartbeat being rescheduled on every
                 // later inactivity tick.
+                this.theHeartbeatPaused = false;
                 this.theInactivityStopwatch.Restart();
-                // The first resumed ping comes one Frequency after this point rather than
-                // immediately.
-                this.theHeartbeatTimer.Change(this.Frequency, this.Frequency);
+                try
+                {
+                    // The first resumed ping comes one Frequency after this point rather than
+                    // immediately.
+                    this.theHeartbeatTimer.Change(this.Frequency, this.Frequency);
+                }
+                catch (ObjectDisposedException)
+                {
+                }
             }
         }
 
@@ -330,6 +343,7 @@ namespace EvteNex.DiffusionCore.Connection.Services
                 {
                     // Reset the inactivity timer.
                     this.theHeartbeatTimer.Change(-1, -1);
+                    this.theHeartbeatPaused = true;
                     // Restarting makes the inactivity period count from this latest message.
                     this.theInactivityStopwatch.Restart();
                 }
