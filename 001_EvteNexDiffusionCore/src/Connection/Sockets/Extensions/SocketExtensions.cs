@@ -30,11 +30,18 @@ namespace EvteNex.DiffusionCore.Connection.Sockets.Extensions
             IAsyncResult ar = connect(socket, null, null);
             bool didConnect = ar.AsyncWaitHandle.WaitOne(timeout);
 
-            // On timeout EndConnect blocks until the pending connect finishes; the caller should
-            // treat the socket as unusable.
+            if (didConnect)
+            {
+                socket.EndConnect(ar);
+                return;
+            }
+
+            // On timeout the socket is closed so the pending connect ends at once, and a timeout
+            // error is thrown.
             if (!didConnect)
                 try
                 {
+                    socket.Close();
                     socket.EndConnect(ar);
                     // we are not going to use the socket he timed out
                 }
@@ -46,6 +53,8 @@ namespace EvteNex.DiffusionCore.Connection.Sockets.Extensions
                 {
                     // the socket has been disposed when the async operation completed, so it's fine
                 }
+
+            throw new SocketException((int)SocketError.TimedOut);
         }
 
         public static bool IsSocketConnected(this Socket socket)
