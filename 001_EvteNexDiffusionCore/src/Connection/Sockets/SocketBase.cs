@@ -137,7 +137,7 @@ namespace EvteNex.DiffusionCore.Connection.Sockets
         /// </summary>
         public void SendBytes(byte[] bytes)
         {
-            if (!theSocket.Connected)
+            if (theSocket == null || !theSocket.Connected)
             {
                 return;
             }
@@ -184,6 +184,16 @@ namespace EvteNex.DiffusionCore.Connection.Sockets
                 else
                 {
                     count = theSocket.Send(buffer.Bytes);
+                }
+            }
+            catch (IOException ex)
+            {
+                if (IsConnected)
+                {
+                    IsConnected = false;
+                    var socketEx = ex.InnerException as SocketException;
+                    ProcessSocketError(socketEx != null ? socketEx.SocketErrorCode : SocketError.ConnectionAborted,
+                                       count, ServerConnectionState.Closed);
                 }
             }
             catch (SocketException ex)
@@ -394,6 +404,7 @@ namespace EvteNex.DiffusionCore.Connection.Sockets
             {
                 // Need to do this to throw exception
                 theSocket.Connect(endPoint);
+                bufferedWriteStream = new BufferedStream(TcpStream, 2048);
                 return true;
             }
             catch (Exception)
