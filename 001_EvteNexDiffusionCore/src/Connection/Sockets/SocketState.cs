@@ -45,6 +45,7 @@ namespace EvteNex.DiffusionCore.Connection.Sockets
         /// Reuses a timer already created by subscribing to TimerElapsed, so handlers added before
         /// starting are kept.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void StartTimer()
         {
             InitialiseTimer();
@@ -84,6 +85,7 @@ namespace EvteNex.DiffusionCore.Connection.Sockets
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void InitialiseTimer()
         {
             if (theTimer == null)
