@@ -28,8 +28,8 @@ namespace EvteNex.DiffusionCore.ExtensionMethods
 
         public static IEnumerable<T> Values()
         {
-            string enumTypeName = typeof(T).Name + "+" + typeof(T).Name + "Enum";
-            Type enumType = Type.GetType(enumTypeName);
+            string enumTypeName = typeof(T).FullName + "+" + typeof(T).Name + "Enum";
+            Type enumType = typeof(T).Assembly.GetType(enumTypeName);
 
             if (enumType != null)
             {
