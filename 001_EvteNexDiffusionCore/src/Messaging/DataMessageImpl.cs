@@ -143,6 +143,7 @@ namespace EvteNex.DiffusionCore.Messaging
                 // Limit is taken from the write position, so it reflects the bytes that were
                 // really written and not the estimate used for capacity.
                 this.theByteBuffer.Limit = this.theByteBuffer.Position;
+                MessageUtils.SetMessageLength(this.theByteBuffer, this.theByteBuffer.Limit);
                 this.theByteBuffer.Position = headerLength;
 
                 this.thisIsReadable = this.thisIsWritable = true;
@@ -548,7 +549,7 @@ namespace EvteNex.DiffusionCore.Messaging
         {
             ByteBuffer buffer = null;
 
-            if (fragmented)
+            if (fragmented && this.theByteBuffer != null)
             {
                 buffer = this.GetTrimmedBuffer(this.theByteBuffer);
             }
@@ -1876,6 +1877,11 @@ namespace EvteNex.DiffusionCore.Messaging
 
                 ByteBuffer messageEncodedByteBuffer = message.theEncodedByteBuffer;
                 this.theEncodedByteBuffer = messageEncodedByteBuffer != null ? this.CopyFromBuffer(thisHeaders, messageEncodedByteBuffer, hdrLen) : null;
+                if (this.theEncodedByteBuffer != null)
+                {
+                    MessageUtils.SetMessageEncoding(this.theEncodedByteBuffer, MessageUtils.GetMessageEncoding(messageEncodedByteBuffer));
+                    MessageUtils.SetMessageLength(this.theEncodedByteBuffer, this.HeaderLength + messageEncodedByteBuffer.Limit - hdrLen);
+                }
 
                 if (this.theByteBuffer != null && this.theEncodedByteBuffer == null)
                 {
@@ -1904,8 +1910,8 @@ namespace EvteNex.DiffusionCore.Messaging
             int hdrLen = HeaderLength;
             byte[] hdrBytes = new byte[hdrLen];
             // This copies the first HeaderLength bytes, static header included, so the copied
-            // buffers keep this message's length, type and encoding bytes as they were before the
-            // body was copied.
+            // buffers start with this message's length, type and encoding bytes. The encoded copy
+            // then gets its own length and encoding.
             byte[] src = this.theByteBuffer != null ? this.theByteBuffer.Bytes : this.theEncodedByteBuffer.Bytes;
             Buffer.BlockCopy(src, 0, hdrBytes, 0, hdrLen);
             return new ByteBuffer(hdrBytes);
@@ -1935,8 +1941,8 @@ namespace EvteNex.DiffusionCore.Messaging
         }
 
         /// <summary>
-        /// When SetMessageLengthOnWrite is set, the length comes from GetMessageLength, which reads
-        /// the encoded copy whenever one exists, even when a plain buffer is the one passed in.
+        /// When SetMessageLengthOnWrite is set, the length is the one stored in the buffer that is
+        /// passed in.
         /// </summary>
         private ByteBuffer GetTrimmedBuffer(ByteBufferBase buffer)
         {
@@ -1945,7 +1951,7 @@ namespace EvteNex.DiffusionCore.Messaging
             trim.Put(
                 buffer.Bytes,
                 0,
-                SetMessageLengthOnWrite ? GetMessageLength() : buffer.Limit,
+                SetMessageLengthOnWrite ? (buffer is ByteBuffer ? MessageUtils.GetMessageLength((ByteBuffer)buffer) : GetMessageLength()) : buffer.Limit,
                 false);
             return trim;
         }
@@ -2218,6 +2224,11 @@ namespace EvteNex.DiffusionCore.Messaging
             if (this.theByteBuffer != null)
             {
                 MessageUtils.SetMessageLength(this.theByteBuffer, this.theByteBuffer.Limit);
+                if (!keepEncoded)
+                {
+                    // free the encoded buffer
+                    this.theEncodedByteBuffer = null;
+                }
                 return;
             }
 
