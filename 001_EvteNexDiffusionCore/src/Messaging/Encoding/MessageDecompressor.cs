@@ -25,7 +25,12 @@ namespace EvteNex.DiffusionCore.Messaging.Encoding
 			{
 				// Output larger than the maximum message size cannot fit in OutputBuffer, which is
 				// the failure the message below reports.
-				return theInflater.Inflate(OutputBuffer);
+				int count = theInflater.Inflate(OutputBuffer);
+				if (count == OutputBuffer.Length && theInflater.Inflate(new byte[1]) > 0)
+				{
+					throw new System.IO.InvalidDataException("Inflated output exceeds the output buffer");
+				}
+				return count;
 			}
 			catch (System.Exception e)
 			{
