@@ -691,7 +691,7 @@ namespace EvteNex.DiffusionCore.Messaging
 
         /// <summary>
         /// The async flag is not read here; the write is synchronous. IO errors are logged as fatal
-        /// and not rethrown, while other failures are wrapped.
+        /// and then wrapped, like other failures.
         /// </summary>
         public void Write(SslStream stream, ConnectionCapabilities capabilities, bool async)
         {
@@ -708,6 +708,7 @@ namespace EvteNex.DiffusionCore.Messaging
                     catch (IOException ioException)
                     {
                         LogService.Fatal(ioException);
+                        throw;
                     }
                 }
             }
