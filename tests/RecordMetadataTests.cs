@@ -44,6 +44,13 @@ namespace EvteNex.DiffusionCore.Tests
             Assert.Equal(new[] { "a", "b" }, record.GetFieldValues("tags"));
             Assert.Equal("ACME", delta.AsRecords(quote)[0].GetField("name"));
             Assert.Throws<DiffusionMessageException>(() => new Record(quote, "ACME", "x"));
+            record.SetFieldValues("tags", new[] { "c", "d" });
+            Assert.Equal(new[] { "c", "d" }, record.GetFieldValues("tags"));
+
+            var optional = MetadataFactory.NewRecordMetadata("Optional");
+            optional.AddField("name");
+            optional.AddField("note", new Multiplicity(0, 1));
+            Assert.Equal("", new Record(optional, "ACME").GetField("note"));
         }
 
         [Fact]

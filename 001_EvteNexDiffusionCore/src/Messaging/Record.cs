@@ -449,9 +449,9 @@ namespace EvteNex.DiffusionCore.Messaging
             }
             else
             {
-                // The whole collection is passed as one object, not spread as separate values, so
-                // it counts as a single value for the maximum check and parse.
-                SetField(name, (Object) values);
+                // Each element is boxed to Object and passed as a separate value, so each one is
+                // counted for the maximum check and parsed on its own.
+                SetField(name, values.Cast<Object>().ToArray());
             }
         }
 
@@ -988,7 +988,7 @@ namespace EvteNex.DiffusionCore.Messaging
                 else
                 {
                     // An optional single field takes a value only while input remains; otherwise
-                    // no slot is added, which moves every later slot down by one.
+                    // its slot holds the initial default so later slots keep their positions.
                     if(!multiplicity.IsFixed)
                     {
                         if(iNext<fieldCount)
@@ -1003,6 +1003,10 @@ namespace EvteNex.DiffusionCore.Messaging
                                     "Unable to parse field " + field.Name);
                             }
                             iNext++;
+                        }
+                        else
+                        {
+                            theFields.Add(field.InitialDefaultValue);
                         }
                     }
                     else
