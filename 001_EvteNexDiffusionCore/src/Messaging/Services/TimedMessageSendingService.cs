@@ -94,9 +94,11 @@ namespace EvteNex.DiffusionCore.Messaging.Services
             // out.
             Task.Factory.StartNew(() =>
                 {
-                    // Enumerating a ConcurrentQueue does not dequeue, and it sees a snapshot of
-                    // the queue.
-                    foreach (var message in theMessageQueue)
+                    // Each message is dequeued before it is sent, so the timer cannot send it too.
+                    var queue = theMessageQueue;
+                    MessageImpl message;
+
+                    while (queue != null && queue.TryDequeue(out message))
                     {
                         SendMessage(message);
                     }
@@ -129,11 +131,18 @@ namespace EvteNex.DiffusionCore.Messaging.Services
         {
             // When the queue is empty the timer stops, so later enqueues are not sent until Start
             // is called again.
-            if (theMessageQueue.Count > 0)
+            var queue = theMessageQueue;
+
+            if (queue == null)
+            {
+                return;
+            }
+
+            if (queue.Count > 0)
             {
                 MessageImpl message;
 
-                if (theMessageQueue.TryDequeue(out message))
+                if (queue.TryDequeue(out message))
                 {
                     SendMessage(message);
                 }
