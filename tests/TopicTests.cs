@@ -48,6 +48,16 @@ namespace EvteNex.DiffusionCore.Tests
             public void TopicDataChanged(ITopicData data) { Changes++; }
         }
 
+        /// <summary>Writes its name to the log for each message and claims it or not.</summary>
+        private class Claim : ITopicListener
+        {
+            private readonly string theName;
+            private readonly bool theClaim;
+            private readonly List<string> theLog;
+            public Claim(string name, bool claim, List<string> log) { theName = name; theClaim = claim; theLog = log; }
+            public bool HandleTopicMessage(IMessageSource source, ITopicMessage message) { theLog.Add(theName); return theClaim; }
+        }
+
         private class Loader : ITopicLoader
         {
             public bool Load(ITopicProvider provider, ITopicClient client, ITopic topic) { return true; }
@@ -56,6 +66,26 @@ namespace EvteNex.DiffusionCore.Tests
         private static string[] Names(IEnumerable<ITopic> topics)
         {
             return topics.Select(t => t.Name).OrderBy(n => n).ToArray();
+        }
+
+        [Fact]
+        public void TopicListenersTryAPrioritySelectorFirstAndRemoveOnlyTheGivenPriorityListener()
+        {
+            var log = new List<string>();
+            var listeners = new TopicListeners();
+            listeners.AddTopicListener(new Claim("plain", true, log), false, "A");
+            listeners.NotifyListeners(null, new DeltaMessage("A"));
+            listeners.AddTopicListener(new Claim("priority", true, log), true, "A//");
+            listeners.NotifyListeners(null, new DeltaMessage("A"));
+            Assert.Equal(new[] { "plain", "priority" }, log);
+
+            var gone = new Claim("gone", false, log);
+            listeners.AddPriorityTopicListener("B", new Claim("kept", false, log));
+            listeners.AddPriorityTopicListener("B", gone);
+            listeners.RemoveTopicListener(gone);
+            log.Clear();
+            listeners.NotifyListeners(null, new DeltaMessage("B"));
+            Assert.Equal(new[] { "kept" }, log);
         }
 
         [Fact]

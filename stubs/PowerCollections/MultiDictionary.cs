@@ -83,26 +83,21 @@ namespace Wintellect.PowerCollections
         }
 
         /// <summary>
-        /// Removes from the pair's key one copy of each value in the pair's collection; the key
-        /// goes once it holds nothing. Returns whether any value was removed.
+        /// Removes one copy of the value from the key; the key goes once it holds nothing. Returns
+        /// whether the value was removed.
         /// </summary>
-        public bool Remove(KeyValuePair<TKey, ICollection<TValue>> pair)
+        public bool Remove(TKey key, TValue value)
         {
             List<TValue> values;
-            if (!theValues.TryGetValue(pair.Key, out values))
+            if (!theValues.TryGetValue(key, out values) || !values.Remove(value))
             {
                 return false;
             }
-            bool removed = false;
-            foreach (TValue value in pair.Value.ToList())
-            {
-                removed |= values.Remove(value);
-            }
             if (values.Count == 0)
             {
-                theValues.Remove(pair.Key);
+                theValues.Remove(key);
             }
-            return removed;
+            return true;
         }
 
         public void Clear()

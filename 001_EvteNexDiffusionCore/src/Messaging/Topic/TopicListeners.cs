@@ -107,17 +107,17 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
                     UpdateCacheRemove(topicListener);
                 }
                 {
-                    // Priority entries are snapshotted for the same reason; removing a pair drops
-                    // every listener under that name key matching this value set.
+                    // Priority entries are snapshotted for the same reason; only this listener is
+                    // removed from each name key.
                     var copy2 = thePriorityListeners.ToList();
                     foreach (var pair2 in copy2)
                     {
-                        foreach (var topicListener2 in pair2.Value)
+                        foreach (var topicListener2 in pair2.Value.ToList())
                         {
                             if (ReferenceEquals(topicListener2, topicListener))
                             {
 
-                                thePriorityListeners.Remove(pair2);
+                                thePriorityListeners.Remove(pair2.Key, topicListener2);
                                 removed = true;
                             }
                         }
@@ -298,7 +298,25 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
                 IEnumerable<ITopicListener> listeners = theCache.ContainsKey(topicName) ? theCache[topicName] : FindTopicListeners(topicName);
                 if (listeners != null)
                 {
-                    listeners = new HashSet<ITopicListener>(listeners); // Defensive copy
+                    // Defensive copy, in selector order
+                    var remaining = new HashSet<ITopicListener>(listeners);
+                    var ordered = new List<ITopicListener>();
+                    foreach (KeyValuePair<TopicSelector, Set<ITopicListener>> entry in theTopicListeners)
+                    {
+                        if (!entry.Key.Matches(topicName))
+                        {
+                            continue;
+                        }
+                        foreach (var listener in entry.Value)
+                        {
+                            if (remaining.Remove(listener))
+                            {
+                                ordered.Add(listener);
+                            }
+                        }
+                    }
+                    ordered.AddRange(remaining);
+                    listeners = ordered;
                 }
                 return listeners;
             }
