@@ -41,6 +41,7 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
         /// </summary>
         /// <param name="topicName"> topic to be matched </param>
         /// <returns> True if the topic is selected </returns>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool Selects(String topicName)
         {
             // The last matching entry wins. For example, subscribe "A//" and then unsubscribe
@@ -65,7 +66,7 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
 
         /// <summary>
         /// Synchronized locks this instance so concurrent adds do not corrupt the list. Selects
-        /// takes no lock.
+        /// takes the same lock.
         /// </summary>
         [MethodImpl(MethodImplOptions.Synchronized)]
         void AddEntries(IEnumerable<String> topicSet, TopicSelectionsEntry.SelectionType type)
