@@ -48,8 +48,8 @@ namespace EvteNex.DiffusionCore.Messaging.WhoIs
 
         public void SetValue(string key, string value)
         {
-            // Add rejects a key that is already present. It does not replace the old value.
-            theDetails.Add(key, value);
+            // A key that is already present has its old value replaced.
+            theDetails[key] = value;
         }
 
         public void AddValues(OrderedDictionary<string, string> values)
