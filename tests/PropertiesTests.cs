@@ -85,12 +85,14 @@ namespace EvteNex.DiffusionCore.Tests
 
             var stored = new Properties();
             stored.SetProperty("path", @"C:\dir\temp");
+            stored.SetProperty("folder", @"C:\dir\");
             var stream = new MemoryStream();
             stored.Store(stream, "Saved by x");
             var reloaded = new Properties();
             reloaded.Load(new MemoryStream(stream.ToArray()));
             Assert.Equal(@"C:\dir\temp", reloaded.GetProperty("path"));
-            Assert.Single(reloaded.Keys);
+            Assert.Equal(@"C:\dir\", reloaded.GetProperty("folder"));
+            Assert.Equal(2, reloaded.Count);
         }
 
         [Fact]
@@ -103,14 +105,15 @@ namespace EvteNex.DiffusionCore.Tests
         public void PropertiesLoadSeparatorsCommentsAndContinuedLines()
         {
             var properties = new Properties();
-            properties.Load(new StringReader("# comment\n  a = 1\nb:2\nc 3\nd = long \\\n    value\ne=tab\\there\n"));
+            properties.Load(new StringReader("# comment\n  a = 1\nb:2\nc 3\nd = long \\\n    value\ne=tab\\there\n# again\na = 1\n=x\n"));
 
             Assert.Equal("1", properties.GetProperty("a"));
             Assert.Equal("2", properties.GetProperty("b"));
             Assert.Equal("3", properties.GetProperty("c"));
             Assert.Equal("long value", properties.GetProperty("d"));
             Assert.Equal("tab\there", properties.GetProperty("e"));
-            Assert.Equal(5, properties.Count);
+            Assert.Equal("x", properties.GetProperty(""));
+            Assert.Equal(6, properties.Count);
         }
 
         [Fact]

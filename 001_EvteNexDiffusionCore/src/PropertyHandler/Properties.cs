@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.Serialization;
 using System.Text;
 
 namespace EvteNex.DiffusionCore.PropertyHandler
@@ -37,6 +38,10 @@ namespace EvteNex.DiffusionCore.PropertyHandler
 		private readonly Dictionary<string, string> theComments = new Dictionary<string, string>();
 
 		public Properties()
+		{
+		}
+
+		protected Properties(SerializationInfo info, StreamingContext context) : base(info, context)
 		{
 		}
 
@@ -114,7 +119,7 @@ namespace EvteNex.DiffusionCore.PropertyHandler
 							theKeyValue = keypair[1];
 							// if the value ends in '\' then it continues onto the next line before
 							// you get to that key
-							if(theKeyValue != null && theKeyValue.EndsWith("\\"))
+							if(theKeyValue != null && EndsWithContinuation(theKeyValue))
 							{
 								theKeyValue = theKeyValue.Substring(0, theKeyValue.Length - 1);
 								spanLines = true;
@@ -127,7 +132,7 @@ namespace EvteNex.DiffusionCore.PropertyHandler
 						}
 						else
 						{
-							if(theLine.EndsWith("\\"))
+							if(EndsWithContinuation(theLine))
 							{
 								theKeyValue += theLine.Substring(0, theLine.Length - 1);
 							}
@@ -143,7 +148,7 @@ namespace EvteNex.DiffusionCore.PropertyHandler
                         // then cleared.
                         if (thisComment.ToString() != "")
                         {
-                            theComments.Add(lastKey,thisComment.ToString());
+                            theComments[lastKey] = thisComment.ToString();
                             thisComment.Remove(0, thisComment.Length);
                         }
 					}
@@ -182,6 +187,19 @@ namespace EvteNex.DiffusionCore.PropertyHandler
 		}
 
 		/// <summary>
+		/// Returns true if the text ends with an unescaped backslash, marking a line continuation.
+		/// </summary>
+		private static bool EndsWithContinuation(string value)
+		{
+			int count = 0;
+			for(int i = value.Length - 1; i >= 0 && value[i] == '\\'; --i)
+			{
+				++count;
+			}
+			return count % 2 == 1;
+		}
+
+		/// <summary>
 		/// Splits a line separated by white space and/or an equal sign into an array of strings.
 		/// </summary>
 		/// <returns>An array of strings where the first one is the key and the last one is the value, the
@@ -195,7 +213,7 @@ namespace EvteNex.DiffusionCore.PropertyHandler
 			{
 				if(WHITESPACE_WITH_SEPARATORS.IndexOf(line[i]) != -1)
 				{
-					char preceding = line[i - 1];
+					char preceding = i > 0 ? line[i - 1] : '\0';
 					if(preceding.Equals('\\'))
 					{
 						line = line.Remove(i - 1, 1);
