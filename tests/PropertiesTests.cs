@@ -148,7 +148,7 @@ namespace EvteNex.DiffusionCore.Tests
 
             Assert.Equal(10, handler.GetIntegerProperty("n"));
             Assert.Equal("def", handler.GetProperty("blank", "def"));
-            Assert.Equal("x", handler.GetProperty("mode", "a", "a", "X"));
+            Assert.Equal("X", handler.GetProperty("mode", "a", "a", "X"));
             var wrong = Assert.Throws<DiffusionPropertyException>(() => handler.GetProperty("mode", "a", "a", "b"));
             Assert.Equal("Property 'mode' value 'x' is not one of the permitted values - 'a','b'", wrong.Message);
             Assert.Throws<DiffusionPropertyException>(() => handler.GetIntegerProperty("mode"));

@@ -143,11 +143,11 @@ namespace EvteNex.DiffusionCore.PropertyHandler
             // return the passed instance (not the resource value)
             foreach (string allowedValue in allowedValues)
             {
-                // Matching ignores case, but the stored spelling is returned. For example, stored
-                // "TRUE" with allowed "true" returns "TRUE".
+                // Matching ignores case, and the allowed spelling is returned. For example, stored
+                // "TRUE" with allowed "true" returns "true".
                 if (theProperty.Equals(allowedValue, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    return theProperty;
+                    return allowedValue;
                 }
             }
 
