@@ -45,18 +45,16 @@ namespace EvteNex.DiffusionCore.Messaging
             if (HasHeaders)
             {
                 result.Append("[");
-                // Despite its name, this flag becomes true after the first header so that
-                // delimiters go only between headers.
-                bool first = false;
+                bool needsDelimiter = false;
                 foreach (string header in GetAllHeaders())
                 {
-                    if (first)
+                    if (needsDelimiter)
                     {
                         result.Append(MessageUtils.fieldDelimiterDisplay);
                     }
                     else
                     {
-                        first = true;
+                        needsDelimiter = true;
                     }
                     result.Append(header);
                 }
@@ -113,16 +111,16 @@ namespace EvteNex.DiffusionCore.Messaging
             // this function dumbs down to two lists for this purpose
             if (HasHeaders)
             {
-                bool first = false;
+                bool needsDelimiter = false;
                 foreach (string hdr in GetAllHeaders())
                 {
-                    if (first)
+                    if (needsDelimiter)
                     {
                         buf.Put(FIELD_DELIMITER);
                     }
                     else
                     {
-                        first = true;
+                        needsDelimiter = true;
                     }
 
                     byte[] bytes;

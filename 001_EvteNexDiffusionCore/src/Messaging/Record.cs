@@ -768,16 +768,16 @@ namespace EvteNex.DiffusionCore.Messaging
             // each field also adds 1 for a terminator. For example, fields "ab" and "c" in a
             // single-byte encoding give 3 + 1 + 2 = 6.
             int size = 0;
-            bool first = false;
+            bool needsDelimiter = false;
             foreach (var field in GetFields())
             {
-                if (first)
+                if (needsDelimiter)
                 {
                     size++;                    
                 }
                 else
                 {
-                    first = true;
+                    needsDelimiter = true;
                 }
 
                 try
@@ -804,16 +804,16 @@ namespace EvteNex.DiffusionCore.Messaging
             // Unlike SizeInBytes(), no per-field terminator byte is added here. For example, "ab"
             // and "c" give 2 + 1 + 1 = 4.
             int size = 0;
-            bool first = false;
+            bool needsDelimiter = false;
             foreach (var field in GetFields())
             {
-                if (first)
+                if (needsDelimiter)
                 {
                     size++;
                 }
                 else
                 {
-                    first = true;
+                    needsDelimiter = true;
                 }
 
                 size += encoding.GetBytes(field).Length;
@@ -830,16 +830,16 @@ namespace EvteNex.DiffusionCore.Messaging
             // This counts UTF-16 characters plus one separator between fields. For example, "ab"
             // and "c" give 4.
             int size = 0;
-            bool first = false;
+            bool needsDelimiter = false;
             foreach (var field in this.GetFields())
             {
-                if (first)
+                if (needsDelimiter)
                 {
                     size++;
                 }
                 else
                 {
-                    first = true;
+                    needsDelimiter = true;
                 }
                 
                 size += field.Length;
@@ -1042,16 +1042,16 @@ namespace EvteNex.DiffusionCore.Messaging
         public override String ToString()
         {          
             var sb = new StringBuilder();
-            var first = false;
+            var needsDelimiter = false;
             foreach (var field in GetFields())
             {
-                if (first)
+                if (needsDelimiter)
                 {
                     sb.Append(MessageUtils.fieldDelimiterDisplay);
                 }
                 else
                 {
-                    first = true;
+                    needsDelimiter = true;
                 }
 
                 // An empty field is shown with the display marker rather than as blank text, so it

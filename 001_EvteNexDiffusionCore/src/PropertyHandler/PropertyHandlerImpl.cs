@@ -162,18 +162,16 @@ namespace EvteNex.DiffusionCore.PropertyHandler
             messageBuilder.Append("' is not one of the permitted values - ");
 
             // add the allowed values separated by commas
-            bool first = false;
+            bool needsDelimiter = false;
             foreach (string allValue in allowedValues)
             {
-                // Despite its name, first is false only for the first item, so commas go between
-                // items only.
-                if (first)
+                if (needsDelimiter)
                 {
                     messageBuilder.Append(",");
                 }
                 else
                 {
-                    first = true;
+                    needsDelimiter = true;
                 }
 
                 messageBuilder.Append("'");

@@ -47,17 +47,15 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
             : base(type)
         {
             var builder = new StringBuilder();
-            // Despite its name, this flag becomes true after the first topic, so the delimiter
-            // only goes between topics.
-            var firstTopic = false;
+            var needsDelimiter = false;
             foreach (var topic in topics)
             {
-                if (firstTopic)
+                if (needsDelimiter)
                 {
                     builder.Append(TopicSet.delimiter);
                 }
                 builder.Append(topic);
-                firstTopic = true;
+                needsDelimiter = true;
             }
 
             // An empty sequence produces an empty topic set string.

@@ -150,16 +150,16 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
         public override string ToString()
         {
             StringBuilder sb = new StringBuilder();
-            bool first = false;
+            bool needsDelimiter = false;
             foreach (string topicName in this)
             {
-                if (first)
+                if (needsDelimiter)
                 {
                     sb.Append(delimiter);
                 }
                 else
                 {
-                    first = true;
+                    needsDelimiter = true;
                 }
                 sb.Append(topicName);
             }

@@ -275,7 +275,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.EventPublisher
                     }
                 }
 
-                bool first = false;
+                bool needsDelimiter = false;
                 // Only data[0] is checked for null; an empty array throws
                 // IndexOutOfRangeException, which the catch wraps as DiffusionConnectionException.
                 if ((data != null) && (data[0] != null))
@@ -284,13 +284,13 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.EventPublisher
                     {
                         // Values are separated by the field delimiter, with none before the first;
                         // for example {"a","b"} gives a, delimiter, b.
-                        if (first)
+                        if (needsDelimiter)
                         {
                             registrationBuffer.Put(MessageBase.FIELD_DELIMITER);
                         }
                         else
                         {
-                            first = true;
+                            needsDelimiter = true;
                         }
                         var bytes = Encoding.UTF8.GetBytes(datum);
                         registrationBuffer.Put(bytes);

@@ -183,7 +183,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
                     }
                 }
 
-                var first = false;
+                var needsDelimiter = false;
 
                 if (data != null)
                 {
@@ -191,9 +191,9 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
                     // written items, e.g. ["a","","b"] gives a, delimiter, b.
                     foreach (var stringData in data.Where(dataItem => !string.IsNullOrEmpty(dataItem)))
                     {
-                        if (!first)
+                        if (!needsDelimiter)
                         {
-                            first = true;
+                            needsDelimiter = true;
                         } else
                         {
                             protocolBuffer.Put(MessageBase.FIELD_DELIMITER);
