@@ -98,7 +98,7 @@ namespace EvteNex.DiffusionCore.Messaging
         {
             // This is true for any of five server-state and socket-error pairings; a closed state
             // with a reset, or a clean close, does not count as failed.
-            return ServerConnectionRefusedOrSocketTimeout() ||
+            return ServerConnectionRefusedWithSocketTimeout() ||
                     ServerClosedWithAbort() ||
                     ConnectionToServerFailedWithSocketRefused() ||
                     ConnectionToServerFailedWithSocketTimeout() ||
@@ -128,7 +128,7 @@ namespace EvteNex.DiffusionCore.Messaging
         /// <summary>
         /// True when the server refused the connection and the socket timed out.
         /// </summary>
-        private Boolean ServerConnectionRefusedOrSocketTimeout()
+        private Boolean ServerConnectionRefusedWithSocketTimeout()
         {
             return ServerState == ServerConnectionState.Refused && SocketState == SocketError.TimedOut;
         }

@@ -266,12 +266,12 @@ namespace EvteNex.DiffusionCore.Messaging
                 }
 
                 // Worked example: the old length is 50 and the body starts at 20, with new headers
-                // of 15. Then bodyLength is 50 − 20 + 15 = 45, which is the new header length plus
+                // of 15. Then messageLength is 50 − 20 + 15 = 45, which is the new header length plus
                 // the 30 body bytes.
-                int bodyLength = oldLength - oldBodyPos + dynamicHeaderLength;
-                this.theByteBuffer = new ByteBuffer(bodyLength);
+                int messageLength = oldLength - oldBodyPos + dynamicHeaderLength;
+                this.theByteBuffer = new ByteBuffer(messageLength);
 
-                MessageUtils.SetMessageLength(this.theByteBuffer, bodyLength);
+                MessageUtils.SetMessageLength(this.theByteBuffer, messageLength);
                 MessageUtils.SetMessageType(this.theByteBuffer, type);
                 var encoding = MessageUtils.GetMessageEncoding(buffer);
                 MessageUtils.SetMessageEncoding(this.theByteBuffer, encoding);
@@ -1024,17 +1024,17 @@ namespace EvteNex.DiffusionCore.Messaging
             ByteBuffer messageBuffer = ((DataMessageImpl)message).GetBufferForReading();
 
             int thisLimit = this.theByteBuffer.Limit;
-            int newLimit = messageBuffer.Remaining;
+            int addedLength = messageBuffer.Remaining;
             try
             {
                 // Limit is widened first so that a buffer without room fails here, before any
                 // bytes are written. The body is then appended at the old Limit.
-                this.theByteBuffer.Limit = (thisLimit + newLimit);
+                this.theByteBuffer.Limit = (thisLimit + addedLength);
             }
             catch (Exception ex)
             {
                 throw new DiffusionMessageException(
-                    "Failed to put " + newLimit + " bytes into " + this.theByteBuffer, ex);
+                    "Failed to put " + addedLength + " bytes into " + this.theByteBuffer, ex);
             }
             this.theByteBuffer.Position = thisLimit;
             this.theByteBuffer.Put(messageBuffer);
@@ -1657,10 +1657,10 @@ namespace EvteNex.DiffusionCore.Messaging
             string thisField = string.Empty;
 
             // Extract the field
-            int thisRecordLength = i - thisBodyPosition;
-            if (thisRecordLength > 0)
+            int fieldLength = i - thisBodyPosition;
+            if (fieldLength > 0)
             {
-                byte[] field = new byte[thisRecordLength];
+                byte[] field = new byte[fieldLength];
                 try
                 {
                     buffer.Get(field);
@@ -1759,13 +1759,13 @@ namespace EvteNex.DiffusionCore.Messaging
                 }
             }
 
-            int recordLength = i - this.theByteBuffer.Position;
-            byte[] record = new byte[recordLength];
+            int fieldLength = i - this.theByteBuffer.Position;
+            byte[] field = new byte[fieldLength];
             int position = this.theByteBuffer.Position;
 
             try
             {
-                this.theByteBuffer.Get(record);
+                this.theByteBuffer.Get(field);
 
                 if (i != thisLimit)
                 {
@@ -1773,7 +1773,7 @@ namespace EvteNex.DiffusionCore.Messaging
                     this.theByteBuffer.Position = (i + 1);
                 }
 
-                return System.Text.Encoding.UTF8.GetString(record);
+                return System.Text.Encoding.UTF8.GetString(field);
             }
             catch (Exception ex)
             {

@@ -74,10 +74,10 @@ namespace EvteNex.DiffusionCore.Messaging
             {
                 if (headerTransformer != null)
                 {
-                    var atam = headerTransformer as TopicAliasMap;
-                    if (atam != null)
+                    var aliasMap = headerTransformer as TopicAliasMap;
+                    if (aliasMap != null)
                     {
-                        topicName = atam.GetTopicName(header);
+                        topicName = aliasMap.GetTopicName(header);
                     }
                     try
                     {

@@ -599,15 +599,15 @@ namespace EvteNex.DiffusionCore.Messaging
         public static int CalculateInitialMessageSize(int capacity, params string[] headers)
         {                        
             // The fixed 5 bytes of slack are added before any header lengths.
-            int headerTotalLength = GetStaticHeaderLength() + capacity + 5;
+            int initialSize = GetStaticHeaderLength() + capacity + 5;
 
             if (headers != null)
             {
                 //add one byte per header as delimiters
-                headerTotalLength = headers.Aggregate(headerTotalLength, (current, header) => current + header.Length + 1);
+                initialSize = headers.Aggregate(initialSize, (current, header) => current + header.Length + 1);
             }
 
-            return headerTotalLength;
+            return initialSize;
         }
         #endregion
     }

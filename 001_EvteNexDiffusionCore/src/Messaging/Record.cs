@@ -635,21 +635,21 @@ namespace EvteNex.DiffusionCore.Messaging
 
             var field = GetMetadataField(mIndex);
 
-            Multiplicity repeat = field.Multiplicity;
-            if(!repeat.IsRepeating)
+            Multiplicity multiplicity = field.Multiplicity;
+            if(!multiplicity.IsRepeating)
             {
                 throw new DiffusionMessageException("Unable to get field value with index as it is not a repeating field.");
             }
 
             // Only the upper bound is checked here; a negative index reaches the list indexer and
             // throws its own out-of-range exception.
-            List<Object> count = (List<Object>) theFields[mIndex];
-            if (index > count.Count - 1)
+            List<Object> values = (List<Object>) theFields[mIndex];
+            if (index > values.Count - 1)
             {
                 throw new DiffusionMessageException("Index out of bounds: " + index);
             }
 
-            return count[index].ToString();
+            return values[index].ToString();
         }
 
         /// <summary>

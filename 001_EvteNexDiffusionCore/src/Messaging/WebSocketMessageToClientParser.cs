@@ -103,7 +103,7 @@ namespace EvteNex.DiffusionCore.Messaging
             var rawMessage = System.Text.Encoding.UTF8.GetString(MessageUtils.GetRemaining(buffer));
             var splitMessage = rawMessage.Split(MessageBase.FIELD_DELIMITER_CHAR);
 
-            var status = splitMessage[0].Split('!');
+            var topicParts = splitMessage[0].Split('!');
 
             var stringStatus = splitMessage[1].Trim() == TopicStatus.R.ToString() 
                                    ? TopicStatus.R.ToString() 
@@ -111,7 +111,7 @@ namespace EvteNex.DiffusionCore.Messaging
 
             var topicStatus = stringStatus == TopicStatus.R.ToString() ? TopicStatus.TopicRemoved : TopicStatus.A;
 
-            var message = new TopicStatusMessage(status[0], topicStatus);
+            var message = new TopicStatusMessage(topicParts[0], topicStatus);
             return message;
         }
 

@@ -70,17 +70,17 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
             else
             {
                 topicName = header.Substring(0, index);
-                string da = header.Substring(index);
+                string alias = header.Substring(index);
 
                 if (headerTransformer != null)
                 {
-                    var atam = headerTransformer as TopicAliasMap;
-                    if (atam != null)
+                    var aliasMap = headerTransformer as TopicAliasMap;
+                    if (aliasMap != null)
                     {
                         try
                         {
-                            LogService.Info(String.Format("Mapping topic {0} to alias {1}", topicName, da));
-                            atam.Map(topicName, da);
+                            LogService.Info(String.Format("Mapping topic {0} to alias {1}", topicName, alias));
+                            aliasMap.Map(topicName, alias);
                         }
                         catch (Exception)
                         {
