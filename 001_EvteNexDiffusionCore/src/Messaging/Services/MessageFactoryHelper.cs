@@ -19,31 +19,31 @@ namespace EvteNex.DiffusionCore.Messaging.Services
             // The topic name comes from the custom field text. The message is created with a
             // capacity hint of 0.
             MessageCreatorSendEventArgs args = mac.Args;
-            Topic.ITopicMessage addMessage = MessageFactory.
+            Topic.ITopicMessage deltaMessage = MessageFactory.
                                           CreateDeltaMessage(args.CustomFieldText, 0);
             // The ack timeout is only copied when an ack is required, so it is ignored otherwise.
             if (args.AckRequired)
             {
-                addMessage.SetAckRequired();
-                addMessage.AckTimeout = args.AckTimeout;
+                deltaMessage.SetAckRequired();
+                deltaMessage.AckTimeout = args.AckTimeout;
             }
 
             // Headers are only set when at least one is present, so an empty list leaves the
             // message without user headers.
             if (args.Headers.Count > 0)
             {
-                addMessage.SetHeaders(args.Headers.ToArray());
+                deltaMessage.SetHeaders(args.Headers.ToArray());
             }
 
             // An empty or null container text falls back to the argument message text, which is
             // then converted to the internal string format.
-            addMessage.Put(!String.IsNullOrEmpty(mac.Text) ?
+            deltaMessage.Put(!String.IsNullOrEmpty(mac.Text) ?
                                                   MessageUtils.StringToInternalFormat(mac.Text) :
                                                   MessageUtils.StringToInternalFormat(
                                                                                    args.MessageText));
             // The encoding enum is narrowed to a byte, so its values must fit in 0 to 255.
-            addMessage.SetEncoding((byte)args.Encoding);
-            return addMessage;
+            deltaMessage.SetEncoding((byte)args.Encoding);
+            return deltaMessage;
         }
 
         /// <summary>
@@ -55,25 +55,25 @@ namespace EvteNex.DiffusionCore.Messaging.Services
         public static Topic.ITopicMessage CreateLoadMessage(MessageArgsContainer mac)
         {
             MessageCreatorSendEventArgs args = mac.Args;
-            Topic.ITopicMessage addMessage = MessageFactory.
+            Topic.ITopicMessage loadMessage = MessageFactory.
                                           CreateLoadMessage(args.CustomFieldText, 0);
             if (args.AckRequired)
             {
-                addMessage.SetAckRequired();
-                addMessage.AckTimeout = args.AckTimeout;
+                loadMessage.SetAckRequired();
+                loadMessage.AckTimeout = args.AckTimeout;
             }
 
             if (args.Headers.Count > 0)
             {
-                addMessage.SetHeaders(args.Headers.ToArray());
+                loadMessage.SetHeaders(args.Headers.ToArray());
             }
 
-            addMessage.Put(!String.IsNullOrEmpty(mac.Text) ?
+            loadMessage.Put(!String.IsNullOrEmpty(mac.Text) ?
                                                   MessageUtils.StringToInternalFormat(mac.Text) :
                                                   MessageUtils.StringToInternalFormat(
                                                                                    args.MessageText));
-            addMessage.SetEncoding((byte)args.Encoding);
-            return addMessage;
+            loadMessage.SetEncoding((byte)args.Encoding);
+            return loadMessage;
         }
 
         /// <summary>
@@ -93,25 +93,25 @@ namespace EvteNex.DiffusionCore.Messaging.Services
             // rather than a message.
             if (msgParams.Length > 1)
             {
-                Topic.ITopicMessage addMessage = MessageFactory.
+                Topic.ITopicMessage deltaMessage = MessageFactory.
                                                  CreateDeltaMessage(msgParams[0], 0);
                 if (args.AckRequired)
                 {
-                    addMessage.SetAckRequired();
-                    addMessage.AckTimeout = args.AckTimeout;
+                    deltaMessage.SetAckRequired();
+                    deltaMessage.AckTimeout = args.AckTimeout;
                 }
 
                 if (args.Headers.Count > 0)
                 {
-                    addMessage.SetHeaders(args.Headers.ToArray());
+                    deltaMessage.SetHeaders(args.Headers.ToArray());
                 }
 
-                addMessage.Put(!String.IsNullOrEmpty(mac.Text) ?
+                deltaMessage.Put(!String.IsNullOrEmpty(mac.Text) ?
                                                       MessageUtils.StringToInternalFormat(mac.Text) :
                                                       MessageUtils.StringToInternalFormat(
                                                                                        args.MessageText));
-                addMessage.SetEncoding((byte)args.Encoding);
-                return addMessage;
+                deltaMessage.SetEncoding((byte)args.Encoding);
+                return deltaMessage;
             }
             // Callers must handle null when the custom field text holds no comma.
             return null;

@@ -370,7 +370,7 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
 
             // Stays true unless this call sets the ack flag on the load; it controls whether the
             // cached load is kept.
-            bool generateAck = true;
+            bool keepCachedLoad = true;
 
             lock (this)
             {
@@ -387,7 +387,7 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
                         if (LoadAckRequired)
                         {
                             TopicLoadMessage.SetAckRequired();
-                            generateAck = false;
+                            keepCachedLoad = false;
                         }
 
                         var aLoadHeaders = LoadHeaders;
@@ -412,7 +412,7 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
                 }
                 finally
                 {
-                    if (!generateAck)
+                    if (!keepCachedLoad)
                     {
                         // This runs after the return value has been taken, so the caller still
                         // receives the message that was built.

@@ -109,15 +109,15 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
                 {
                     // Priority entries are snapshotted for the same reason; only this listener is
                     // removed from each name key.
-                    var copy2 = thePriorityListeners.ToList();
-                    foreach (var pair2 in copy2)
+                    var priorityEntries = thePriorityListeners.ToList();
+                    foreach (var priorityEntry in priorityEntries)
                     {
-                        foreach (var topicListener2 in pair2.Value.ToList())
+                        foreach (var priorityListener in priorityEntry.Value.ToList())
                         {
-                            if (ReferenceEquals(topicListener2, topicListener))
+                            if (ReferenceEquals(priorityListener, topicListener))
                             {
 
-                                thePriorityListeners.Remove(pair2.Key, topicListener2);
+                                thePriorityListeners.Remove(priorityEntry.Key, priorityListener);
                                 removed = true;
                             }
                         }
@@ -324,23 +324,23 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
 
         private IEnumerable<ITopicListener> FindTopicListeners(string topicName)
         {
-            Set<ITopicListener> copy = new Set<ITopicListener>();
+            Set<ITopicListener> matchingListeners = new Set<ITopicListener>();
             foreach (KeyValuePair<TopicSelector, Set<ITopicListener>> entry in theTopicListeners)
             {
                 if (entry.Key.Matches(topicName))
                 {
-                    copy.AddMany(entry.Value);
+                    matchingListeners.AddMany(entry.Value);
                 }
             }
-            if (copy.Count == 0)
+            if (matchingListeners.Count == 0)
             {
                 // Caching null records that the name has no listeners, so repeated lookups stay
                 // cheap.
                 theCache.Add(topicName, null);
                 return null;
             }
-            theCache.Add(topicName, copy);
-            return copy;
+            theCache.Add(topicName, matchingListeners);
+            return matchingListeners;
         }
 
         public void TopicDeleted(string topicName)

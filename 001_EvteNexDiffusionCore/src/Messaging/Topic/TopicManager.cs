@@ -46,11 +46,11 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
             // details, and "c" is always created with the details.
             string[] hierarchy = name.Split(TopicTreeNodeBase.nameDelimiter.ToCharArray());
 
-            foreach (var nodeName1 in hierarchy)
+            foreach (var segment in hierarchy)
             {
-                if (!TopicSelector.IsValidTopicNodeName(nodeName1))
+                if (!TopicSelector.IsValidTopicNodeName(segment))
                 {
-                    throw new TopicInvalidException("Invalid topic node name: " + nodeName1);
+                    throw new TopicInvalidException("Invalid topic node name: " + segment);
                 }
             }
 

@@ -14,13 +14,13 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
 
         public static TopicMessageComparator GetComparator(string topic)
         {
-            TopicMessageComparator copy;
+            TopicMessageComparator comparator;
             // Null, unknown or null-mapped topics get the default comparator.
-            if (topic == null || !theComparators.TryGetValue(topic, out copy) || copy == null)
+            if (topic == null || !theComparators.TryGetValue(topic, out comparator) || comparator == null)
             {
                 return defaultComparator;
             }
-            return copy;
+            return comparator;
         }
 
         public static void SetComparator(string topic, TopicMessageComparator comparator)

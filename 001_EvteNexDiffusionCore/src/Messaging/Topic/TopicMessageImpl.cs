@@ -158,12 +158,12 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
             }
             int totalLength = buffer.Remaining;
 
-            int c;
+            int chunkLength;
             int i = 0;
-            while ((c = Math.Min(FragmentSize, buffer.Remaining)) > 0)
+            while ((chunkLength = Math.Min(FragmentSize, buffer.Remaining)) > 0)
             {
-                byte[] data = new byte[c];
-                buffer.Get(data, 0, c);
+                byte[] data = new byte[chunkLength];
+                buffer.Get(data, 0, chunkLength);
                 var headers = new List<string> { name };
 
                 // Only the first fragment carries "1/N" and the total length. Later fragments

@@ -269,7 +269,7 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
             // "//" selects all (inclusive).
             if (topicSelector[len - 1] == '/')
             {
-                int patternLen = 1;
+                int trailingSlashCount = 1;
                 selectsAllBelow = true;
                 if (len == 1)
                 {
@@ -282,9 +282,9 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
                         return new TopicSelectorAll(true);
                     }
                     selectsAllInclusive = true;
-                    patternLen = 2;
+                    trailingSlashCount = 2;
                 }
-                topicSelector = topicSelector.Substring(0, len - patternLen);
+                topicSelector = topicSelector.Substring(0, len - trailingSlashCount);
             }
 
             // The plain-name check runs first, so a valid topic name never becomes a pattern

@@ -55,13 +55,13 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
         public override bool Matches(string topicName)
         {
             String[] nodes = topicName.Split(TopicTreeNodeBase.nameDelimiterChar);
-            int len1 = thePatterns.Count;
-            int len2 = nodes.Length;
-            if (len1 > len2)
+            int patternCount = thePatterns.Count;
+            int levelCount = nodes.Length;
+            if (patternCount > levelCount)
             {
                 return false;
             }
-            if (len1 == len2)
+            if (patternCount == levelCount)
             {
                 if (SelectsAllBelow && !SelectsAllInclusive)
                 {

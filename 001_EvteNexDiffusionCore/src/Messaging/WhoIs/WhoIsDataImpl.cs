@@ -127,9 +127,9 @@ namespace EvteNex.DiffusionCore.Messaging.WhoIs
             // print recursively after this node's own entries.
             output.Write("\n*** " + Type + " ***");
 
-            foreach (var key in theDetails)
+            foreach (var entry in theDetails)
             {
-                output.Write(key.Key + "=" + theDetails[key.Key]);
+                output.Write(entry.Key + "=" + theDetails[entry.Key]);
             }
 
             if (theChildren != null)
