@@ -1283,21 +1283,21 @@ namespace EvteNex.DiffusionCore.Connection.Connectors
 				{
 					try
 					{
-						var no = topicMessage.HasBeenFragmented ? topicMessage.Fragments.Count : topicMessage.Fragment();
+						var fragmentCount = topicMessage.HasBeenFragmented ? topicMessage.Fragments.Count : topicMessage.Fragment();
 
 						// When fragmentation yields no fragments the message is dropped and
 						// nothing is sent.
-						if (no <= 0)
+						if (fragmentCount <= 0)
 						{
 							return;
 						}
 
-						foreach (var itm in topicMessage.Fragments)
+						foreach (var fragment in topicMessage.Fragments)
 						{
 							// Every fragment goes through PreProcessBuffer just as an unsplit
 							// message does, so any framing a subclass adds applies to each
 							// fragment.
-							var buffer = PreProcessBuffer(((TopicMessageImpl)itm).GetBufferForWriting(theConnectionCapabilities, true));
+							var buffer = PreProcessBuffer(((TopicMessageImpl)fragment).GetBufferForWriting(theConnectionCapabilities, true));
                             WriteBufferToChannel(buffer);
 						}
 						return;

@@ -78,7 +78,7 @@ namespace EvteNex.DiffusionCore.Connection
         public static IServerDetails CreateServerDetails(string url)
         {
 
-            ServerDetailsImpl rd;
+            ServerDetailsImpl serverDetails;
 
             try
             {
@@ -100,22 +100,22 @@ namespace EvteNex.DiffusionCore.Connection
                     case "dpt":
                         // The TCP schemes take the port from the third part. The HTTP and
                         // WebSocket types are given the whole URL instead.
-                        rd = new TcpServerDetailsImpl(host, Convert.ToInt32(urlParts[2]));
+                        serverDetails = new TcpServerDetailsImpl(host, Convert.ToInt32(urlParts[2]));
                         break;
                     case "dpts":
-                        rd = new TcpSslServerDetailsImpl(host, Convert.ToInt32(urlParts[2]));
+                        serverDetails = new TcpSslServerDetailsImpl(host, Convert.ToInt32(urlParts[2]));
                         break;
                     case "http":
-                        rd = new HttpServerDetailsImpl(url);
+                        serverDetails = new HttpServerDetailsImpl(url);
                         break;
                     case "https":
-                        rd = new HttpSslServerDetailsImpl(url);
+                        serverDetails = new HttpSslServerDetailsImpl(url);
                         break;
                     case "ws":
-                        rd = new WebSocketServerDetailsImpl(url);
+                        serverDetails = new WebSocketServerDetailsImpl(url);
                         break;
                     case "wss":
-                        rd = new WebSocketSSLServerDetailsImpl(url);
+                        serverDetails = new WebSocketSSLServerDetailsImpl(url);
                         break;
                     default:
                         throw new DiffusionAPIException("Invalid scheme: " + scheme);
@@ -123,9 +123,9 @@ namespace EvteNex.DiffusionCore.Connection
 
                 // This must come before SetHostAndPort. Uri parsing throws on malformed URLs, and
                 // that is caught below.
-                rd.Url = new Uri(url);
-                rd.SetHostAndPort();
-                return rd;
+                serverDetails.Url = new Uri(url);
+                serverDetails.SetHostAndPort();
+                return serverDetails;
             }
             catch (Exception)
             {

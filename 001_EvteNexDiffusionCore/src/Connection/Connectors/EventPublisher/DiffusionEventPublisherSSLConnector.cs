@@ -329,8 +329,8 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.EventPublisher
 
             // The byte at index 2 of the reply tells a credentials rejection ('o') from other
             // refusals; both paths close without notifying listeners.
-            var data = responseBuffer[2];
-            if (data == 'o') 
+            var responseCode = responseBuffer[2];
+            if (responseCode == 'o') 
             {
                 LogService.Fatal("Diffusion has rejected connection - possible invalid username or password");
                 Close(false, true, ServerConnectionState.Closed);

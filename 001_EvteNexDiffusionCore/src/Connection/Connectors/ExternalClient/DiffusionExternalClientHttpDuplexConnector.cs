@@ -344,13 +344,13 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
         /// <exception cref="EvteNex.DiffusionCore.Exceptions.OutboundConnectionException"></exception>
         public override void ProcessInitialResponse(ByteBuffer response)
         {
-            int bufferOffset = 0;
+            int messageLengthSize = 0;
 
             try
             {
                 // Parsing starts from the position left by HasValidHeader, so the header check
                 // must run first on the same buffer.
-                ClientId = ConnectionUtils.ProcessConnectionResponse(response.GetRemainder(), ref bufferOffset);
+                ClientId = ConnectionUtils.ProcessConnectionResponse(response.GetRemainder(), ref messageLengthSize);
                 // Trailing NULs and line breaks from the chunk framing are removed; if nothing is
                 // left the connection is not reported as connected and no failure is raised.
                 ClientId = ClientId.TrimEnd(new[] {'\0', '\r', '\n'});

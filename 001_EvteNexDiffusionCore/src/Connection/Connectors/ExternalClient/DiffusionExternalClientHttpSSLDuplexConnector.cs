@@ -238,8 +238,8 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
                 }
                 return false;
             }
-            int bufferOffset = 0;
-            ClientId = ConnectionUtils.ProcessConnectionResponse(response.GetRemainder(), ref bufferOffset);
+            int messageLengthSize = 0;
+            ClientId = ConnectionUtils.ProcessConnectionResponse(response.GetRemainder(), ref messageLengthSize);
             ClientId = ClientId.TrimEnd(new[] { '\0', '\r', '\n' });
             ServerProtocolVersion = ConnectionResponse.ResponseVersion;
 

@@ -141,10 +141,10 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
                         if (FragmentedMessageHelper.IsFragmentedType(topicMessage.MessageType))
                         {
                             LogService.Info("Message IS fragmented...");
-                            ITopicMessage message1 = theFragmentedMessageHelper.AddFragment(topicMessage);
-                            if (message1 != null)
+                            ITopicMessage completeMessage = theFragmentedMessageHelper.AddFragment(topicMessage);
+                            if (completeMessage != null)
                             {
-                                topicMessage = (TopicMessageImpl) message1;
+                                topicMessage = (TopicMessageImpl) completeMessage;
                             }
                             else
                             {
@@ -284,9 +284,9 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
                     try
                     {
                         var serverConnectionListenersCopy = ServerConnectionListeners.ToList();
-                        foreach (IServerConnectionListener e in serverConnectionListenersCopy)
+                        foreach (IServerConnectionListener listener in serverConnectionListenersCopy)
                         {
-                            e.ServerTopicStatusChanged(this, topicName, TopicStatus.TopicRemoved);
+                            listener.ServerTopicStatusChanged(this, topicName, TopicStatus.TopicRemoved);
                         }
                     }
                     catch (Exception e)

@@ -241,9 +241,9 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
             // The third byte is read as a status code; 0x6f means rejected credentials, reported
             // as Rejected without closing, while any other value closes the connection without
             // notifying.
-            byte valid = responseBuffer[2];
+            byte responseCode = responseBuffer[2];
 
-            if (valid == 0x6f)
+            if (responseCode == 0x6f)
             {
                 LogService.Fatal(@"Diffusion has rejected connection - invalid username or password.");
                 ServerRejectedCredentials(Credentials);

@@ -179,11 +179,11 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
             sha.ComputeHash(Encoding.UTF8.GetBytes(theResponseKey));
             theResponseKey = Base64.Encode(sha.Hash);
 
-            bool validResponse = headers.Where(header => header.StartsWith(acceptHeader)).Select(
+            bool invalidResponse = headers.Where(header => header.StartsWith(acceptHeader)).Select(
                 header => header.Substring(WebSocketConstants.websocketAcceptBytes.Length).Trim()).Any(
                     acceptValue => !acceptValue.Equals(theResponseKey));
 
-            if (validResponse)
+            if (invalidResponse)
             {
                 throw new DiffusionConnectionException("Received invalid WebSocket security key.");
             }
@@ -224,7 +224,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
                 ConnectionResponse.ResponseVersion = Convert.ToInt32(Encoding.UTF8.GetString(responseVersion));
 
                 // Space separator
-                byte unused1 = response.Get();
+                response.Get();
 
                 // Get 3 chars
                 var responseCode = new byte[3];
@@ -233,7 +233,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
                 ConnectionResponse.ResponseCode = Convert.ToByte(Encoding.UTF8.GetString(responseCode));
 
                 // Space separator
-                byte unused2 = response.Get();
+                response.Get();
 
                 // Read the remaining bytes as the response data
                 var responseData = new byte[payloadLength - 6];
@@ -386,11 +386,11 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
             registerBuffer.Put(WebSocketConstants.secWebsocketVersionBytes);
             PutTerminatedString(registerBuffer, "6");
 
-            var wss = ServerDetails as WebSocketServerDetailsImpl;
-            if (wss != null)
+            var webSocketDetails = ServerDetails as WebSocketServerDetailsImpl;
+            if (webSocketDetails != null)
             {
                 registerBuffer.Put(WebSocketConstants.secWebsocketOriginBytes);
-                PutTerminatedString(registerBuffer, wss.GetOrigin());
+                PutTerminatedString(registerBuffer, webSocketDetails.GetOrigin());
             }
 
             registerBuffer.Put(WebSocketConstants.secWebsocketKeyBytes);

@@ -313,7 +313,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.SSLHelpers
 
       // The registration write is asynchronous. The reply read starts only after it completes, in
       // the continuation below.
-      var stask = Task.Factory.FromAsync(
+      var writeTask = Task.Factory.FromAsync(
         stream.BeginWrite,
         stream.EndWrite,
         bytes,
@@ -323,16 +323,16 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.SSLHelpers
 
       // Failure handling here runs only if the reply task is already faulted when it is returned.
       // Later read errors are handled in HandleRegistrationResponse.
-      stask.ContinueWith( t =>
+      writeTask.ContinueWith( t =>
                           {
-                            var rtask = HandleRegistrationResponse( stream );
+                            var responseTask = HandleRegistrationResponse( stream );
 
-                            if( !rtask.IsFaulted )
+                            if( !responseTask.IsFaulted )
                             {
                               return;
                             }
 
-                            ProcessTaskExceptions( stask, t );
+                            ProcessTaskExceptions( writeTask, t );
 
                             Close();
 
@@ -353,7 +353,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.SSLHelpers
       var state = new SslClientState( stream );
 
       // The first read is taken as the whole initial response, whatever its size.
-      var rtask = Task<int>.Factory.FromAsync(
+      var responseTask = Task<int>.Factory.FromAsync(
         stream.BeginRead,
         stream.EndRead,
         state.Buffer,
@@ -363,17 +363,17 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.SSLHelpers
 
       // Runs ResponseTimeoutCallback once, with executeOnlyOnce set to true, if the read has not
       // completed within theReadTimeout.
-      ThreadPool.RegisterWaitForSingleObject( ( ( IAsyncResult )rtask ).AsyncWaitHandle,
+      ThreadPool.RegisterWaitForSingleObject( ( ( IAsyncResult )responseTask ).AsyncWaitHandle,
                                               ResponseTimeoutCallback,
                                               state,
                                               ( int )theReadTimeout,
                                               true );
 
-      return rtask.ContinueWith( t =>
+      return responseTask.ContinueWith( t =>
                                  {
                                    if( t.IsFaulted )
                                    {
-                                     ProcessTaskExceptions( rtask, t );
+                                     ProcessTaskExceptions( responseTask, t );
 
                                      if( t.Exception == null )
                                      {

@@ -94,11 +94,11 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient.Notify
             Record rProperties = message.NextRecord();
             if (rProperties != null)
             {
-                var e1 = rProperties.GetFields().GetEnumerator();
+                var fieldEnumerator = rProperties.GetFields().GetEnumerator();
 
-                while (e1.MoveNext())
+                while (fieldEnumerator.MoveNext())
                 {
-                    string key = e1.Current;
+                    string key = fieldEnumerator.Current;
 
                     string value;
 
@@ -106,8 +106,8 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient.Notify
                     {
                         // The return value of MoveNext is ignored, so a trailing key with no value
                         // may not reach the catch below.
-                        e1.MoveNext();
-                        value = e1.Current;
+                        fieldEnumerator.MoveNext();
+                        value = fieldEnumerator.Current;
                     }
                     catch (Exception)
                     {
@@ -211,18 +211,18 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient.Notify
             Record info = message.NextRecord();
             if (info != null)
             {
-                var e1 = info.GetFields().GetEnumerator();
+                var fieldEnumerator = info.GetFields().GetEnumerator();
 
-                while (e1.MoveNext())
+                while (fieldEnumerator.MoveNext())
                 {
-                    string key = e1.Current;
+                    string key = fieldEnumerator.Current;
 
                     string value;
 
                     try
                     {
-                        e1.MoveNext();
-                        value = e1.Current;
+                        fieldEnumerator.MoveNext();
+                        value = fieldEnumerator.Current;
                     }
                     catch (Exception)
                     {
