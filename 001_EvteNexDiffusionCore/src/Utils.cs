@@ -160,18 +160,18 @@ namespace EvteNex.DiffusionCore {
         /// </summary>
         /// <returns></returns>
         public static double GetCurrentTimeMillis() {
-            var date1 = new DateTime(1970, 1, 1);
-            var date2 = DateTime.UtcNow;
-            var ts = new TimeSpan(date2.Ticks - date1.Ticks);
+            var epoch = new DateTime(1970, 1, 1);
+            var utcDate = DateTime.UtcNow;
+            var ts = new TimeSpan(utcDate.Ticks - epoch.Ticks);
             return ts.TotalMilliseconds;
         }
 
         public static double GetElapsedTimeMillis(DateTime theDate) {
-            var date1 = new DateTime(1970, 1, 1);
+            var epoch = new DateTime(1970, 1, 1);
             // An Unspecified or Local value is converted from local time. The result is theDate in
             // milliseconds since the Unix epoch.
-            var date2 = theDate.ToUniversalTime();
-            var ts = new TimeSpan(date2.Ticks - date1.Ticks);
+            var utcDate = theDate.ToUniversalTime();
+            var ts = new TimeSpan(utcDate.Ticks - epoch.Ticks);
             return ts.TotalMilliseconds;
         }
 
@@ -267,13 +267,13 @@ namespace EvteNex.DiffusionCore {
                                10, 11, 12, 13, 14, 15
                            };
 
-            int val = 0;
+            int byteIndex = 0;
             int index = 0;
             while (index < hex.Length) {
                 // Example: "1f" gives (1 << 4) | 15 = 31.
-                arr[val] = (byte)((hexVals[Char.ToUpper(hex[index]) - '0'] << 4) | hexVals[Char.ToUpper(hex[index + 1]) - '0']);
+                arr[byteIndex] = (byte)((hexVals[Char.ToUpper(hex[index]) - '0'] << 4) | hexVals[Char.ToUpper(hex[index + 1]) - '0']);
                 index += 2;
-                val += 1;
+                byteIndex += 1;
             }
 
             return arr;

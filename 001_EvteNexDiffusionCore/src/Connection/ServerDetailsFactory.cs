@@ -109,9 +109,9 @@ namespace EvteNex.DiffusionCore.Connection
             return connector;
         }
 
-        private static void PopulateConnector(IDiffusionClientConnector connector, ServerDetailsHost details)
+        private static void PopulateConnector(IDiffusionClientConnector connector, ServerDetailsHost host)
         {
-            connector.Topics   = details.Topics ?? new TopicSet();
+            connector.Topics   = host.Topics ?? new TopicSet();
         }
     }
 }

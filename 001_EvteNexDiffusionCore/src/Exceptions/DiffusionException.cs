@@ -173,12 +173,12 @@ namespace EvteNex.DiffusionCore.Exceptions
 
     public class NotCompressedException : DiffusionException
     {
-        private const String NotCOMPRESSED = "Invalid Message Encoding";
+        private const String NotCompressedMessage = "Invalid Message Encoding";
 
         /// <summary>
         /// The message is always the fixed text.
         /// </summary>
-        public NotCompressedException() : base(NotCOMPRESSED) { }
+        public NotCompressedException() : base(NotCompressedMessage) { }
     }
 
     public class OutboundConnectionException : ConnectionException

@@ -195,15 +195,15 @@ namespace EvteNex.DiffusionCore.IPLocation
             WebClient client = new WebClient();
             try
             {
-                string xmlResults = client.DownloadString("http://" + Hosts[0] + "/");
-                int startIndex = xmlResults.IndexOf("Current IP Address:");
+                string pageText = client.DownloadString("http://" + Hosts[0] + "/");
+                int startIndex = pageText.IndexOf("Current IP Address:");
 
                 if (startIndex >= 0)
                 {
                     startIndex += 20;
-                    int endIndex = xmlResults.IndexOf("</body>", startIndex);
+                    int endIndex = pageText.IndexOf("</body>", startIndex);
 
-                    return xmlResults.Substring(startIndex, endIndex - startIndex);
+                    return pageText.Substring(startIndex, endIndex - startIndex);
                 }
 
                 return string.Empty;

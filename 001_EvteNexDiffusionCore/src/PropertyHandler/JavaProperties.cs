@@ -391,7 +391,7 @@ namespace EvteNex.DiffusionCore.PropertyHandler
       {
         bufLen = Int32.MaxValue;
       }
-      System.Text.StringBuilder outBuffer_t = new System.Text.StringBuilder(bufLen); 
+      System.Text.StringBuilder outBuffer = new System.Text.StringBuilder(bufLen); 
 
       for(int x=0; x<len; x++) 
       {
@@ -403,56 +403,56 @@ namespace EvteNex.DiffusionCore.PropertyHandler
         {
           if (aChar == '\\') 
           {
-            outBuffer_t.Append('\\'); outBuffer_t.Append('\\');
+            outBuffer.Append('\\'); outBuffer.Append('\\');
             continue;
           }
-          outBuffer_t.Append(aChar);
+          outBuffer.Append(aChar);
           continue;
         }
         switch(aChar) 
         {
           case ' ':
           if (x == 0 || escapeSpace) 
-            outBuffer_t.Append('\\');
+            outBuffer.Append('\\');
 
-          outBuffer_t.Append(' ');
+          outBuffer.Append(' ');
           break;
           case '\t':
-          outBuffer_t.Append('\\'); outBuffer_t.Append('t');
+          outBuffer.Append('\\'); outBuffer.Append('t');
           break;
           case '\n':
-          outBuffer_t.Append('\\'); outBuffer_t.Append('n');
+          outBuffer.Append('\\'); outBuffer.Append('n');
           break;
           case '\r':
-          outBuffer_t.Append('\\'); outBuffer_t.Append('r');
+          outBuffer.Append('\\'); outBuffer.Append('r');
           break;
           case '\f':
-          outBuffer_t.Append('\\'); outBuffer_t.Append('f');
+          outBuffer.Append('\\'); outBuffer.Append('f');
           break;
           case '=': // Fall through
           case ':': // Fall through
           case '#': // Fall through
           case '!':
-          outBuffer_t.Append('\\'); outBuffer_t.Append(aChar);
+          outBuffer.Append('\\'); outBuffer.Append(aChar);
           break;
           default:
           if ((int) aChar < 0x0020 || (int) aChar > 0x007e) 
           {
-            outBuffer_t.Append('\\');
-            outBuffer_t.Append('u');
-            outBuffer_t.Append(ToHex((aChar >> 12) & 0xF));
-            outBuffer_t.Append(ToHex((aChar >>  8) & 0xF));
-            outBuffer_t.Append(ToHex((aChar >>  4) & 0xF));
-            outBuffer_t.Append(ToHex( aChar        & 0xF));
+            outBuffer.Append('\\');
+            outBuffer.Append('u');
+            outBuffer.Append(ToHex((aChar >> 12) & 0xF));
+            outBuffer.Append(ToHex((aChar >>  8) & 0xF));
+            outBuffer.Append(ToHex((aChar >>  4) & 0xF));
+            outBuffer.Append(ToHex( aChar        & 0xF));
           }
           else 
           {
-            outBuffer_t.Append(aChar);
+            outBuffer.Append(aChar);
           }
           break;
         }
       }
-      return outBuffer_t.ToString();
+      return outBuffer.ToString();
     }
 
     private static char ToHex(int nibble)
@@ -515,11 +515,11 @@ namespace EvteNex.DiffusionCore.PropertyHandler
         // followed.
         h = new Hashtable((IDictionary) defaults);
         var enumerator = this.Keys.GetEnumerator();
-        string str_j;
+        string key;
         while(enumerator.MoveNext()) 
         {
-          str_j = (string) enumerator.Current;
-          h[str_j] = this[str_j];
+          key = (string) enumerator.Current;
+          h[key] = this[key];
         }
       }
       else

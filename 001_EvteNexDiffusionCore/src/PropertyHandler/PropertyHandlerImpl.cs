@@ -163,7 +163,7 @@ namespace EvteNex.DiffusionCore.PropertyHandler
 
             // add the allowed values separated by commas
             bool needsDelimiter = false;
-            foreach (string allValue in allowedValues)
+            foreach (string allowedValue in allowedValues)
             {
                 if (needsDelimiter)
                 {
@@ -175,7 +175,7 @@ namespace EvteNex.DiffusionCore.PropertyHandler
                 }
 
                 messageBuilder.Append("'");
-                messageBuilder.Append(allValue);
+                messageBuilder.Append(allowedValue);
                 messageBuilder.Append("'");
             }
 

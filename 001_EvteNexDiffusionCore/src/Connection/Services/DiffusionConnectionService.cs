@@ -644,19 +644,19 @@ namespace EvteNex.DiffusionCore.Connection.Services
                 return;
             }
 
-            var t = ActiveTransportBase;
+            var transport = ActiveTransportBase;
 
-            t.TopicMessageReceived += InternalRaiseTopicMessageReceivedEvent;
-            t.TopicStatusChanged += InternalRaiseTopicStatusChangedEvent;
-            t.PingResponseReceived += InternalRaisePingResponseReceivedEvent;
-            t.ServerPingReceived += InternalRaiseServerPingReceivedEvent;
-            t.CredentialsRejectedReceived += InternalRaiseCredentialsRejectedEvent;
-            t.DiffusionServerConnected += InternalRaiseServerConnectionSuccessfulEvent;
-            t.DiffusionServerConnectionAttemptFailed += InternalRaiseServerConnectionAttemptFailedEvent;
-            t.DiffusionServerDisconnected += InternalRaiseServerDisconnectedEvent;
-            t.DiffusionServerCredentialsRejected += InternalRaiseDiffusionServerCredentialsRejectedEvent;
-            t.MessageAcknowledged += InteralRaiseMessageAcknowledgedEvent;
-            t.MessageNotAcknowledged += InteralRaiseMessageNotAcknowledgedEvent;
+            transport.TopicMessageReceived += InternalRaiseTopicMessageReceivedEvent;
+            transport.TopicStatusChanged += InternalRaiseTopicStatusChangedEvent;
+            transport.PingResponseReceived += InternalRaisePingResponseReceivedEvent;
+            transport.ServerPingReceived += InternalRaiseServerPingReceivedEvent;
+            transport.CredentialsRejectedReceived += InternalRaiseCredentialsRejectedEvent;
+            transport.DiffusionServerConnected += InternalRaiseServerConnectionSuccessfulEvent;
+            transport.DiffusionServerConnectionAttemptFailed += InternalRaiseServerConnectionAttemptFailedEvent;
+            transport.DiffusionServerDisconnected += InternalRaiseServerDisconnectedEvent;
+            transport.DiffusionServerCredentialsRejected += InternalRaiseDiffusionServerCredentialsRejectedEvent;
+            transport.MessageAcknowledged += InternalRaiseMessageAcknowledgedEvent;
+            transport.MessageNotAcknowledged += InternalRaiseMessageNotAcknowledgedEvent;
         }
 
         private void UnsubscribeFromConnectorEvents()
@@ -666,19 +666,19 @@ namespace EvteNex.DiffusionCore.Connection.Services
                 return;
             }
 
-            var t = ActiveTransportBase;
+            var transport = ActiveTransportBase;
             
-            t.TopicMessageReceived -= InternalRaiseTopicMessageReceivedEvent;
-            t.TopicStatusChanged -= InternalRaiseTopicStatusChangedEvent;
-            t.PingResponseReceived -= InternalRaisePingResponseReceivedEvent;
-            t.ServerPingReceived -= InternalRaiseServerPingReceivedEvent;
-            t.CredentialsRejectedReceived -= InternalRaiseCredentialsRejectedEvent;
-            t.DiffusionServerConnected -= InternalRaiseServerConnectionSuccessfulEvent;
-            t.DiffusionServerConnectionAttemptFailed -= InternalRaiseServerConnectionAttemptFailedEvent;
-            t.DiffusionServerDisconnected -= InternalRaiseServerDisconnectedEvent;
-            t.DiffusionServerCredentialsRejected -= InternalRaiseDiffusionServerCredentialsRejectedEvent;
-            t.MessageAcknowledged -= InteralRaiseMessageAcknowledgedEvent;
-            t.MessageNotAcknowledged -= InteralRaiseMessageNotAcknowledgedEvent;
+            transport.TopicMessageReceived -= InternalRaiseTopicMessageReceivedEvent;
+            transport.TopicStatusChanged -= InternalRaiseTopicStatusChangedEvent;
+            transport.PingResponseReceived -= InternalRaisePingResponseReceivedEvent;
+            transport.ServerPingReceived -= InternalRaiseServerPingReceivedEvent;
+            transport.CredentialsRejectedReceived -= InternalRaiseCredentialsRejectedEvent;
+            transport.DiffusionServerConnected -= InternalRaiseServerConnectionSuccessfulEvent;
+            transport.DiffusionServerConnectionAttemptFailed -= InternalRaiseServerConnectionAttemptFailedEvent;
+            transport.DiffusionServerDisconnected -= InternalRaiseServerDisconnectedEvent;
+            transport.DiffusionServerCredentialsRejected -= InternalRaiseDiffusionServerCredentialsRejectedEvent;
+            transport.MessageAcknowledged -= InternalRaiseMessageAcknowledgedEvent;
+            transport.MessageNotAcknowledged -= InternalRaiseMessageNotAcknowledgedEvent;
         }
 
         // Listeners for server connection, disconnection and connection attempt failures
@@ -754,12 +754,12 @@ namespace EvteNex.DiffusionCore.Connection.Services
             RaiseServerRejectedCredentialsEvent(args.Credentials, args.Connector);
         }
 
-        private void InteralRaiseMessageAcknowledgedEvent(object sender, MessageEventArgs<TopicMessageImpl> args)
+        private void InternalRaiseMessageAcknowledgedEvent(object sender, MessageEventArgs<TopicMessageImpl> args)
         {
             RaiseMessageAcknowledgedEvent(args.Message, args.Connector);
         }
 
-        private void InteralRaiseMessageNotAcknowledgedEvent(object sender, MessageEventArgs<TopicMessageImpl> args)
+        private void InternalRaiseMessageNotAcknowledgedEvent(object sender, MessageEventArgs<TopicMessageImpl> args)
         {
             RaiseMessageNotAcknowledgedEvent(args.Message, args.Connector);
         }

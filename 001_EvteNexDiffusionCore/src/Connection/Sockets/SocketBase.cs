@@ -538,9 +538,9 @@ namespace EvteNex.DiffusionCore.Connection.Sockets
                     theReceiveArgs = null;
                 }
             }
-            catch (Exception e1)
+            catch (Exception e)
             {
-                LogService.Error(e1);
+                LogService.Error(e);
             }
             finally
             {
