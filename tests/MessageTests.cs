@@ -125,12 +125,12 @@ namespace EvteNex.DiffusionCore.Tests
         [Fact]
         public void PingsKeepTheirTimestampAndQueueSize()
         {
-            var server = (ServerPingMessageImpl)ToClient(new ServerPingMessageImpl(1234567890123L, 5));
-            var client = (ClientPingMessageImpl)FromClient(new ClientPingMessageImpl(42L));
+            var serverPing = (ServerPingMessageImpl)ToClient(new ServerPingMessageImpl(1234567890123L, 5));
+            var clientPing = (ClientPingMessageImpl)FromClient(new ClientPingMessageImpl(42L));
 
-            Assert.Equal(1234567890123L, server.CreationTime);
-            Assert.Equal(5, server.QueueSize);
-            Assert.Equal(42L, client.CreationTime);
+            Assert.Equal(1234567890123L, serverPing.CreationTime);
+            Assert.Equal(5, serverPing.QueueSize);
+            Assert.Equal(42L, clientPing.CreationTime);
             Assert.Throws<DiffusionMessageException>(() => new MessageToClientParser().Unpack(Frame(25, "x~"), null));
         }
 

@@ -32,11 +32,11 @@ namespace EvteNex.DiffusionCore.Tests
         {
             var small = Delta("a");
             var large = Delta("abcdefghij");
-            var topic = new TopicStatisticsImpl();
-            topic.LogOutboundMessage(large, 3);
-            topic.LogOutboundMessage(small, 1);
+            var topicStatistics = new TopicStatisticsImpl();
+            topicStatistics.LogOutboundMessage(large, 3);
+            topicStatistics.LogOutboundMessage(small, 1);
 
-            var stats = topic.OutboundMessageStatistics;
+            var stats = topicStatistics.OutboundMessageStatistics;
             Assert.Equal(4, stats.NumberOfMessages);
             Assert.Equal(small.Size(), stats.MinimumMessageSize);
             Assert.Equal(large.Size(), stats.MaximumMessageSize);
@@ -48,14 +48,14 @@ namespace EvteNex.DiffusionCore.Tests
             Assert.Equal(large.Size(), single.MinimumMessageSize);
             Assert.Equal(large.Size(), single.AverageMessageSize);
 
-            topic.StopTiming();
-            var stopped = topic.UptimeMillis;
-            Assert.Equal(-1, topic.StartTimeMillis);
+            topicStatistics.StopTiming();
+            var stopped = topicStatistics.UptimeMillis;
+            Assert.Equal(-1, topicStatistics.StartTimeMillis);
             Thread.Sleep(15);
-            Assert.Equal(stopped, topic.UptimeMillis);
-            topic.StartTiming();
+            Assert.Equal(stopped, topicStatistics.UptimeMillis);
+            topicStatistics.StartTiming();
             Thread.Sleep(15);
-            Assert.True(topic.UptimeMillis >= stopped + 10);
+            Assert.True(topicStatistics.UptimeMillis >= stopped + 10);
         }
 
         [Fact]

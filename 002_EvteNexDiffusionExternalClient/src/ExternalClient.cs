@@ -485,13 +485,13 @@ namespace EvteNex.DiffusionExternalClient
         {
             LogService.Info("Adding topic listener for topic regular expression: " + topicRegex);
 
-            TopicListenerImpl l;
+            TopicListenerImpl topicListener;
 
             try
             {
                 // Any failure building the listener, for example from a bad regex or topic set,
                 // reaches the caller unchanged. Nothing is queued in that case.
-                l = new TopicListenerImpl(listener, topicRegex, topics, this);
+                topicListener = new TopicListenerImpl(listener, topicRegex, topics, this);
             }
             catch (Exception)
             {
@@ -502,11 +502,11 @@ namespace EvteNex.DiffusionExternalClient
             // service on the next connect.
             if (ActiveTransport == null)
             {
-                theActionListeners.Add(l);
+                theActionListeners.Add(topicListener);
                 return;
             }
 
-            ActiveTransport.AddTopicListener(l);
+            ActiveTransport.AddTopicListener(topicListener);
         }
 
         /// <summary>
