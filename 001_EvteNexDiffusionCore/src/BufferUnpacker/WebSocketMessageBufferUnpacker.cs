@@ -1,5 +1,6 @@
 using EvteNex.DiffusionCore.Buffering;
 using EvteNex.DiffusionCore.Connection.Connectors;
+using EvteNex.DiffusionCore.Connection.Connectors.ExternalClient;
 using EvteNex.DiffusionCore.Messaging.Topic;
 
 namespace EvteNex.DiffusionCore.BufferUnpacker
@@ -48,7 +49,7 @@ namespace EvteNex.DiffusionCore.BufferUnpacker
             }
             isControl = (InputBuffer.Get() & ControlOpcodes) != 0;
             long length = InputBuffer.Get() & 0x7F;
-            int extension = length == 126 ? 2 : length == 127 ? 8 : 0;
+            int extension = length == WebSocketConstants.payloadLengthSize2 ? 2 : length == WebSocketConstants.payloadLengthSize8 ? 8 : 0;
             if (InputBuffer.Remaining < extension)
             {
                 InputBuffer.Position = start;

@@ -44,7 +44,7 @@ namespace EvteNex.DiffusionCore.Logging
         {
             // Severities with an underlying value below 4 map to Information, Warning maps to
             // Warning, and every other value maps to Error.
-            var entryType = (int)aLogEntry.Severity < 4
+            var entryType = aLogEntry.Severity < LogSeverity.Warning
                                 ? EventLogEntryType.Information
                                 : aLogEntry.Severity ==
                                   LogSeverity.Warning

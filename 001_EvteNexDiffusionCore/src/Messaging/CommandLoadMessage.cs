@@ -50,7 +50,7 @@ namespace EvteNex.DiffusionCore.Messaging
             {
                 // Throws if CommandCategory is null. The setter only writes the base value, and
                 // the getter ignores it.
-                return CommandCategory.Equals("1");
+                return CommandCategory.Equals(pagedCategory);
             }
             set
             {
@@ -62,7 +62,7 @@ namespace EvteNex.DiffusionCore.Messaging
         {
             get
             {
-                return CommandCategory.Equals("3");
+                return CommandCategory.Equals(notifyCategory);
             }
             set
             {

@@ -102,7 +102,7 @@ namespace EvteNex.DiffusionCore.Messaging
             MessageUtils.SetMessageType(buf, MessageType);
 
             // Control messages always use encoding 0.
-            MessageUtils.SetMessageEncoding(buf, 0);
+            MessageUtils.SetMessageEncoding(buf, (byte)MessageEncodingType.NONE);
 
             // *AcceptSessionRequest* Moved this. Previously position was left where it was after putting message length and
             // type. However, it should be left at start of headers.

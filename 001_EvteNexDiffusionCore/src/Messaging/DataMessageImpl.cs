@@ -107,7 +107,7 @@ namespace EvteNex.DiffusionCore.Messaging
             this.theByteBuffer.Limit = staticHeaderLength;
             MessageUtils.SetMessageLength(this.theByteBuffer, staticHeaderLength);
             MessageUtils.SetMessageType(this.theByteBuffer, type);
-            MessageUtils.SetMessageEncoding(this.theByteBuffer, 0);
+            MessageUtils.SetMessageEncoding(this.theByteBuffer, (byte)MessageEncodingType.NONE);
             this.theByteBuffer.Position = staticHeaderLength;
 
             this.thisIsReadable = this.thisIsWritable = true;
@@ -132,7 +132,7 @@ namespace EvteNex.DiffusionCore.Messaging
 
                 MessageUtils.SetMessageLength(this.theByteBuffer, thisLimit);
                 MessageUtils.SetMessageType(this.theByteBuffer, message.MessageType);
-                MessageUtils.SetMessageEncoding(this.theByteBuffer, 0);
+                MessageUtils.SetMessageEncoding(this.theByteBuffer, (byte)MessageEncodingType.NONE);
                 this.theByteBuffer.Position = MessageUtils.GetStaticHeaderLength();
 
                 List<string> headers = this.GetAllHeaders();
@@ -225,7 +225,7 @@ namespace EvteNex.DiffusionCore.Messaging
                 MessageUtils.SetMessageLength(this.theByteBuffer, thisHeaderLength);
                 MessageUtils.SetMessageType(this.theByteBuffer, type);
 
-                MessageUtils.SetMessageEncoding(this.theByteBuffer, 0);
+                MessageUtils.SetMessageEncoding(this.theByteBuffer, (byte)MessageEncodingType.NONE);
                 this.theByteBuffer.Position = thisHeaderLength;
 
                 this.thisIsReadable = true;
@@ -861,7 +861,7 @@ namespace EvteNex.DiffusionCore.Messaging
 
         public bool IsEncoded
         {
-            get { return this.TheEncoding != 0; }
+            get { return this.TheEncoding != (byte)MessageEncodingType.NONE; }
         }
 
         /// <summary>
@@ -896,7 +896,7 @@ namespace EvteNex.DiffusionCore.Messaging
         {
             try
             {
-                this.SetEncoding((byte)0);
+                this.SetEncoding((byte)MessageEncodingType.NONE);
             }
             catch (Exception)
             {
@@ -2210,7 +2210,7 @@ namespace EvteNex.DiffusionCore.Messaging
                 this.thisIsWritable = false;
                 return true;
             }
-            MessageUtils.SetMessageEncoding(this.theByteBuffer, 0);
+            MessageUtils.SetMessageEncoding(this.theByteBuffer, (byte)MessageEncodingType.NONE);
             return false;
         }
 

@@ -302,8 +302,8 @@ namespace EvteNex.DiffusionCore.Messaging
 
             switch (encoding)
             {
-                // 18, 17 and 19 are the encoded forms of 2, 1 and 3 that Encode handles below.
-                case 18:
+                // These are the encoded forms of the requested encodings that Encode handles below.
+                case (byte)MessageEncodingType.COMPRESSED:
                     try
                     {
                         CompressionFactory.Inflate(input, output);
@@ -313,7 +313,7 @@ namespace EvteNex.DiffusionCore.Messaging
                         throw;
                     }
                     break;
-                case 17:
+                case (byte)MessageEncodingType.ENCRYPTED:
                     try
                     {
                         FastCrypt.Decrypt(input, output);
@@ -323,7 +323,7 @@ namespace EvteNex.DiffusionCore.Messaging
                         throw new DiffusionMessageException("Unable to decrypt message");
                     }
                     break;
-                case 19:
+                case (byte)MessageEncodingType.BASE64APPLIED:
                     Base64.Decode(input, output);
                     break;
                 default:
@@ -369,7 +369,7 @@ namespace EvteNex.DiffusionCore.Messaging
             {
 				switch (encoding)
 				{
-					case 2:
+					case (byte)MessageEncodingType.COMPRESSREQUESTED:
 						try
 						{
 							CompressionFactory.Deflate(input, output);
@@ -381,14 +381,14 @@ namespace EvteNex.DiffusionCore.Messaging
                             return false;
                         }
 						break;
-					case 1:
+					case (byte)MessageEncodingType.CRYPTOREQUESTED:
                         FastCrypt.Encrypt(input, output);
 						break;
-					case 3:
+					case (byte)MessageEncodingType.BASE64REQUESTED:
 						Base64.Encode(input, output);
 						break;
 					default:
-						// Any value other than 1, 2 or 3 is treated as already encoded.
+						// Any value other than the three requested encodings is treated as already encoded.
 						throw new DiffusionMessageException("Message already encoded");
                 }
             }

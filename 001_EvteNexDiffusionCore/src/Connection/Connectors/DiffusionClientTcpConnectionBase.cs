@@ -539,8 +539,8 @@ namespace EvteNex.DiffusionCore.Connection.Connectors
     	        ConnectionResponse.ResponseCode = b;
     	        switch (b)
     	        {
-        	        case 100:
-        	        case 105:
+        	        case ConnectionResponse.ResponseOk:
+        	        case ConnectionResponse.ResponseClientReconnected:
                        // Codes 100 and 105 carry a fourth byte, so a three-byte reply that passed
                        // the earlier length check is still too short for these two codes.
                        if (response.Limit < 4)
@@ -946,7 +946,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors
                                 // this case is reached only when verification failed for another
                                 // reason, such as a short reply; it is still treated as a
                                 // successful reconnection.
-                                case 105:
+                                case ConnectionResponse.ResponseClientReconnected:
                                     ConnectionState = ServerConnectionState.ClientHasReconnected;
                                     ServerConnected();
 			                        return;
@@ -954,7 +954,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors
 		                        // notifications are turned off first so the socket layer raises no
 		                        // second closed event while both the rejection and the failure are
 		                        // reported here.
-		                        case 111:
+		                        case ConnectionResponse.ResponseConnectionRejected:
                                     theSocketHandler.AllowSocketNotifications = false;
                                     ConnectionState = ServerConnectionState.Rejected;
 			                        ServerRejectedCredentials(Credentials);

@@ -249,7 +249,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.EventPublisher
                 registrationBuffer.Put(ConnectionTypes.eventPublisher);
                 // Always writes the byte 7 right after the connection type in the registration
                 // header.
-                registrationBuffer.Put((byte)7);
+                registrationBuffer.Put(ConnectionProtocol.connectCapabilitiesByte);
 
                 if ((Credentials != null) && (!string.IsNullOrEmpty(Credentials.UserName)))
                 {
@@ -330,7 +330,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.EventPublisher
             // The byte at index 2 of the reply tells a credentials rejection ('o') from other
             // refusals; both paths close without notifying listeners.
             var responseCode = responseBuffer[2];
-            if (responseCode == 'o') 
+            if (responseCode == ConnectionResponse.ResponseConnectionRejected) 
             {
                 LogService.Fatal("Diffusion has rejected connection - possible invalid username or password");
                 Close(false, true, ServerConnectionState.Closed);

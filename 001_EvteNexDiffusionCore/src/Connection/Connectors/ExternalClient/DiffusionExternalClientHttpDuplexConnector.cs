@@ -425,7 +425,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
                 // rejected the credentials, which is reported without closing the socket.
                 switch (theInitialResponse[2])
                 {
-                    case 0x6f:
+                    case ConnectionResponse.ResponseConnectionRejected:
                         theSocketHandler.AllowSocketNotifications = false;
                         ConnectionState = ServerConnectionState.Rejected;
                         ServerRejectedCredentials(Credentials);

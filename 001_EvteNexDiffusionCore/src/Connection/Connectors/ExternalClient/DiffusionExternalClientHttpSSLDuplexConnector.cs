@@ -231,7 +231,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
             if (!HasValidHeader(response))
             {
                 // Code 111 (0x6f) at byte 2 rejects the credentials, as over HTTP.
-                if (response[2] == 0x6f)
+                if (response[2] == ConnectionResponse.ResponseConnectionRejected)
                 {
                     ServerRejectedCredentials(Credentials);
                     ServerConnectionAttemptFailed(new ServerClosedEventArgs(ServerDetails, new DiffusionConnectorState(ServerConnectionState.Rejected)));

@@ -243,7 +243,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
             // notifying.
             byte responseCode = responseBuffer[2];
 
-            if (responseCode == 0x6f)
+            if (responseCode == ConnectionResponse.ResponseConnectionRejected)
             {
                 LogService.Fatal(@"Diffusion has rejected connection - invalid username or password.");
                 ServerRejectedCredentials(Credentials);

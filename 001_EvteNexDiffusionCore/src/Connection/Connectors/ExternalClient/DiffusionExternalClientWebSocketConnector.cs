@@ -106,14 +106,14 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
 
                         switch (ConnectionResponse.ResponseCode)
                         {
-                            case 100:
+                            case ConnectionResponse.ResponseOk:
                                 ClientId = ConnectionResponse.Data;
                                 ServerProtocolVersion = ConnectionResponse.ResponseVersion;
                                 ServerConnected();
                                 theSocketHandler.AllowSocketNotifications = true;
                                 break;
 
-                            case 111:
+                            case ConnectionResponse.ResponseConnectionRejected:
                                 ConnectionState = ServerConnectionState.Rejected;
                                 ServerRejectedCredentials(Credentials);
                                 ServerConnectionAttemptFailed(new ServerClosedEventArgs(ServerDetails,
@@ -202,12 +202,12 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
 
                 long payloadLength = payload & 0x7f; // & 127
 
-                if (payloadLength == 126)
+                if (payloadLength == WebSocketConstants.payloadLengthSize2)
                 {
                     payloadLength = payloadLength << 8 | response.GetInt16();
                 }
 
-                if (payloadLength == 127)
+                if (payloadLength == WebSocketConstants.payloadLengthSize8)
                 {
                     payloadLength = payloadLength | response.GetInt64();
                 }
@@ -415,7 +415,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
             }
             else if (messageLength < 65536)
             {
-                outputBuffer.Put((byte) 126);
+                outputBuffer.Put(WebSocketConstants.payloadLengthSize2);
                 outputBuffer.Put((short) messageLength);
             }
             else
@@ -459,7 +459,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
             long length = buffer[end + 1] & 0x7f;
             int headerLength = 2;
 
-            if (length == 126)
+            if (length == WebSocketConstants.payloadLengthSize2)
             {
                 headerLength = 4;
                 if (count < end + headerLength)
@@ -468,7 +468,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
                 }
                 length = (buffer[end + 2] << 8) | buffer[end + 3];
             }
-            else if (length == 127)
+            else if (length == WebSocketConstants.payloadLengthSize8)
             {
                 headerLength = 10;
                 if (count < end + headerLength)
