@@ -152,7 +152,7 @@ namespace EvteNex.DiffusionCore.Tests
                 Assert.Equal("S 2/3/6", listener.Next());
 
                 handler.Close();
-                Assert.NotNull(server.WaitForMessage(m => m.Type == 36 && m.Topic == "Pages" && m.Headers[1] == "C"));
+                Assert.NotNull(server.WaitForMessage(m => m.Type == MessageType.Command && m.Topic == "Pages" && m.Headers[1] == "C"));
                 server.AddPagedLine("Pages", "g");
                 handler.Open(2, 3);
                 Assert.Equal("P 3/4/7 e,f", listener.Next());

@@ -73,7 +73,7 @@ namespace EvteNex.DiffusionCore.Tests
 
             var bytes = delta.GetBufferForWriting(ConnectionCapabilities.CLASSIC_ALL_CAPABILITIES).Bytes;
 
-            Assert.Equal(0, bytes[5]);
+            Assert.Equal((byte)MessageEncodingType.NONE, bytes[5]);
             Assert.Equal("xy", Read(bytes).AsString());
         }
 

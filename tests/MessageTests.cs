@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using EvteNex.DiffusionCore.Buffering;
+using EvteNex.DiffusionCore.Enums;
 using EvteNex.DiffusionCore.Exceptions;
 using EvteNex.DiffusionCore.Messaging;
 using EvteNex.DiffusionCore.Messaging.Ack;
@@ -22,13 +23,13 @@ namespace EvteNex.DiffusionCore.Tests
     {
         /// <summary>A wire frame (4-byte length, type, encoding 0) around the text, where '|' is a field
         /// and '~' a record delimiter.</summary>
-        private static ByteBuffer Frame(byte type, string text)
+        private static ByteBuffer Frame(DiffusionMessageType type, string text)
         {
             var body = Encoding.UTF8.GetBytes(text.Replace('|', '\u0002').Replace('~', '\u0001'));
             var buffer = new ByteBuffer();
             buffer.Put(body.Length + 6);
-            buffer.Put(type);
-            buffer.Put((byte)0);
+            buffer.Put((byte)type);
+            buffer.Put((byte)MessageEncodingType.NONE);
             buffer.Put(body);
             buffer.Flip();
             return buffer;
@@ -85,13 +86,13 @@ namespace EvteNex.DiffusionCore.Tests
             var map = new TopicAliasMap();
             var parser = new MessageToClientParser();
 
-            var load = (TopicMessageImpl)parser.Unpack(Frame(20, "Q/R!7~x"), map);
-            var delta = (TopicMessageImpl)parser.Unpack(Frame(21, "!7~y"), map);
+            var load = (TopicMessageImpl)parser.Unpack(Frame(DiffusionMessageType.Load, "Q/R!7~x"), map);
+            var delta = (TopicMessageImpl)parser.Unpack(Frame(DiffusionMessageType.Delta, "!7~y"), map);
 
             Assert.Equal("Q/R", load.TopicName);
             Assert.Equal("Q/R", delta.TopicName);
             Assert.Equal("y", delta.AsString());
-            Assert.Throws<DiffusionMessageException>(() => parser.Unpack(Frame(21, "!8~y"), map));
+            Assert.Throws<DiffusionMessageException>(() => parser.Unpack(Frame(DiffusionMessageType.Delta, "!8~y"), map));
         }
 
         [Fact]
@@ -131,14 +132,14 @@ namespace EvteNex.DiffusionCore.Tests
             Assert.Equal(1234567890123L, serverPing.CreationTime);
             Assert.Equal(5, serverPing.QueueSize);
             Assert.Equal(42L, clientPing.CreationTime);
-            Assert.Throws<DiffusionMessageException>(() => new MessageToClientParser().Unpack(Frame(25, "x~"), null));
+            Assert.Throws<DiffusionMessageException>(() => new MessageToClientParser().Unpack(Frame(DiffusionMessageType.PingClient, "x~"), null));
         }
 
         [Fact]
         public void FetchRequestAndReplyCarryTopicsAndHeaders()
         {
             var fetch = (FetchMessage)FromClient(new FetchMessage(new TopicSet("a", "b/c"), new List<string> { "h" }));
-            var reply = (TopicMessageImpl)new MessageToClientParser().Unpack(Frame(34, "a|h~data"), new TopicAliasMap());
+            var reply = (TopicMessageImpl)new MessageToClientParser().Unpack(Frame(DiffusionMessageType.FetchReply, "a|h~data"), new TopicAliasMap());
 
             Assert.Equal(new[] { "a", "b/c" }, fetch.Topics.Topics);
             Assert.Equal(new[] { "h" }, fetch.GetHeaders());
@@ -161,7 +162,7 @@ namespace EvteNex.DiffusionCore.Tests
         [Fact]
         public void TopicStatusGivesRemovalAndAlias()
         {
-            var status = (TopicStatusMessage)new MessageToClientParser().Unpack(Frame(35, "a/b!3|R~"), null);
+            var status = (TopicStatusMessage)new MessageToClientParser().Unpack(Frame(DiffusionMessageType.TopicStatus, "a/b!3|R~"), null);
 
             Assert.Equal("a/b", status.TopicName);
             Assert.Equal("!3", status.TopicAlias);
@@ -176,7 +177,7 @@ namespace EvteNex.DiffusionCore.Tests
             Assert.True(add.IsAdd);
             Assert.Equal(new[] { "x", "y" }, add.TopicSet.Topics);
             Assert.IsType<CloseRequestMessage>(FromClient(new CloseRequestMessage()));
-            Assert.Throws<InboundMessageException>(() => new MessageFromClientParser().Unpack(Frame(20, "T~"), null));
+            Assert.Throws<InboundMessageException>(() => new MessageFromClientParser().Unpack(Frame(DiffusionMessageType.Load, "T~"), null));
         }
 
         [Fact]
@@ -184,13 +185,13 @@ namespace EvteNex.DiffusionCore.Tests
         {
             var parser = new MessageToEventPublisherParser();
 
-            var delta = (DeltaMessage)parser.Unpack(Frame(21, "T~x"), null);
-            var command = (CommandMessage)parser.Unpack(Frame(36, "T|C~p"), null);
+            var delta = (DeltaMessage)parser.Unpack(Frame(DiffusionMessageType.Delta, "T~x"), null);
+            var command = (CommandMessage)parser.Unpack(Frame(DiffusionMessageType.Command, "T|C~p"), null);
 
             Assert.Equal("x", delta.AsString());
             Assert.Equal("C", command.Command);
-            Assert.IsType<CloseRequestMessage>(parser.Unpack(Frame(29, ""), null));
-            Assert.Throws<InboundMessageException>(() => parser.Unpack(Frame(20, "T~x"), null));
+            Assert.IsType<CloseRequestMessage>(parser.Unpack(Frame(DiffusionMessageType.Close, ""), null));
+            Assert.Throws<InboundMessageException>(() => parser.Unpack(Frame(DiffusionMessageType.Load, "T~x"), null));
         }
 
         [Fact]
@@ -198,14 +199,14 @@ namespace EvteNex.DiffusionCore.Tests
         {
             var parser = new MessageToClientParser();
 
-            Assert.Throws<InboundMessageException>(() => parser.Unpack(Frame(22 + 100, "T~"), null));
+            Assert.Throws<InboundMessageException>(() => parser.Unpack(Frame((DiffusionMessageType)122, "T~"), null));
             Assert.Throws<DiffusionMessageException>(() => parser.Unpack(new ByteBuffer(new byte[] { 0, 0, 0 }), null));
         }
 
         [Fact]
         public void ReaderWalksFieldsAcrossRecordsAndEndsWithTheTrailingEmptyField()
         {
-            var message = (TopicMessageImpl)new MessageToClientParser().Unpack(Frame(21, "T~a|b~c|"), new TopicAliasMap());
+            var message = (TopicMessageImpl)new MessageToClientParser().Unpack(Frame(DiffusionMessageType.Delta, "T~a|b~c|"), new TopicAliasMap());
             var reader = message.Reader;
 
             var fields = new List<string>();
@@ -280,7 +281,7 @@ namespace EvteNex.DiffusionCore.Tests
             var read = (List<string>)new BinaryFormatter().Deserialize(new MemoryStream(delta.AsBytes()));
             Assert.Equal(new[] { "x", "y" }, read);
 
-            var message = (DataMessageImpl)new MessageToClientParser().Unpack(Frame(21, "T~abc"), new TopicAliasMap());
+            var message = (DataMessageImpl)new MessageToClientParser().Unpack(Frame(DiffusionMessageType.Delta, "T~abc"), new TopicAliasMap());
             message.NextByte();
             byte[] rest = null;
             message.GetBytes(ref rest);

@@ -42,7 +42,7 @@ namespace EvteNex.DiffusionCore.Logging
         /// <returns><para>true if the message was logged successfully, false otherwise.</para></returns>
         protected internal override bool DoLog(LogEntry aLogEntry)
         {
-            // Severities with an underlying value below 4 map to Information, Warning maps to
+            // Severities below Warning map to Information, Warning maps to
             // Warning, and every other value maps to Error.
             var entryType = aLogEntry.Severity < LogSeverity.Warning
                                 ? EventLogEntryType.Information
