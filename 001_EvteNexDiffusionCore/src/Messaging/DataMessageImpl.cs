@@ -1330,13 +1330,9 @@ namespace EvteNex.DiffusionCore.Messaging
                 PrepareForReading();
             }
 
-            StringBuilder builder = new StringBuilder();
-            builder.Append(this.AsString());
             // Despite the name, the output is only the body converted to display form. The headers
             // are not included.
-            builder = new StringBuilder(MessageUtils.StringToDisplayFormat(builder.ToString()));
-
-            return System.Text.Encoding.UTF8.GetBytes(builder.ToString());
+            return System.Text.Encoding.UTF8.GetBytes(MessageUtils.StringToDisplayFormat(this.AsString()));
         }
         #endregion
 

@@ -33,9 +33,8 @@ namespace EvteNex.DiffusionCore.Messaging {
     public override int ReadByte() {
       try {
         if (theMessage.HasRemaining) {
-          byte b = theMessage.NextByte();
           // The result is 0-255 for a byte and -1 at the end, as Stream.ReadByte requires.
-          return b & 0xFF;
+          return theMessage.NextByte() & 0xFF;
         }
         else {
           return -1;
@@ -73,8 +72,7 @@ namespace EvteNex.DiffusionCore.Messaging {
         if (!theMessage.HasRemaining) {
           return 0;
         }
-        byte b = theMessage.NextByte();
-        return b & 0xFF;
+        return theMessage.NextByte() & 0xFF;
       }
       catch (Exception ex) {
         throw new IOException(ex.Message);

@@ -724,8 +724,7 @@ namespace EvteNex.DiffusionCore.Messaging
             {
                 if (socket != null)
                 {
-                    var buffer = GetBufferForWriting(capabilities);
-                    socket.SendBytes(buffer.Bytes);
+                    socket.SendBytes(GetBufferForWriting(capabilities).Bytes);
                 }
             }
             catch (Exception e)

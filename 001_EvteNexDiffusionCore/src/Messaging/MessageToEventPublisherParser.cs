@@ -28,11 +28,11 @@ namespace EvteNex.DiffusionCore.Messaging
                 if (msgType == DiffusionMessageType.Delta)
                 {
                     // No alias map is used on this path, so topics are not resolved from aliases.
-                    return new DeltaMessage(buffer, (TopicAliasMap)null);
+                    return new DeltaMessage(buffer, null);
                 }
                 if (msgType == DiffusionMessageType.Command)
                 {
-                    return new CommandMessage(buffer, (TopicAliasMap)null);
+                    return new CommandMessage(buffer, null);
                 }
                 if (msgType == DiffusionMessageType.Close)
                 {

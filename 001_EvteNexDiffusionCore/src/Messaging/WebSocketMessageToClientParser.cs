@@ -111,8 +111,7 @@ namespace EvteNex.DiffusionCore.Messaging
 
             var topicStatus = stringStatus == TopicStatus.R.ToString() ? TopicStatus.TopicRemoved : TopicStatus.A;
 
-            var message = new TopicStatusMessage(topicParts[0], topicStatus);
-            return message;
+            return new TopicStatusMessage(topicParts[0], topicStatus);
         }
 
         private static ServerPingMessageImpl CreateServerPingMessage(ByteBuffer buffer)

@@ -46,8 +46,7 @@ namespace EvteNex.DiffusionCore.Messaging.Fragmentation
 			LogService.Info("Correlation key: " + correlationKey);
 			if (!theFragmentedMessageMap.ContainsKey(correlationKey))
 			{
-				Dictionary<int, ITopicMessage> theParts = new Dictionary<int, ITopicMessage>();
-				theFragmentedMessageMap.Add(correlationKey, theParts);
+				theFragmentedMessageMap.Add(correlationKey, new Dictionary<int, ITopicMessage>());
 			}
 			// Dictionary.Add throws if the same part number arrives twice for one key.
 			theFragmentedMessageMap[correlationKey].Add(helper.PartNumber, fragment);
@@ -97,8 +96,7 @@ namespace EvteNex.DiffusionCore.Messaging.Fragmentation
 										headers.Add(partHeaders[j]);
 									}
 									fragmentSize = part.Length;
-									FragmentedMessageHelper thePartMessage = new FragmentedMessageHelper(part);
-									int thePartMessageSize = thePartMessage.BodySize + offset;
+									int thePartMessageSize = new FragmentedMessageHelper(part).BodySize + offset;
 
 									string myTopicName = fragment.TopicName;
 									int maxSize = APIProperties.GetMaximumMessageSize();

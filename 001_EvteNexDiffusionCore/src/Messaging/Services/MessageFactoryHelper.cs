@@ -220,9 +220,8 @@ namespace EvteNex.DiffusionCore.Messaging.Services
 
             // Fetch messages carry only the topic text and headers. Ack settings, body text and
             // encoding are not applied.
-            FetchMessage fetchMessage = MessageFactory.CreateFetchMessage(
+            return MessageFactory.CreateFetchMessage(
                 args.CustomFieldText, args.Headers);
-            return fetchMessage;
         }
     }
 }

@@ -135,7 +135,7 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
         /// <returns>The delta message for the topic with the specified body capacity.</returns>
         public ITopicMessage CreateDeltaMessage(int capacity)
         {
-            return new DeltaMessage(Name, capacity, (TopicAliasMap)null, true);
+            return new DeltaMessage(Name, capacity, null, true);
         }
 
         /// <summary>

@@ -60,12 +60,10 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
                 {
                     string nodeName = hierarchy[i].Trim();
                     // Intermediate nodes are reused when present; only missing ones are created.
-                    TopicImpl nextNode = treeNode.GetTopic(nodeName) as TopicImpl ?? NewTopic(nodeName, treeNode, null);
-                    treeNode = nextNode;
+                    treeNode = treeNode.GetTopic(nodeName) as TopicImpl ?? NewTopic(nodeName, treeNode, null);
                 }
                 string leafNodeName = hierarchy[hierarchy.Length - 1];
-                ITopic topic = NewTopic(leafNodeName, treeNode, details);
-                return topic;
+                return NewTopic(leafNodeName, treeNode, details);
             }
         }
 
@@ -102,9 +100,8 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
 
         public List<ITopic> GetTopics()
         {
-            var set = new List<ITopic>(theTopics.Values.Cast<ITopic>());
-                // Defensive copy
-            return set;
+            // Defensive copy
+            return new List<ITopic>(theTopics.Values.Cast<ITopic>());
         }
 
         public int GetNumberOfTopics()

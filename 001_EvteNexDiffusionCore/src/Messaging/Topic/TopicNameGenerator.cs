@@ -34,8 +34,7 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
             {
                 theNumber++;
 
-                string nextValue = Base32.ToBase32String(Encoding.UTF8.GetBytes(theNumber.ToString()));
-                return nextValue;
+                return Base32.ToBase32String(Encoding.UTF8.GetBytes(theNumber.ToString()));
             }
         }
     }
