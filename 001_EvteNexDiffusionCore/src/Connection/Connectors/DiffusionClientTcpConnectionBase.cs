@@ -760,8 +760,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors
 
 				// Zero bytes read means the server closed without replying; null is returned and
 				// VerifyInitialResponse then rejects it.
-				var initialResponse = bytesRead > 0 ? new ByteBuffer(results, bytesRead) : null;
-				return initialResponse;
+				return bytesRead > 0 ? new ByteBuffer(results, bytesRead) : null;
 			}
         	catch (Exception ex)
         	{
@@ -1109,7 +1108,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors
                 {
                     // Buffer size and keep-alive come from the server details; MaxPacketSize set
                     // earlier does not reach this new socket.
-                    theSocketHandler = new ClientSocket((ISyncMessageHandler)this)
+                    theSocketHandler = new ClientSocket(this)
                                            {
 	                                           ServerDetails = tcpserverInfo,
                                                Host = tcpserverInfo.Host,

@@ -480,8 +480,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.EventPublisher
             }
 
             // Only the bytes written so far are decoded; buffer.Bytes may be larger than Length.
-            var clientId = Encoding.UTF8.GetString(buffer.Bytes, 0, buffer.Length);
-            return clientId;
+            return Encoding.UTF8.GetString(buffer.Bytes, 0, buffer.Length);
         }
     }
 }

@@ -143,10 +143,9 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.EventPublisher
         {
             if (message != null)
             {
-                var msg = message as MessageImpl;
                 // A message that is not a MessageImpl becomes null after the cast and is passed to
                 // WriteMessage as null.
-                WriteMessage(msg, true);
+                WriteMessage(message as MessageImpl, true);
             }
         }
 
@@ -292,8 +291,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.EventPublisher
                         {
                             needsDelimiter = true;
                         }
-                        var bytes = Encoding.UTF8.GetBytes(datum);
-                        registrationBuffer.Put(bytes);
+                        registrationBuffer.Put(Encoding.UTF8.GetBytes(datum));
                     }
                 }
 

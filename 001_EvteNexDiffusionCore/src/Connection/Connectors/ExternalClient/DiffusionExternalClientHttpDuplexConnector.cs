@@ -394,8 +394,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
         /// <returns><c>true</c> if the response is valid, <c>false</c> otherwise.</returns>
         public override bool VerifyInitialResponse(ByteBuffer response, ref string errorString)
         {
-            var valid = HasValidHeader(response);
-            return valid;
+            return HasValidHeader(response);
         }
 
         private void ProcessInitialResponse()
@@ -461,7 +460,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
                     {
                         ServerDetails = httpServerDetails,
                         Host = ServerUri.Host,
-                        Port = Convert.ToInt32(ServerUri.Port),
+                        Port = ServerUri.Port,
                         MaxBufferSize = ServerDetails.InputBufferSize,
                         TcpKeepAliveInterval = ServerDetails.TcpKeepAliveInterval
                     };
@@ -550,8 +549,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
 
         private static byte[] GetBytes(string str)
         {
-            char[] chars = str.ToCharArray();
-            return Encoding.UTF8.GetBytes(chars);
+            return Encoding.UTF8.GetBytes(str);
         }
 
         private static void PutTerminatedBytes(ByteBufferBase buffer, string str)

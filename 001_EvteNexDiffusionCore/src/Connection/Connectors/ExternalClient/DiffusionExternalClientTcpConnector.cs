@@ -267,8 +267,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
         {
             string topicName = message.TopicName;
             string topicAlias = message.TopicAlias;
-            TopicStatus status = message.Status;
-            switch (status)
+            switch (message.Status)
             {
                 case TopicStatus.TopicRemoved:
                     if (topicAlias != null && theTopicAliasMap != null)

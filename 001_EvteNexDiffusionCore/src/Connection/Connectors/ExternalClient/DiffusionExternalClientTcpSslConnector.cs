@@ -198,8 +198,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
                         {
                             protocolBuffer.Put(MessageBase.FIELD_DELIMITER);
                         }
-                        var byteData = Encoding.UTF8.GetBytes(stringData);
-                        protocolBuffer.Put(byteData);
+                        protocolBuffer.Put(Encoding.UTF8.GetBytes(stringData));
                     }
                 }
 

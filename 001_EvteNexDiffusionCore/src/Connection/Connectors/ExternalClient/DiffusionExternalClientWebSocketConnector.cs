@@ -374,9 +374,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
                 }
             }
 
-            string httpHeaders = string.Format(" {0}", HttpConstants.httpVersion);
-
-            PutTerminatedString(registerBuffer, httpHeaders);
+            PutTerminatedString(registerBuffer, " " + HttpConstants.httpVersion);
 
             PutTerminatedBytes(registerBuffer, WebSocketConstants.upgradeBytes);
             PutTerminatedBytes(registerBuffer, WebSocketConstants.connectionBytes);
@@ -487,8 +485,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
 
         private static byte[] GetBytes(string str)
         {
-            var chars = str.ToCharArray();
-            return Encoding.UTF8.GetBytes(chars);
+            return Encoding.UTF8.GetBytes(str);
         }
 
         private static void PutTerminatedString(ByteBufferBase buffer, string str)

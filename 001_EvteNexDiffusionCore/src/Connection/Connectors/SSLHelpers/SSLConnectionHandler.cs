@@ -366,7 +366,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.SSLHelpers
       ThreadPool.RegisterWaitForSingleObject( ( ( IAsyncResult )responseTask ).AsyncWaitHandle,
                                               ResponseTimeoutCallback,
                                               state,
-                                              ( int )theReadTimeout,
+                                              theReadTimeout,
                                               true );
 
       return responseTask.ContinueWith( t =>
