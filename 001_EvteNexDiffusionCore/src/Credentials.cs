@@ -45,9 +45,8 @@ namespace EvteNex.DiffusionCore
         {
             // Returns the argument unchanged so the call can be used inline while building the
             // credentials.
-            Object result = tag;
             Tag = tag;
-            return result;
+            return tag;
         }
 
         /// <returns>A string of the user name, password and attachment</returns>

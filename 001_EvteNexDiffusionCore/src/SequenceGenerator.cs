@@ -30,8 +30,7 @@ namespace EvteNex.DiffusionCore
 
          char[] arr = result.ToString().ToCharArray();
          Array.Reverse(arr);
-         string s = new string(arr);
-         return s;
+         return new string(arr);
 		}
 
       private static readonly char[] chars = "0123456789abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ".ToCharArray();

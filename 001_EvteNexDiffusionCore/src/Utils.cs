@@ -142,8 +142,7 @@ namespace EvteNex.DiffusionCore {
         public static String DecodeFromBase64(string encodedData) {
             // Throws FormatException on invalid Base64. The bytes are read as UTF-8.
             var encodedDataAsBytes = Convert.FromBase64String(encodedData);
-            var returnValue = Encoding.UTF8.GetString(encodedDataAsBytes, 0, encodedDataAsBytes.Length);
-            return returnValue;
+            return Encoding.UTF8.GetString(encodedDataAsBytes, 0, encodedDataAsBytes.Length);
         }
 
         public static bool IsValidCodePoint(int codePoint) {

@@ -78,7 +78,7 @@ namespace EvteNex.DiffusionCore.Connection
                 }
                 else if (details is TcpServerDetailsImpl)
                 {
-                    connector = new EvteNex.DiffusionCore.Connection.Connectors.ExternalClient.DiffusionExternalClientTcpConnector(Capabilities, host.ServerListeners, host.PingListener, host.AckListener,  details as IServerDetails);
+                    connector = new EvteNex.DiffusionCore.Connection.Connectors.ExternalClient.DiffusionExternalClientTcpConnector(Capabilities, host.ServerListeners, host.PingListener, host.AckListener,  details);
                 }
                 else if (details is HttpServerDetailsImpl)
                 {

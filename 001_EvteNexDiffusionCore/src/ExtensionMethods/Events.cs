@@ -28,8 +28,7 @@ namespace EvteNex.DiffusionCore.ExtensionMethods
             if (handler == null)
                 return;
 
-            var callbacks = handler as MulticastDelegate;
-            foreach (EventHandler<T> callback in callbacks.GetInvocationList())
+            foreach (EventHandler<T> callback in handler.GetInvocationList())
                 callback.BeginInvoke(sender, args, EndAsyncEvent<T>, null);
         }
 

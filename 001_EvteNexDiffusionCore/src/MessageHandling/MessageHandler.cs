@@ -107,7 +107,7 @@ namespace EvteNex.DiffusionCore.MessageHandling
         {
             if (buffer != null)
             {
-                return (int)buffer.Get(0);
+                return buffer.Get(0);
             }
 
             return null;
@@ -150,7 +150,7 @@ namespace EvteNex.DiffusionCore.MessageHandling
         {
             if (buffer != null)
             {
-                return (int)buffer.GetInt16(0);
+                return buffer.GetInt16(0);
             }
 
             return null;

@@ -436,7 +436,7 @@ namespace EvteNex.DiffusionCore.PropertyHandler
           outBuffer.Append('\\'); outBuffer.Append(aChar);
           break;
           default:
-          if ((int) aChar < 0x0020 || (int) aChar > 0x007e) 
+          if (aChar < 0x0020 || aChar > 0x007e) 
           {
             outBuffer.Append('\\');
             outBuffer.Append('u');
@@ -474,8 +474,7 @@ namespace EvteNex.DiffusionCore.PropertyHandler
       
       if (oval != null)
       {
-        String sval = oval.ToString();
-        return sval;
+        return oval.ToString();
       }
       else if (defaults != null)
       {
@@ -513,7 +512,7 @@ namespace EvteNex.DiffusionCore.PropertyHandler
       {
         // This copies only the defaults table's own entries; defaults of defaults are not
         // followed.
-        h = new Hashtable((IDictionary) defaults);
+        h = new Hashtable(defaults);
         var enumerator = this.Keys.GetEnumerator();
         string key;
         while(enumerator.MoveNext()) 
@@ -524,7 +523,7 @@ namespace EvteNex.DiffusionCore.PropertyHandler
       }
       else
       {
-        h = new Hashtable((IDictionary) this);
+        h = new Hashtable(this);
       }
 
       // and then return all the property names in the Dictionary

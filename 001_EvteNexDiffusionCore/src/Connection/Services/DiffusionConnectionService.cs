@@ -206,9 +206,7 @@ namespace EvteNex.DiffusionCore.Connection.Services
                     LogService.Error("Unable to notify of acquisition of connection details: " + e);
                 }
 
-                var clientHandler = (IClientConnectionHandler)ActiveTransport;
-
-                DoEventSubscriptions(clientHandler);
+                DoEventSubscriptions((IClientConnectionHandler)ActiveTransport);
                 
                 // Check if last server
                 if (theDetailsList.IsLastConnector())
@@ -280,8 +278,7 @@ namespace EvteNex.DiffusionCore.Connection.Services
         public void SetMaximumPacketSize(int size)
         {
             MaxPacketSize = size;
-            var servers = theDetailsList;
-            foreach (var host in servers)
+            foreach (var host in theDetailsList)
             {
                 host.ServerDetails.InputBufferSize = host.ServerDetails.OutputBufferSize = size;
             }    
@@ -296,8 +293,7 @@ namespace EvteNex.DiffusionCore.Connection.Services
         public void SetPingListener(IServerPingResponseListener listener)
         {
             PingListener = listener;
-            var servers = theDetailsList;
-            foreach (var host in servers)
+            foreach (var host in theDetailsList)
             {
                 host.PingListener = listener;
             }
@@ -311,8 +307,7 @@ namespace EvteNex.DiffusionCore.Connection.Services
         public void SetAckListener(IServerAckListener listener)
         {
             AckListener = listener;
-            var servers = theDetailsList;
-            foreach (var host in servers)
+            foreach (var host in theDetailsList)
             {
                 host.AckListener = listener;
             }    
@@ -325,8 +320,7 @@ namespace EvteNex.DiffusionCore.Connection.Services
         public void SetAckTimeout(long timeout)
         {
             AckTimeout = timeout;
-            var servers = theDetailsList;
-            foreach (var host in servers)
+            foreach (var host in theDetailsList)
             {
                 host.AckTimeout = timeout;
             }
@@ -339,8 +333,7 @@ namespace EvteNex.DiffusionCore.Connection.Services
         public void SetAutoAcknowledging(bool autoAcknowledge)
         {
             IsAutoAcknowledging = autoAcknowledge;
-            var servers = theDetailsList;
-            foreach (var host in servers)
+            foreach (var host in theDetailsList)
             {
                 host.IsAutoAcknowledging = autoAcknowledge;
             }

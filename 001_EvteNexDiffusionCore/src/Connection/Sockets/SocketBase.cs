@@ -68,10 +68,6 @@ namespace EvteNex.DiffusionCore.Connection.Sockets
             get { return theMaxBufferSize; }
             set
             {
-                if (theSocket != null)
-                {
-                    bool connected = theSocket.Connected;
-                }
                 theMaxBufferSize = value;
             }
         }
