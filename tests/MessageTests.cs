@@ -48,7 +48,7 @@ namespace EvteNex.DiffusionCore.Tests
         [Fact]
         public void DeltaWithHeadersFieldsAndRecordsIsReadBackByTheClientParser()
         {
-            var delta = new DeltaMessage("A/B", 100, (TopicAliasMap)null, true);
+            var delta = new DeltaMessage("A/B", 100, null, true);
             delta.SetHeaders("h1");
             delta.PutFields(new[] { "f1", "f2" });
             delta.PutRecord("r1", "r2");
@@ -243,7 +243,7 @@ namespace EvteNex.DiffusionCore.Tests
             Assert.IsType<DeltaMessage>(whole);
             Assert.Equal("F/G", whole.TopicName);
             Assert.Equal(new[] { "uh" }, whole.GetHeaders());
-            Assert.Equal(new string('z', 25), ((DataMessageImpl)whole).AsString());
+            Assert.Equal(new string('z', 25), whole.AsString());
         }
 
         [Fact]

@@ -41,7 +41,7 @@ namespace EvteNex.DiffusionCore.Tests
             Assert.Equal("h1", details[0].Host);
             Assert.Equal(new Uri("http://h3:8082/diffusion/"), details[2].Url);
             Assert.Equal(new Uri("wss://h6:8085/diffusion/"), details[5].Url);
-            Assert.True(details.All(d => ((ServerDetailsImpl)d).IsValidUrl()));
+            Assert.True(details.All(d => d.IsValidUrl()));
 
             Assert.Equal(new[] { typeof(DiffusionExternalClientTcpConnector), typeof(DiffusionExternalClientTcpSslConnector),
                                  typeof(DiffusionExternalClientHttpDuplexConnector), typeof(DiffusionExternalClientHttpSSLDuplexConnector),

@@ -49,7 +49,7 @@ namespace EvteNex.DiffusionCore.Tests
 
         private static ITopicMessage Delta(string topic)
         {
-            return new DeltaMessage(topic, 100, (TopicAliasMap)null, true);
+            return new DeltaMessage(topic, 100, null, true);
         }
 
         private static int Pings(StandInServer server)

@@ -244,7 +244,7 @@ namespace EvteNex.DiffusionCore.Tests
             Assert.Throws<DiffusionAPIException>(() => data.Update(update));
             Assert.True(data.UpdateAndPublish(update));
 
-            var load = (TopicMessageImpl)data.GetLoadMessage();
+            var load = data.GetLoadMessage();
             Assert.Same(topic, data.Topic);
             Assert.Equal("D", load.TopicName);
             Assert.Equal("v1", load.AsString());
