@@ -104,8 +104,7 @@ namespace EvteNex.DiffusionCore.Messaging
             // Control messages always use encoding 0.
             MessageUtils.SetMessageEncoding(buf, (byte)MessageEncodingType.NONE);
 
-            // *AcceptSessionRequest* Moved this. Previously position was left where it was after putting message length and
-            // type. However, it should be left at start of headers.
+            // The position is left at the start of the headers.
             buf.Position = MessageUtils.GetStaticHeaderLength();
 
             // this function dumbs down to two lists for this purpose
