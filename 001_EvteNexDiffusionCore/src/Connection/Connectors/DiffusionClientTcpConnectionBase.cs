@@ -594,6 +594,23 @@ namespace EvteNex.DiffusionCore.Connection.Connectors
 	    }
 
 	    /// <summary>
+	    /// Receives into the buffer until isComplete finds the reply whole, the buffer is full or
+	    /// the peer closes, and returns the number of bytes received.
+	    /// </summary>
+	    protected static int ReceiveReply(Socket socket, byte[] buffer, Func<byte[], int, bool> isComplete)
+	    {
+	        int received = 0;
+	        int count;
+	        do
+	        {
+	            count = socket.Receive(buffer, received, buffer.Length - received, SocketFlags.None);
+	            received += count;
+	        }
+	        while (count > 0 && received < buffer.Length && !isComplete(buffer, received));
+	        return received;
+	    }
+
+	    /// <summary>
 	    /// Code 100 is followed by the length width and a client id ended by a zero byte; any other
 	    /// reply is whole once its response code has arrived.
 	    /// </summary>
@@ -736,14 +753,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors
 					// arrived.
 					clientSocket.RawSocket.ReceiveTimeout = ServerDetails.ConnectionTimeout;
 					LogService.Info("About to receive registration response bytes");
-					bytesRead = 0;
-					int count;
-					do
-					{
-						count = clientSocket.RawSocket.Receive(results, bytesRead, results.Length - bytesRead, SocketFlags.None);
-						bytesRead += count;
-					}
-					while (count > 0 && bytesRead < results.Length && !IsInitialResponseComplete(results, bytesRead));
+					bytesRead = ReceiveReply(clientSocket.RawSocket, results, IsInitialResponseComplete);
 					LogService.Info(string.Format("Registration response bytes received, ({0} bytes)", bytesRead));
 					if (bytesRead > 0)
 					{

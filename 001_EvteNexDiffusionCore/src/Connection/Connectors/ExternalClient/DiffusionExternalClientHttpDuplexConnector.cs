@@ -247,15 +247,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
                 clientSocket.RawSocket.ReceiveTimeout = ServerDetails.ConnectionTimeout;
 
                 LogService.Info("About to receive registration response bytes");
-                receivedBytesCount = 0;
-                int count;
-                do
-                {
-                    count = clientSocket.RawSocket.Receive(receiveBytes, receivedBytesCount,
-                                                           receiveBytes.Length - receivedBytesCount, SocketFlags.None);
-                    receivedBytesCount += count;
-                }
-                while (count > 0 && receivedBytesCount < receiveBytes.Length && !IsInitialResponseComplete(receiveBytes, receivedBytesCount));
+                receivedBytesCount = ReceiveReply(clientSocket.RawSocket, receiveBytes, IsInitialResponseComplete);
                 LogService.Info(string.Format("Registration response bytes received, ({0} bytes)", receivedBytesCount));
 
                 clientSocket.RawSocket.ReceiveTimeout = originalReceiveTimeout; 

@@ -285,18 +285,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.ExternalClient
                 var timeout = clientSocket.RawSocket.ReceiveTimeout;
                 clientSocket.RawSocket.ReceiveTimeout = ServerDetails.ConnectionTimeout;
                 LogService.Info("About to receive registration response bytes");
-                receivedBytes = 0;
-                do
-                {
-                    int count = clientSocket.RawSocket.Receive(headerResponse, receivedBytes,
-                                                               headerResponse.Length - receivedBytes, SocketFlags.None);
-                    if (count <= 0)
-                    {
-                        break;
-                    }
-                    receivedBytes += count;
-                }
-                while (receivedBytes < headerResponse.Length && !IsHandshakeComplete(headerResponse, receivedBytes));
+                receivedBytes = ReceiveReply(clientSocket.RawSocket, headerResponse, IsHandshakeComplete);
                 LogService.Info(string.Format("Registration response bytes received, ({0} bytes)", receivedBytes));
                 clientSocket.RawSocket.ReceiveTimeout = timeout;
 
