@@ -21,13 +21,5 @@ namespace Wintellect.PowerCollections
             : base(collection)
         {
         }
-
-        /// <summary>
-        /// Adds every item of the collection; items already held are skipped.
-        /// </summary>
-        public void AddMany(IEnumerable<T> collection)
-        {
-            UnionWith(collection);
-        }
     }
 }

@@ -16,9 +16,9 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
     {
         /// <summary>
         /// A null value caches the fact that no listener matches that topic name, so the selectors
-        /// are not scanned again.
+        /// are not scanned again. The listeners of a name are kept in selector order.
         /// </summary>
-        private readonly Dictionary<string, Set<ITopicListener>> theCache = new Dictionary<string, Set<ITopicListener>>();
+        private readonly Dictionary<string, List<ITopicListener>> theCache = new Dictionary<string, List<ITopicListener>>();
 
         /// <summary>
         /// Priority listeners are keyed by exact topic name, not by pattern.
@@ -240,39 +240,29 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
                             }
                         }
                         listeners.Add(listener);
-                        // Only names already cached are updated; names not yet looked up will pick
-                        // the listener up on their first lookup.
-                        UpdateCacheAdd(selector, listener);
+                        // Cached names the selector matches are dropped and rebuilt in selector
+                        // order on their next lookup.
+                        UpdateCacheAdd(selector);
                     }
                     HasTopicListeners = true;
                 }
             }
         }
 
-        private void UpdateCacheAdd(TopicSelector selector, ITopicListener listener)
+        private void UpdateCacheAdd(TopicSelector selector)
         {
-            Dictionary<string, Set<ITopicListener>> copy = new Dictionary<string, Set<ITopicListener>>(theCache);
-            foreach ( var entry in copy)
+            foreach ( var key in theCache.Keys.ToList())
             {
-                string key = entry.Key;
                 if ( selector.Matches(key) )
                 {
-                    Set<ITopicListener> cachedListeners = entry.Value;
-                    // A cached null means no match; it is replaced by a new set now that this
-                    // selector matches.
-                    if ( cachedListeners == null )
-                    {
-                        cachedListeners = new Set<ITopicListener>();
-                        theCache[key] = cachedListeners;
-                    }
-                    cachedListeners.Add(listener);
+                    theCache.Remove(key);
                 }
             }
         }
 
         private void UpdateCacheRemove(ITopicListener listener)
         {
-            Dictionary<string, Set<ITopicListener>> copy = new Dictionary<string, Set<ITopicListener>>(theCache);
+            Dictionary<string, List<ITopicListener>> copy = new Dictionary<string, List<ITopicListener>>(theCache);
 
             foreach ( var entry in copy)
             {
@@ -281,7 +271,7 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
                 {
                     if (cachedListeners.Remove(listener) && cachedListeners.Count == 0)
                     {
-                        // An emptied set is turned back into the null marker rather than removed,
+                        // An emptied list is turned back into the null marker rather than removed,
                         // keeping the no-match result cached.
                         theCache[entry.Key] = null;
                     }
@@ -298,25 +288,7 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
                 IEnumerable<ITopicListener> listeners = theCache.ContainsKey(topicName) ? theCache[topicName] : FindTopicListeners(topicName);
                 if (listeners != null)
                 {
-                    // Defensive copy, in selector order
-                    var remaining = new HashSet<ITopicListener>(listeners);
-                    var ordered = new List<ITopicListener>();
-                    foreach (KeyValuePair<TopicSelector, Set<ITopicListener>> entry in theTopicListeners)
-                    {
-                        if (!entry.Key.Matches(topicName))
-                        {
-                            continue;
-                        }
-                        foreach (var listener in entry.Value)
-                        {
-                            if (remaining.Remove(listener))
-                            {
-                                ordered.Add(listener);
-                            }
-                        }
-                    }
-                    ordered.AddRange(remaining);
-                    listeners = ordered;
+                    listeners = new List<ITopicListener>(listeners); // Defensive copy
                 }
                 return listeners;
             }
@@ -324,12 +296,12 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
 
         private IEnumerable<ITopicListener> FindTopicListeners(string topicName)
         {
-            Set<ITopicListener> matchingListeners = new Set<ITopicListener>();
+            var matchingListeners = new List<ITopicListener>();
             foreach (KeyValuePair<TopicSelector, Set<ITopicListener>> entry in theTopicListeners)
             {
                 if (entry.Key.Matches(topicName))
                 {
-                    matchingListeners.AddMany(entry.Value);
+                    matchingListeners.AddRange(entry.Value.Except(matchingListeners).ToList());
                 }
             }
             if (matchingListeners.Count == 0)
