@@ -395,15 +395,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.SSLHelpers
                                    if( t.Result <= 0
                                        || !stream.CanRead )
                                    {
-                                     Close();
-
-                                     MessageHandler.ServerConnectionAttemptFailed(
-                                       new ServerClosedEventArgs(
-                                         theServerDetails,
-                                         new DiffusionConnectorState(
-                                           ServerConnectionState.Failed,
-                                           null,
-                                           "Failed to connect via SSL; no initial response received." ) ) );
+                                     FailAttempt( "Failed to connect via SSL; no initial response received." );
 
                                      return;
                                    }
@@ -430,15 +422,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.SSLHelpers
                                    }
                                    else
                                    {
-                                     Close();
-
-                                     MessageHandler.ServerConnectionAttemptFailed(
-                                       new ServerClosedEventArgs(
-                                         theServerDetails,
-                                         new DiffusionConnectorState(
-                                           ServerConnectionState.Failed,
-                                           null,
-                                           "Failed to connect via SSL; failed to verify initial response." ) ) );
+                                     FailAttempt( "Failed to connect via SSL; failed to verify initial response." );
                                    }
                                  } );
     }
@@ -466,6 +450,14 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.SSLHelpers
         return;
       }
 
+      FailAttempt( "Failed to connect via SSL; gathering response timed out." );
+    }
+
+    /// <summary>
+    /// Closes the stream and reports the attempt as failed, for the given reason.
+    /// </summary>
+    private void FailAttempt( string reason )
+    {
       Close();
 
       MessageHandler.ServerConnectionAttemptFailed(
@@ -474,7 +466,7 @@ namespace EvteNex.DiffusionCore.Connection.Connectors.SSLHelpers
           new DiffusionConnectorState(
             ServerConnectionState.Failed,
             null,
-            "Failed to connect via SSL; gathering response timed out." ) ) );
+            reason ) ) );
     }
 
     /// <summary>
