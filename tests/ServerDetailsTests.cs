@@ -92,11 +92,27 @@ namespace EvteNex.DiffusionCore.Tests
             Assert.Equal("TCP (localhost)", loader.ServerDetails.Single().Key);
             Assert.Equal("localhost:8080 [TCP]", loader.ServerDetails.Single().Value.ToString());
 
-            var other = new OtherLoader(theFilePrefix + ".dat");
+            var other = new OtherLoader(theFilePrefix + ".dat", "not a server list");
             other.Save();
             loader = new ServerDetailsLoader(theFilePrefix + ".dat");
             loader.Load();
             Assert.Equal("TCP (localhost)", loader.ServerDetails.Single().Key);
+
+            // Another program's type in the shared store is refused before any of its code runs.
+            new OtherLoader(theFilePrefix + ".dat", new ForeignDetails()).Save();
+            loader = new ServerDetailsLoader(theFilePrefix + ".dat");
+            loader.Load();
+            Assert.False(ForeignDetails.Read);
+            Assert.Equal("TCP (localhost)", loader.ServerDetails.Single().Key);
+        }
+
+        [Serializable]
+        private class ForeignDetails
+        {
+            public static bool Read;
+
+            [System.Runtime.Serialization.OnDeserializing]
+            private void Reading(System.Runtime.Serialization.StreamingContext context) { Read = true; }
         }
 
         /// <summary>
@@ -104,11 +120,13 @@ namespace EvteNex.DiffusionCore.Tests
         /// </summary>
         private class OtherLoader : BaseDetailsLoader
         {
-            public OtherLoader(string fileName) : base(fileName) {}
+            private readonly object theDetails;
+
+            public OtherLoader(string fileName, object details) : base(fileName) { theDetails = details; }
 
             protected override void SerializeDetails(System.Runtime.Serialization.IFormatter formatter, System.IO.Stream stream)
             {
-                formatter.Serialize(stream, "not a server list");
+                formatter.Serialize(stream, theDetails);
             }
         }
     }

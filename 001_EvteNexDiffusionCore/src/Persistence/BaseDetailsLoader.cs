@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters;
 using System.Runtime.Serialization.Formatters.Binary;
@@ -55,6 +58,7 @@ namespace EvteNex.DiffusionCore.Persistence
 			IsolatedStorageFile store				= IsolatedStorageFile.GetMachineStoreForAssembly();
 			BinaryFormatter formatter 				= new BinaryFormatter();
             formatter.FilterLevel                   = TypeFilterLevel.Low;
+            formatter.Binder                        = new DetailsBinder(GetType());
 
 			if (store.GetFileNames(Filename).Length  <= 0)
 			{
@@ -145,6 +149,50 @@ namespace EvteNex.DiffusionCore.Persistence
             else
             {
                 LogService.Error(string.Format("No files found in Isolated Storage with the prefix '{0}'.", prefix));
+            }
+        }
+
+        /// <summary>
+        /// The machine store is shared by every user, so a details file may not be this program's.
+        /// Only the loader's and this library's own types, and the framework types that details
+        /// hold, are read from it; any other type makes the read fail and the defaults are written.
+        /// </summary>
+        private sealed class DetailsBinder : SerializationBinder
+        {
+            private static readonly Type[] theFrameworkTypes = { typeof(string), typeof(Guid), typeof(Uri), typeof(IPAddress), typeof(IPEndPoint), typeof(List<>), typeof(KeyValuePair<,>), typeof(LinkedList<>) };
+            private readonly Type theLoaderType;
+
+            public DetailsBinder(Type loaderType)
+            {
+                theLoaderType = loaderType;
+            }
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName, true);
+                if (!IsAllowed(type))
+                {
+                    throw new SerializationException("A details file may not hold the type " + type);
+                }
+                return type;
+            }
+
+            private bool IsAllowed(Type type)
+            {
+                if (type.IsArray)
+                {
+                    return IsAllowed(type.GetElementType());
+                }
+                if (type.IsGenericType)
+                {
+                    return theFrameworkTypes.Contains(type.GetGenericTypeDefinition()) && type.GetGenericArguments().All(IsAllowed);
+                }
+                if (typeof(Delegate).IsAssignableFrom(type))
+                {
+                    return false;
+                }
+                return type.IsPrimitive || type.IsEnum || theFrameworkTypes.Contains(type)
+                    || type.Assembly == theLoaderType.Assembly || type.Assembly == typeof(BaseDetailsLoader).Assembly;
             }
         }
 	}
