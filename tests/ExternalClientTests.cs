@@ -343,6 +343,8 @@ namespace EvteNex.DiffusionCore.Tests
 
                 Assert.True(notAcked.Wait(Wait));
                 Assert.Equal("not acked A", Next(listener.Calls));
+                // The timed-out ack has left the manager, so closing the manager down succeeds.
+                ServerAckManager.CloseDown();
                 client.Close();
             }
         }

@@ -65,20 +65,30 @@ namespace EvteNex.DiffusionCore.Messaging.Ack
         }
 
         /// <summary>
-        /// Unregistering stops the pending timeout; a second call throws because the container is
-        /// cleared to null.
+        /// Unregistering stops the pending timeout. The container is taken in one step, so of the
+        /// timeout and a received ack only the first gets true and reports; later calls get false.
         /// </summary>
-        public void Cancel()
+        public bool Cancel()
         {
-            theHandleContainer.UnregisterResetEvent();
-            theHandleContainer = null;
+            var container = Interlocked.Exchange(ref theHandleContainer, null);
+            if (container == null)
+            {
+                return false;
+            }
+            container.UnregisterResetEvent();
+            return true;
         }
 
         public void Run(object stateInfo, bool timedOut)
         {
             // Cancel runs first so the one-shot wait is unregistered before any listener is
-            // notified.
-            Cancel();
+            // notified; when the ack was received first, nothing is reported. The timed-out ack
+            // leaves the manager.
+            if (!Cancel())
+            {
+                return;
+            }
+            ServerAckManager.RemoveAck(theMessage.AckId, this);
 
             try
             {
@@ -164,31 +174,43 @@ namespace EvteNex.DiffusionCore.Messaging.Ack
         {
             var id = message.AckId;
 
-            theAcks.Add(id, new ServerAck(message, listener, timeout));
+            lock (theAcks)
+            {
+                theAcks.Add(id, new ServerAck(message, listener, timeout));
+            }
         }
 
         private static void CreateAckImpl(IDiffusionClientConnector connector, ITopicMessage message, EventHandler<MessageEventArgs<TopicMessageImpl>> received,
             EventHandler<MessageEventArgs<TopicMessageImpl>> notReceived, long timeout)
         {
             var id = message.AckId;
-            theAcks.Add(id, new ServerAck(connector, message, received, notReceived, timeout));
+            lock (theAcks)
+            {
+                theAcks.Add(id, new ServerAck(connector, message, received, notReceived, timeout));
+            }
         }
 
         private static void ReceiveAckImpl(string id)
         {
             try
             {
-                // An unknown id or an ack whose timeout already fired throws inside the try and is
-                // ignored.
-                ICollection<ServerAck> acks = theAcks[id];
-                foreach (ServerAck ack in acks)
+                // An unknown id throws inside the try and is ignored; an ack whose timeout already
+                // fired is not reported again.
+                lock (theAcks)
                 {
-                    ack.Cancel();
-                    LogService.Info(string.Format("Received Ack message id '{0}' from server.", id));
+                    ICollection<ServerAck> acks = theAcks[id];
+                    foreach (ServerAck ack in acks)
+                    {
+                        if (!ack.Cancel())
+                        {
+                            continue;
+                        }
+                        LogService.Info(string.Format("Received Ack message id '{0}' from server.", id));
 
-                    ack.RaiseMessageAcknowledged();
+                        ack.RaiseMessageAcknowledged();
+                    }
+                    theAcks.Remove(id);
                 }
-                theAcks.Remove(id);
             }
             catch (Exception)
             {
@@ -197,13 +219,24 @@ namespace EvteNex.DiffusionCore.Messaging.Ack
 
         private static void CloseDownImpl()
         {
-            // Cancel throws for an ack whose timeout already fired, which aborts closedown before
-            // Clear runs.
-            foreach (var item in theAcks.KeyValuePairs)
+            // Cancel returns false for an ack whose timeout already fired, so every pending timer
+            // is stopped and Clear runs.
+            lock (theAcks)
             {
-                item.Value.Cancel();
+                foreach (var item in theAcks.KeyValuePairs)
+                {
+                    item.Value.Cancel();
+                }
+                theAcks.Clear();
             }
-            theAcks.Clear();
+        }
+
+        internal static void RemoveAck(string id, ServerAck ack)
+        {
+            lock (theAcks)
+            {
+                theAcks.Remove(id, ack);
+            }
         }
     }
 
