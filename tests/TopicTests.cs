@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using EvteNex.DiffusionCore.Exceptions;
 using EvteNex.DiffusionCore.Messaging;
 using EvteNex.DiffusionCore.Messaging.Topic;
@@ -31,12 +34,21 @@ namespace EvteNex.DiffusionCore.Tests
         private class TextData : TopicDataImpl
         {
             public string Value = "";
+            public bool FailLoad;
+            public int UpdateMs, Updating, MostUpdating;
             private string thePending;
             protected override void InitialiseSupport(ITopicMessage message) { Value = message.AsString(); }
             protected override void PrepareTopicData() { }
-            protected override void PopulateTopicLoad(ITopicMessage load) { load.Put(Value); }
+            protected override void PopulateTopicLoad(ITopicMessage load) { if (FailLoad) throw new FormatException(); load.Put(Value); }
             protected override void StartUpdateSupport() { HasChanges = false; }
-            protected override bool UpdateSupport(ITopicMessage message) { thePending = message.AsString(); return HasChanges = thePending != Value; }
+            protected override bool UpdateSupport(ITopicMessage message)
+            {
+                MostUpdating = Math.Max(MostUpdating, Interlocked.Increment(ref Updating));
+                Thread.Sleep(UpdateMs);
+                thePending = message.AsString();
+                Interlocked.Decrement(ref Updating);
+                return HasChanges = thePending != Value;
+            }
             protected override void AbortUpdateSupport() { HasChanges = false; }
             protected override bool EndUpdateSupport() { Value = HasChanges ? thePending : Value; return HasChanges; }
             protected override void PopulateDeltaMessage(ITopicMessage delta) { delta.Put(thePending); }
@@ -255,6 +267,19 @@ namespace EvteNex.DiffusionCore.Tests
             data.EndUpdate();
             Assert.Equal(1, listener.Changes);
             Assert.Throws<DiffusionAPIException>(() => new TextData().StartUpdate());
+
+            // Concurrent updates take the block in turn.
+            data.UpdateMs = 300;
+            var updates = new[] { "v2", "v3" }.Select(v => Task.Run(() => { var delta = new DeltaMessage("D"); delta.Put(v); return data.UpdateAndPublish(delta); })).ToArray();
+            Assert.True(Task.WhenAll(updates).Result.All(changed => changed));
+            Assert.Equal(1, data.MostUpdating);
+            Assert.Equal(3, listener.Changes);
+
+            // A load that failed half-built is not handed out later.
+            data.FailLoad = true;
+            Assert.Throws<FormatException>(() => data.GetLoadMessage());
+            data.FailLoad = false;
+            Assert.Equal(data.Value, data.GetLoadMessage().AsString());
         }
     }
 }

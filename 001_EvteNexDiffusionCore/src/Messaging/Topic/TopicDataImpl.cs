@@ -335,26 +335,35 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
         /// <returns>True if topic actually updated.</returns>
         public bool UpdateAndPublish(ITopicMessage message)
         {
-            // Start and end are paired by finally, so an exception from Update or publishing still
-            // closes the block; with errors recorded it is aborted.
-            StartUpdate();
+            // The topic stays locked for the whole block, so a concurrent caller waits rather than
+            // sharing it. Start and end are paired by finally, so an exception from Update or
+            // publishing still closes the block; with errors recorded it is aborted.
+            Lock();
             try
             {
-                if (Update(message))
+                StartUpdate();
+                try
                 {
-                    // Building a delta is skipped when no one is subscribed, but a change still
-                    // returns true and is committed.
-                    if (theTopic.HasSubscribers())
+                    if (Update(message))
                     {
-                        PublishMessage(GenerateDeltaMessage());
+                        // Building a delta is skipped when no one is subscribed, but a change still
+                        // returns true and is committed.
+                        if (theTopic.HasSubscribers())
+                        {
+                            PublishMessage(GenerateDeltaMessage());
+                        }
+                        return true;
                     }
-                    return true;
+                    return false;
                 }
-                return false;
+                finally
+                {
+                    EndUpdate();
+                }
             }
             finally
             {
-                EndUpdate();
+                Unlock();
             }
         }
 
@@ -403,10 +412,9 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
                     TopicLoadMessage.Rewind();
                     return TopicLoadMessage;
                 }
-                catch (DiffusionAPIException)
+                catch (Exception)
                 {
-                    // A half-built load is dropped on failure so the next call starts again. Other
-                    // exception types leave the cache as it is.
+                    // A half-built load is dropped on any failure so the next call starts again.
                     TopicLoadMessage = null;
                     throw;
                 }
