@@ -144,6 +144,7 @@ namespace EvteNex.DiffusionCore.Tests
             Assert.Equal("[0]0a, [1]ff", Utils.BytesToHexString(bytes));
             Assert.Equal("a ff ", Utils.DebugPrintHex(bytes, 0, 2));
             Assert.Equal("a\tb\\c\\qd\n", Utils.ConvertEscapedCharacters(@"a\tb\\c\qd\n"));
+            Assert.Equal(@"C:\dir\", Utils.ConvertEscapedCharacters(@"C:\dir\"));
         }
 
         [Fact]

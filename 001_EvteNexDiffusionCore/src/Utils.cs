@@ -371,8 +371,9 @@ namespace EvteNex.DiffusionCore {
 
             var sb = new StringBuilder(inputString.Length);
             for (var i = 0; i < inputString.Length; i++) {
-                if (inputString[i].Equals('\\')) {
-                    // Skips the backslash to read the escape letter.
+                if (inputString[i].Equals('\\') && i + 1 < inputString.Length) {
+                    // Skips the backslash to read the escape letter. A backslash that ends the
+                    // string has no letter and is kept as written.
                     i++;
                     if (inputString[i].Equals('t')) {
                         sb.Append('\t');

@@ -124,13 +124,15 @@ namespace EvteNex.DiffusionCore.Messaging.Topic
         /// <summary>Remove the child node.</summary>
         /// <param name="child">Child to remove.</param>
         /// <returns>Removed topic. This may be null if the topic does not exist amongst the children.</returns>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public ITopic RemoveChild(ITopic child)
         {
             ITopic aTopic = null;
 
             if (Children != null)
             {
-                // The lookup and remove are not synchronised with AddChild.
+                // Synchronised like AddChild, so an add cannot come between the remove and the
+                // dropping of an empty dictionary.
                 aTopic = Children[child.NodeName];
                 Children.Remove(child.NodeName);
                 if (aTopic != null)
