@@ -103,6 +103,8 @@ namespace EvteNex.DiffusionCore.Tests
             {
                 var listener = new Recorder();
                 var client = new ExternalClient(listener, new TcpServerDetailsImpl("127.0.0.1", server.Port("dpt")));
+                Assert.Equal("NONE", client.TransportType);
+                Assert.Equal(default(DateTime), client.LastInteraction);
                 var connected = new ManualResetEventSlim();
                 client.Connect((s, e) => connected.Set(), null, null, null);
 

@@ -11,6 +11,7 @@ using EvteNex.DiffusionCore.Connection.Connectors.ExternalClient.Notify;
 using EvteNex.DiffusionCore.Connection.Connectors.ExternalClient.Paging;
 using EvteNex.DiffusionCore.Connection.Interfaces;
 using EvteNex.DiffusionCore.Connection.Services;
+using EvteNex.DiffusionCore.Enums;
 using EvteNex.DiffusionCore.Exceptions;
 using EvteNex.DiffusionCore.Logging;
 using EvteNex.DiffusionCore.Messaging;
@@ -64,7 +65,10 @@ namespace EvteNex.DiffusionExternalClient
         /// disconnected.
         /// </summary>
         public int ServerProtocolVersion { get { return ActiveTransport != null && IsConnected ? ActiveTransport.ServerProtocolVersion : -1; } }
-        public string TransportType { get { return this.ActiveTransport.TransportType.ToString(); } }
+        /// <summary>
+        /// Gives NONE when no transport is chosen.
+        /// </summary>
+        public string TransportType { get { return (this.ActiveTransport == null ? ClientTransportType.NONE : this.ActiveTransport.TransportType).ToString(); } }
         /// <summary>
         /// Returns a fixed text in place of an id when no transport is chosen.
         /// </summary>
@@ -140,9 +144,10 @@ namespace EvteNex.DiffusionExternalClient
         public string Port { get; set; }
 
         /// <summary>
-        /// Last interaction with Diffusion.  Includes sending and receiving.
+        /// Last interaction with Diffusion.  Includes sending and receiving. Gives the default
+        /// DateTime, as a transport does before its first interaction, when no transport is chosen.
         /// </summary>
-        public DateTime LastInteraction { get { return ActiveTransport.LastInteraction; } }
+        public DateTime LastInteraction { get { return ActiveTransport == null ? default(DateTime) : ActiveTransport.LastInteraction; } }
 
         /// <summary>
         /// True only when a transport exists and reports itself connected.
