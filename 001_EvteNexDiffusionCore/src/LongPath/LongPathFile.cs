@@ -141,13 +141,9 @@ namespace EvteNex.DiffusionCore.LongPath {
         // one.
         SafeFileHandle hFile = GetFileHandle(normalizedPath, mode, access, share, options);
 
-        // The isAsync flag is taken from the same options value that was passed to CreateFile, so
-        // the stream and the handle agree.
-        FileStream stream =
-          new FileStream(hFile, access, bufferSize, (options & FileOptions.Asynchronous) == FileOptions.Asynchronous);
-
         // Append was opened as OpenOrCreate, which leaves the position at the start. Here it is
-        // moved to the end of the file.
+        // moved to the end of the file, before the FileStream below takes its position from the
+        // handle.
         if (mode == FileMode.Append) {
           // Jump to the end of the file.
 
@@ -155,6 +151,11 @@ namespace EvteNex.DiffusionCore.LongPath {
           if (!hFile.IsInvalid)
             NativeMethods.SetFilePointer(hFile, 0, ref ptrToNewPos, NativeMethods.EMoveMethod.End);
         }
+
+        // The isAsync flag is taken from the same options value that was passed to CreateFile, so
+        // the stream and the handle agree.
+        FileStream stream =
+          new FileStream(hFile, access, bufferSize, (options & FileOptions.Asynchronous) == FileOptions.Asynchronous);
 
         return stream;
       }

@@ -227,7 +227,7 @@ namespace EvteNex.DiffusionCore.PropertyHandler
                         {
                             try
                             {
-                                using (var stream = new FileStream(PropertiesFileInfo.ToString(), FileMode.Open))
+                                using (var stream = new FileStream(PropertiesFileInfo.ToString(), FileMode.Open, FileAccess.Read))
                                 {
                                     newProperties.Load(stream);
                                 }

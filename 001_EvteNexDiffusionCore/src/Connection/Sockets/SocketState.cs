@@ -77,11 +77,13 @@ namespace EvteNex.DiffusionCore.Connection.Sockets
 
                 theTimer.Elapsed += value;
             }
-            // Only valid while a timer exists, that is after a subscription or StartTimer and
-            // before StopTimer.
+            // After StopTimer there is no timer, and so no handler left to remove.
             remove
             {
-                theTimer.Elapsed -= value;
+                if (theTimer != null)
+                {
+                    theTimer.Elapsed -= value;
+                }
             }
         }
 
