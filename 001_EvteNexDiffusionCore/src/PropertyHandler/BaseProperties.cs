@@ -311,7 +311,7 @@ namespace EvteNex.DiffusionCore.PropertyHandler
 
 
                     properties.Load(
-                        new IsolatedStorageFileStream(PropertiesFileInfo.ToString(), FileMode.Open, isolatedStore)
+                        new IsolatedStorageFileStream(PropertiesFileInfo.ToString(), FileMode.Open, FileAccess.Read, isolatedStore)
                         );
                 }
                 catch (Exception ex)
@@ -327,7 +327,7 @@ namespace EvteNex.DiffusionCore.PropertyHandler
                 try
                 {
                     properties.Load(
-                        new IsolatedStorageFileStream(PropertiesFileInfo.ToString(), FileMode.Open, isolatedStore)
+                        new IsolatedStorageFileStream(PropertiesFileInfo.ToString(), FileMode.Open, FileAccess.Read, isolatedStore)
                         );
                 }
                 catch (Exception)

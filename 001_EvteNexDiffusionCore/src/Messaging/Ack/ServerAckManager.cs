@@ -118,8 +118,7 @@ namespace EvteNex.DiffusionCore.Messaging.Ack
         private static int _theAckNumber;
 
         /// <summary>
-        /// The counter increments without locking, so callers on different threads can receive the
-        /// same id.
+        /// The counter increments atomically, so callers on different threads get different ids.
         /// </summary>
         public static string NextMessageId()
         {
@@ -165,9 +164,7 @@ namespace EvteNex.DiffusionCore.Messaging.Ack
 
         private static string NextMessageIdImpl()
         {
-            _theAckNumber++;
-
-            return Convert.ToString(_theAckNumber);
+            return Convert.ToString(Interlocked.Increment(ref _theAckNumber));
         }
 
         private static void CreateAckImpl(ITopicMessage message, IServerAckListener listener, long timeout)
